@@ -1,0 +1,12 @@
+using System;
+
+namespace SerialObbelix
+{
+    /// <summary>
+    /// Пользовательский атрибут соединения.
+    /// </summary>
+    class AttributesConnect : Attribute
+    {
+      
+    }
+}

@@ -1,0 +1,34 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.ComponentModel;
+using System.ComponentModel.Design;
+
+namespace SerialObbelix
+{
+    class ConvertorSerialBase:TypeConverter
+    {
+        /// <summary>
+        /// Функция генерирует список свойств подключения.
+        /// </summary>
+        public override PropertyDescriptorCollection GetProperties(ITypeDescriptorContext context, object value, Attribute[] attributes)
+        {
+            SerialPortBase SPB = value as SerialPortBase;
+            PropertyDescriptorCollection psc = TypeDescriptor.GetProperties(SPB, false);
+            List<PropertyDescriptor> proper = new List<PropertyDescriptor>();
+            foreach (PropertyDescriptor p in psc)
+            {
+                BrowsableAttribute ba = p.Attributes[typeof(BrowsableAttribute)] as BrowsableAttribute;
+                if (ba.Browsable)
+                    proper.Add(p);
+            }
+            PropertyDescriptorCollection cc = new PropertyDescriptorCollection(proper.ToArray());
+            return cc;
+        }
+
+        public override bool GetPropertiesSupported(ITypeDescriptorContext context)
+        {
+            return true;
+        }
+    }
+}
