@@ -16,7 +16,7 @@ namespace Logging
 
         public static void AddMessage(Exception ex)
         {
-            Log.Error(defaultMessage, ex);
+            Log.Error(ex, defaultMessage);
         }
 
         public static void Trace(string message)
@@ -51,32 +51,32 @@ namespace Logging
 
         public static void Trace(Exception ex, string message = defaultMessage)
         {
-            Log.Trace(message, ex);
+            Log.Trace(ex, message);
         }
 
         public static void Debug(Exception ex, string message = defaultMessage)
         {
-            Log.Debug(message, ex);
+            Log.Debug(ex, message);
         }
 
         public static void Info(Exception ex, string message = defaultMessage)
         {
-            Log.Info(message, ex);
+            Log.Info(ex, message);
         }
 
         public static void Warn(Exception ex, string message = defaultMessage)
         {
-            Log.Warn(message, ex);
+            Log.Warn(ex, message);
         }
 
         public static void Error(Exception ex, string message = defaultMessage)
         {
-            Log.Error(message, ex);
+            Log.Error(ex, message);
         }
 
         public static void Fatal(Exception ex, string message = defaultMessage)
         {
-            Log.Fatal(message, ex);
+            Log.Fatal(ex, message);
         }
     }
 }

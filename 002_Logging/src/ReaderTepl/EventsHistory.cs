@@ -82,7 +82,7 @@ namespace ReaderTepl
             if (maxEvents <= 0)
                 throw new ArgumentOutOfRangeException("maxEvents");
 
-            this.baseIndex = -1;
+            this.baseIndex = 0;
             this.maxEvents = maxEvents;
             this.events = new List<HistoryEvent>(maxEvents);
         }
@@ -116,7 +116,7 @@ namespace ReaderTepl
 
             lock (this)
             {
-                if (this.baseIndex >= 0 && this.events[this.baseIndex].Equals(historyEvent))
+                if (this.events.Count > 0 && this.events[(this.baseIndex + this.maxEvents - 1) % this.maxEvents].Equals(historyEvent))
                     return;
 
                 if (this.events.Count < this.maxEvents)
