@@ -126,7 +126,7 @@ namespace SerialObbelix
                 // Отказ уст.=12
                 case Qualities.OPC_QUALITY_DEVICE_FAILURE: return res_man.GetString("OPC_QUALITY_DEVICE_FAILURE_Name") + s_statPPR;
                 // Нет связи= 8
-                case Qualities.OPC_QUALITY_NOT_CONNECTED: return res_man.GetString(" OPC_QUALITY_NOT_CONNECTED_Name") + s_statPPR;
+                case Qualities.OPC_QUALITY_NOT_CONNECTED: return res_man.GetString("OPC_QUALITY_NOT_CONNECTED_Name") + s_statPPR;
                 // Ожид.перв.инф=32
                 case Qualities.OPC_QUALITY_WAITING_FOR_INITIAL_DATA: return res_man.GetString("OPC_QUALITY_WAITING_FOR_INITIAL_DATA_Name") + s_statPPR;
                 // Нет данных УСПД

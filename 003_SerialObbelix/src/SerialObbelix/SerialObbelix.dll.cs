@@ -1,17 +1,18 @@
 namespace SerialObbelix {
+    using SerialTepl;
     
     
     /// <summary>
     /// Базовый класс протокола.
     /// </summary>
     [System.ComponentModel.TypeConverterAttribute(typeof(SerialObbelix.ConvertorSerialBase))]
-    public abstract class SerialPortBase : SerialObbelix.IConnectorSerial, ReaderObbelix.IPinStateNotifier {
+    public abstract class SerialPortBase : SerialTepl.IConnectorSerial, ReaderTepl.IPinStateNotifier {
         
-        private ReaderObbelix.EventsHistory history;
+        private ReaderTepl.EventsHistory history;
         
-        protected SerialObbelix.SerialBytes _InfoSendBytes;
+        protected SerialTepl.SerialBytes _InfoSendBytes;
         
-        protected SerialObbelix.SerialBytes _InfoGetBytes;
+        protected SerialTepl.SerialBytes _InfoGetBytes;
         
         protected int _AfteTime = 1500;
         
@@ -19,7 +20,7 @@ namespace SerialObbelix {
         
         protected int _BefoTime = 50;
         
-        protected SerialObbelix.FindEnd _FindE;
+        protected SerialTepl.FindEnd _FindE;
         
         protected System.DateTime LastTimeWrite = System.DateTime.Now;
         
@@ -28,7 +29,7 @@ namespace SerialObbelix {
         /// </summary>
         protected readonly System.Collections.Generic.IDictionary<Pin, PinState> pinStates;
         
-        private ReaderObbelix.PinStateChangedDelegate pinStateChanged;
+        private ReaderTepl.PinStateChangedDelegate pinStateChanged;
         
         protected SerialPortBase() {
             pinStates = new System.Collections.Generic.Dictionary<Pin, PinState>();
@@ -37,7 +38,7 @@ namespace SerialObbelix {
         }
         
         [System.ComponentModel.BrowsableAttribute(false)]
-        public SerialObbelix.SerialBytes InfoSendBytes {
+        public SerialTepl.SerialBytes InfoSendBytes {
             get {
                 return _InfoSendBytes;
             }
@@ -47,7 +48,7 @@ namespace SerialObbelix {
         }
         
         [System.ComponentModel.BrowsableAttribute(false)]
-        public SerialObbelix.SerialBytes InfoGetBytes {
+        public SerialTepl.SerialBytes InfoGetBytes {
             get {
                 return _InfoGetBytes;
             }
@@ -57,7 +58,7 @@ namespace SerialObbelix {
         }
         
         [System.ComponentModel.BrowsableAttribute(false)]
-        public virtual SerialObbelix.FindEnd FindE {
+        public virtual SerialTepl.FindEnd FindE {
             get {
                 return _FindE;
             }
@@ -122,7 +123,7 @@ namespace SerialObbelix {
         /// Журнал сообщений.
         /// </summary>
         [System.ComponentModel.BrowsableAttribute(false)]
-        public ReaderObbelix.EventsHistory History {
+        public ReaderTepl.EventsHistory History {
             get {
                 return history;
             }
@@ -195,7 +196,7 @@ namespace SerialObbelix {
         /// The pin state changed.
         /// </value>
         [System.ComponentModel.BrowsableAttribute(false)]
-        public ReaderObbelix.PinStateChangedDelegate PinStateChanged {
+        public ReaderTepl.PinStateChangedDelegate PinStateChanged {
             get {
                 return pinStateChanged;
             }

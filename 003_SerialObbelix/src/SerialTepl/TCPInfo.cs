@@ -1,6 +1,7 @@
 using System;
 using System.ComponentModel;
-using LocalizedTepl;
+using LocalizedObbelix;
+using SerialObbelix;
 namespace SerialTepl
 {
     [Serializable]
@@ -16,6 +17,10 @@ namespace SerialTepl
         {
             _ipend = ipend;
             _ServerMode = servermod;
+        }
+        public TCPInfo(string ipadr, int nport)
+            : this(ipadr, nport, false)
+        {
         }
         public TCPInfo(string ipadr, int nport, bool servermod)
         {

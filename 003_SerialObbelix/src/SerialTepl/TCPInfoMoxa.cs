@@ -1,4 +1,5 @@
 using System;
+using SerialObbelix;
 
 using System.ComponentModel;
 

@@ -1,6 +1,6 @@
 using System;
 using Logging;
-using LocalizedTepl;
+using LocalizedObbelix;
 
 namespace SerialTepl
 {

@@ -11,6 +11,8 @@ using System.ComponentModel;
 using System.Reflection;
 using Logging;
 using System.Security;
+using SerialTepl;
+using SerialTepl.ConfigConnect;
 
 namespace SerialObbelix.ConfigConnect
 {
@@ -93,7 +95,7 @@ namespace SerialObbelix.ConfigConnect
                         break;
                 }
                 if (connectserial.ContainsKey(item))
-                    connectserial[item].History = new ReaderObbelix.EventsHistory(3);
+                    connectserial[item].History = new ReaderTepl.EventsHistory(3);
             }
             TypeConnect = EnTypeConnect.RS232;
         }

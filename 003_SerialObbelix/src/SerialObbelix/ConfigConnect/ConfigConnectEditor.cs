@@ -4,6 +4,7 @@ using System.Linq;
 using Logging;
 using System.ComponentModel;
 using LocalizedObbelix;
+using SerialTepl.ConfigConnect;
 
 namespace SerialObbelix.ConfigConnect
 {
