@@ -152,7 +152,7 @@ namespace DeviceWork
                     if (PV.vals.GetType() == typeof(ParametrValue))
                     {
                         ParametrValue v = (ParametrValue)PV.vals;
-                        sb.AppendFormat(" Ошибка {0}\t ({1})", v.Qualit.ToString(), SerialTepl.Qualities.GetCommentQualities(v.Qualit));
+                        sb.AppendFormat(" Ошибка {0}\t ({1})", v.Qualit.ToString(), SerialObbelix.Qualities.GetCommentQualities(v.Qualit));
                     }
                     else if (PV.vals.GetType() == typeof(System.Collections.ArrayList))
                     {
@@ -161,7 +161,7 @@ namespace DeviceWork
                         {
                             ParametrValue _v = (ParametrValue)v;
                             if (_v.Qualit != 12) has_good = true;
-                            sb.AppendFormat("{4} {0}\t   {1}\t   {2}\t  ({3})", _v.Time, _v.Value ?? string.Empty, _v.Qualit, SerialTepl.Qualities.GetCommentQualities(_v.Qualit), arr.Count > 1 ? "        \r\n" : string.Empty);
+                            sb.AppendFormat("{4} {0}\t   {1}\t   {2}\t  ({3})", _v.Time, _v.Value ?? string.Empty, _v.Qualit, SerialObbelix.Qualities.GetCommentQualities(_v.Qualit), arr.Count > 1 ? "        \r\n" : string.Empty);
                             if (arr.Count > 1) _n = true;
                         }
                     }
@@ -185,7 +185,7 @@ namespace DeviceWork
                     else
                     {
                         if (PV.val.Qualit != 12) has_good = true;
-                        sb.Append(SerialTepl.Qualities.GetCommentQualities(PV.val.Qualit));
+                        sb.Append(SerialObbelix.Qualities.GetCommentQualities(PV.val.Qualit));
                     }
                     sb.Append(" }\r\n");
                 }
@@ -543,7 +543,7 @@ namespace DeviceWork
                 public ReaderTepl.EventsHistory History { get; set; }
 
                 private int a_time = 50, b_time = 3000, m_repeat = 3;
-                private object t_conf = new SerialTepl.RS232Info(1, 9600, "1", "None", 8);
+                private object t_conf = new SerialObbelix.RS232Info(1, 9600, "1", "None", 8);
 
                 public VirtualSerial(Player owner)
                 {

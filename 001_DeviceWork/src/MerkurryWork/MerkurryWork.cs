@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using DeviceWork;
-using PortLevel;
 using Logging;
 using System.Collections;
 namespace MerkurryWork
