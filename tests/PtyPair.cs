@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
@@ -7,46 +8,34 @@ namespace Tests
 {
     /// <summary>
     /// Пара псевдотерминалов socat: один конец - ссылка COM&lt;n&gt; в рабочей папке (её открывает SeriallPort),
-    /// другой - Peer, поток "прибора" на том конце.
+    /// на другом конце отвечает собеседник теста (см. <see cref="TcpPeer.Answer"/>).
     /// </summary>
     public sealed class PtyPair : IDisposable
     {
         private static int next = 40 + Environment.ProcessId % 100 * 10;
         private readonly Process socat;
+        private readonly FileStream peer;
+        public readonly List<byte[]> Requests = new List<byte[]>();
 
         public int PortNumber { get; }
-        public FileStream Peer { get; }
 
-        public PtyPair()
+        public PtyPair(Func<byte[], byte[]> answer)
         {
             PortNumber = Interlocked.Increment(ref next);
-            string link = "COM" + PortNumber, peer = link + "peer";
+            string link = "COM" + PortNumber, far = link + "peer";
             File.Delete(link);
-            File.Delete(peer);
-            socat = Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link={link} pty,raw,echo=0,link={peer}") { UseShellExecute = false });
-            for (int i = 0; i < 100 && !(File.Exists(link) && File.Exists(peer)); i++) Thread.Sleep(50);
-            Peer = new FileStream(peer, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
-        }
-
-        /// <summary>Читает с того конца, пока не придут count байт.</summary>
-        public byte[] ReadPeer(int count)
-        {
-            var buf = new byte[count];
-            for (int n = 0; n < count;) n += Peer.Read(buf, n, count - n);
-            return buf;
-        }
-
-        public void WritePeer(byte[] data)
-        {
-            Peer.Write(data, 0, data.Length);
-            Peer.Flush();
+            File.Delete(far);
+            socat = Process.Start(new ProcessStartInfo("socat", $"pty,raw,echo=0,link={link} pty,raw,echo=0,link={far}") { UseShellExecute = false });
+            for (int i = 0; i < 100 && !(File.Exists(link) && File.Exists(far)); i++) Thread.Sleep(50);
+            peer = new FileStream(far, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite, 1);
+            new Thread(() => TcpPeer.Answer(peer, answer, Requests)) { IsBackground = true }.Start();
         }
 
         public void Dispose()
         {
-            Peer.Dispose();
             if (!socat.HasExited) socat.Kill();
             socat.WaitForExit();
+            peer.Dispose();
         }
     }
 }

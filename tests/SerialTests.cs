@@ -18,14 +18,14 @@ namespace Tests
         [Fact]
         public void TcpClientReturnsPeerAnswer()
         {
-            using (var peer = new TcpPeer(req => req[req.Length - 1] == (byte)'\n' ? Encoding.ASCII.GetBytes("OK:" + Encoding.ASCII.GetString(req)) : null))
+            using (var peer = new TcpPeer(EchoMeter))
             {
                 var port = new SerialTCPClient { FindE = EndsWithNewLine, History = new ReaderTepl.EventsHistory(5) };
                 Assert.True(port.Connect(new TCPInfo("127.0.0.1", peer.Port)));
 
                 byte[] answer = port.SendArray(Encoding.ASCII.GetBytes("U1\n"));
 
-                Assert.Equal("OK:U1\n", Encoding.ASCII.GetString(answer));
+                Assert.Equal("re:U1\n", Encoding.ASCII.GetString(answer));
                 port.Close();
             }
         }
@@ -40,22 +40,23 @@ namespace Tests
             Assert.False(port.Connected);
         }
 
-        [Fact]
-        public async System.Threading.Tasks.Task SeriallPortReturnsWhatTheOtherEndWrites()
+        /// <summary>Прибор на том конце: на строку, кончающуюся '\n', отвечает "re:" + строка.</summary>
+        public static byte[] EchoMeter(byte[] req)
         {
-            using (var pty = new PtyPair())
+            string s = Encoding.ASCII.GetString(req);
+            return s.EndsWith("\n") ? Encoding.ASCII.GetBytes("re:" + s) : null;
+        }
+
+        [Fact]
+        public void SeriallPortReturnsWhatTheOtherEndWrites()
+        {
+            using (var pty = new PtyPair(EchoMeter))
             using (var port = new SeriallPort { FindE = EndsWithNewLine })
             {
                 Assert.True(port.Connect(new RS232Info(pty.PortNumber, 9600, "1", "None", 8)));
-                var task = System.Threading.Tasks.Task.Run(() =>
-                {
-                    byte[] req = pty.ReadPeer(3);
-                    pty.WritePeer(Encoding.ASCII.GetBytes("re:" + Encoding.ASCII.GetString(req)));
-                });
 
                 byte[] answer = port.SendArray(Encoding.ASCII.GetBytes("I1\n"));
 
-                await task;
                 Assert.Equal("re:I1\n", Encoding.ASCII.GetString(answer));
             }
         }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -7,46 +8,50 @@ using System.Threading;
 namespace Tests
 {
     /// <summary>
-    /// TCP-собеседник на 127.0.0.1 для тестов: копит принятые байты, пока answer не вернёт ответ
-    /// (null - ждать дальше), отсылает его и начинает снова. Requests - все принятые запросы.
+    /// TCP-собеседник на 127.0.0.1 для тестов: отвечает каждому клиенту по очереди (см. <see cref="Answer"/>).
     /// </summary>
     public sealed class TcpPeer : IDisposable
     {
         private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
-        private readonly Func<byte[], byte[]> answer;
         public readonly List<byte[]> Requests = new List<byte[]>();
 
         public TcpPeer(Func<byte[], byte[]> answer)
         {
-            this.answer = answer;
             listener.Start();
-            new Thread(Serve) { IsBackground = true }.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                        using (var client = listener.AcceptTcpClient())
+                            Answer(client.GetStream(), answer, Requests);
+                }
+                catch (Exception) { }
+            }) { IsBackground = true }.Start();
         }
 
         public int Port => ((IPEndPoint)listener.LocalEndpoint).Port;
 
-        private void Serve()
+        /// <summary>
+        /// Копит принятые байты, пока answer не вернёт ответ (null - ждать дальше), отсылает его
+        /// и начинает снова; запросы с ответом складывает в requests.
+        /// </summary>
+        public static void Answer(Stream stream, Func<byte[], byte[]> answer, List<byte[]> requests)
         {
+            var buf = new List<byte>();
+            var chunk = new byte[4096];
             try
             {
-                while (true)
+                int n;
+                while ((n = stream.Read(chunk, 0, chunk.Length)) > 0)
                 {
-                    using (var client = listener.AcceptTcpClient())
-                    using (var stream = client.GetStream())
-                    {
-                        var buf = new List<byte>();
-                        var chunk = new byte[4096];
-                        int n;
-                        while ((n = stream.Read(chunk, 0, chunk.Length)) > 0)
-                        {
-                            for (int i = 0; i < n; i++) buf.Add(chunk[i]);
-                            byte[] reply = answer(buf.ToArray());
-                            if (reply == null) continue;
-                            lock (Requests) Requests.Add(buf.ToArray());
-                            buf.Clear();
-                            stream.Write(reply, 0, reply.Length);
-                        }
-                    }
+                    for (int i = 0; i < n; i++) buf.Add(chunk[i]);
+                    byte[] reply = answer(buf.ToArray());
+                    if (reply == null) continue;
+                    lock (requests) requests.Add(buf.ToArray());
+                    buf.Clear();
+                    stream.Write(reply, 0, reply.Length);
+                    stream.Flush();
                 }
             }
             catch (Exception) { }

@@ -230,7 +230,7 @@ namespace SerialTepl
 			{
 			
 				fConnect = false;
-				udp.Client.Shutdown(SocketShutdown.Both);
+				try { udp.Client.Shutdown(SocketShutdown.Both); } catch (SocketException) { }
 				udp.Close();
 				
 			}

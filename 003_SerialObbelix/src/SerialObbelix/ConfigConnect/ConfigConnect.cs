@@ -188,7 +188,7 @@ namespace SerialObbelix.ConfigConnect
                         server.Close();
                         break;
                     default:
-                        ThreadConnect.Abort();
+                        Disconnect();
                         break;
                 }
                 
