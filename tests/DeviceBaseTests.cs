@@ -1,3 +1,4 @@
+using System.Linq;
 using DeviceWork;
 using SerialTepl;
 using Xunit;
@@ -7,8 +8,9 @@ namespace Tests
     public class DeviceBaseTests
     {
         /// <summary>
-        /// Меркурий 230 на том конце: открытие канала (01h) - ответ "OK", чтение U1 (08h 11h 11h) - 230.15 В,
-        /// I1 (08h 11h 21h) - 1.234 А. Кадры без верной CRC остаются без ответа.
+        /// Меркурий 230 на том конце: открытие канала (01h) и установка времени (03h) - ответ "OK",
+        /// U1 (08h 11h 11h) - 230.15 В, I1 (08h 11h 21h) - 1.234 А, время (04h) - 11.12.2026 10:30:00,
+        /// месячный архив (05h, 39h..3Bh) - 115.5, 120, 123.456. Кадры без верной CRC остаются без ответа.
         /// </summary>
         public static byte[] Mercury230Meter(byte[] req)
         {
@@ -16,6 +18,14 @@ namespace Tests
             if (req[1] == 0x01) return Frames.WithCrc(req[0], 0x00);
             if (req[1] == 0x08 && req[2] == 0x11 && req[3] == 0x11) return Frames.WithCrc(req[0], 0x00, 0xE7, 0x59);
             if (req[1] == 0x08 && req[2] == 0x11 && req[3] == 0x21) return Frames.WithCrc(req[0], 0x00, 0xD2, 0x04);
+            if (req[1] == 0x04) return Frames.WithCrc(req[0], 0x00, 0x30, 0x10, 0x05, 0x11, 0x12, 0x26, 0x00);
+            if (req[1] == 0x03) return Frames.WithCrc(req[0], 0x00);
+            if (req[1] == 0x05)
+            {
+                // энергия A+ в тысячных, в порядке байт счётчика: 2-й, 1-й (старший), 4-й, 3-й (младший)
+                int v = req[2] == 0x39 ? 115500 : req[2] == 0x3A ? 120000 : 123456;
+                return Frames.WithCrc(new byte[] { req[0], (byte)(v >> 16), (byte)(v >> 24), (byte)v, (byte)(v >> 8) }.Concat(new byte[12]).ToArray());
+            }
             return null;
         }
 
