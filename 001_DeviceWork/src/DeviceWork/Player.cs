@@ -286,6 +286,7 @@ namespace DeviceWork
                         while (!f.EndOfStream)
                         {
                             string s = f.ReadLine().Trim();
+                            string_val++;
                             if (s.Length == 0) continue;
                             string[] param = s.Split(new string[] { "  " }, System.StringSplitOptions.None);
                             if (param.Length < 3) throw new System.Exception("Число операторов меньше трех!");
@@ -342,7 +343,6 @@ namespace DeviceWork
                             }
                             if (!used_threads.ContainsKey(ci.thread)) used_threads.Add(ci.thread, new DebugItem() { name = "#" + ci.thread });
                             commands.Add(ci);
-                            string_val++;
                         }
                         LogFrm("Успешно загруженно {0} команд.", commands.Count);
                         return true;
@@ -457,7 +457,7 @@ namespace DeviceWork
             public override void CurrPar(ParamVal PV)
             {
                 if (last_recorder != null) last_recorder.CurrPar(PV);
-                CheckDevice().GetCurrPar(PV.NameP1, PV.NameP2, PV.NameP3, PV.NameP4, PV.NameP5);
+                PV.val = CheckDevice().GetCurrPar(PV.NameP1, PV.NameP2, PV.NameP3, PV.NameP4, PV.NameP5);
             }
             public override void CurrPars(ParamVal[] PVs)
             {
@@ -467,7 +467,7 @@ namespace DeviceWork
             public override void ArhPar(ParamValArh PV)
             {
                 if (last_recorder != null) last_recorder.ArhPar(PV);
-                CheckDevice().GetArhPar(PV.NameP1, PV.NameP2, PV.NameP3, PV.NameP4, PV.NameP5, PV.DateStart, PV.DateEnd);
+                PV.vals = CheckDevice().GetArhPar(PV.NameP1, PV.NameP2, PV.NameP3, PV.NameP4, PV.NameP5, PV.DateStart, PV.DateEnd);
             }
             public override void ArhPars(ParamValArh[] PVs)
             {
@@ -490,8 +490,8 @@ namespace DeviceWork
 
                 string s = System.BitConverter.ToString(send).Replace('-', ' ');
                 if (s != b_send) throw new ExecuteException("Desynchronization, buffers not equals.");
-                if (string.IsNullOrEmpty(b_recv) || b_recv == "null") return null;
-                string[] recv_arr = b_recv.Split(' ');
+                if (b_recv == "null") return null;
+                string[] recv_arr = b_recv.Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries);
                 byte[] ret = new byte[recv_arr.Length];
                 for (int i = 0; i < recv_arr.Length; i++) ret[i] = System.Convert.ToByte(recv_arr[i], 16);
                 if (last_recorder != null) last_recorder.Protocol(send, ret);
