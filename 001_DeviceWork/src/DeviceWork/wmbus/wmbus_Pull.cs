@@ -10,6 +10,8 @@ namespace DeviceWork.wmbus
         #region Perimetrsc
         protected Thread readthread;
         protected EventHandler callreaded;
+        // остановка опроса (Thread.Abort на этой платформе нет)
+        protected volatile bool stopping;
         public DeviceBase wmdevice;
 
         public string SetCurrentAddres = "SetCurr";
@@ -22,13 +24,14 @@ namespace DeviceWork.wmbus
         #region read read
         protected void StopRead(Object p1, Object p2)
         {
-            try { readthread.Abort(); }
+            try { stopping = true; }
             catch (Exception) { }
         }
 
         public EventHandler RefreshPull(EventHandler call)
         {
             callreaded = call;
+            stopping = false;
             readthread = new Thread(RefreshPull);
             readthread.Start();
             return this.StopRead;
@@ -46,6 +49,7 @@ namespace DeviceWork.wmbus
                     {
                         foreach (string addres in devicelist)
                         {
+                            if (stopping) break;
                             ReceiverDeviceInfo rq = pull.Keys.First(d => d.Address == addres);
                             pull[rq].Clear();
                             ParametrValue parametrValue = wmdevice.GetCurrPar(addres, GetListParametr, "", "", "");
@@ -65,7 +69,7 @@ namespace DeviceWork.wmbus
                             }
                         }
                         ii++;
-                    } while (ii < NN);
+                    } while (ii < NN && !stopping);
                 }
                 catch (ThreadAbortException)
                 { }
