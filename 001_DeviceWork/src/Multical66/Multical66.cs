@@ -4,6 +4,7 @@ using System.IO.Ports;
 using System.Timers;
 using DeviceWork;
 using SerialTepl;
+using SerialObbelix;
 
 namespace Multical66
 {
