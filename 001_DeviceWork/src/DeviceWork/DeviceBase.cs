@@ -118,6 +118,35 @@ namespace DeviceWork
         }
 
         /// <summary>
+        /// Время, которым драйвер ограничивает чтение архива: текущее время через Emulator (при записи сеанса
+        /// оно пишется в журнал, при воспроизведении берётся из него).
+        /// </summary>
+        protected DateTime InternalTime
+        {
+            get { return Emulator.Events.Now; }
+        }
+
+        /// <summary>
+        /// Вычисляемый параметр: SUMM_A_B... - сумма, DIFF_A_B... - A минус остальные, OR_A_B... - 1, если хоть одно
+        /// не 0. Слагаемые читаются GetCurrPar; первое из них с плохим качеством возвращается вместо результата.
+        /// </summary>
+        protected ParametrValue SUMMParametr(string NameP1, string NameP2)
+        {
+            string[] names = NameP2.Split('_');
+            double result = 0;
+            for (int i = 1; i < names.Length; i++)
+            {
+                ParametrValue pv = GetCurrPar(NameP1, names[i], "", "", "");
+                if (pv.Qualit != Qualities.OPC_QUALITY_GOOD) return pv;
+                double v = Convert.ToDouble(pv.Value);
+                if (names[0] == "OR") result = result != 0 || v != 0 ? 1 : 0;
+                else result += names[0] == "DIFF" && i > 1 ? -v : v;
+            }
+            if (names.Length < 2) return BadParametr();
+            return new ParametrValue { Value = result, Qualit = Qualities.OPC_QUALITY_GOOD, Time = DateTime.Now };
+        }
+
+        /// <summary>
         /// Группы архивных запросов по типу архива NameP3 (1 - часовой, 2 - суточный, 3 - месячный, 4 - итоговый);
         /// прочие - в группе 0.
         /// </summary>
