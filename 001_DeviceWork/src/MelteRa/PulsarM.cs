@@ -467,7 +467,7 @@ namespace MelteRa
                             uint tyu = BitConverter.ToUInt32(d1, 0);
                             obj[itr] = tyu;
                             if (intValue)
-                                obj[itr] = tyu * 1000;
+                                obj[itr] = tyu / 1000f;
                         }
                         else
                         {
