@@ -12,6 +12,7 @@ namespace Tests
     /// <summary>
     /// Запись сеанса чтения (Emulator.Recorder) и его воспроизведение (Emulator.Player) так, как их соединяет программа чтения.
     /// </summary>
+    [Collection("Emulator.Events")]   // Emulator.Events общий: запись и воспроизведение не идут параллельно с PulsarM (InternalTime)
     public class EmulatorTests
     {
         /// <summary>Записывает сеанс: текущие U1 и I1 и месячный архив AF1 Меркурия 230 с собеседника теста.</summary>

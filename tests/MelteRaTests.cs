@@ -11,6 +11,7 @@ using static Tests.DeviceBaseTests;
 namespace Tests
 {
     /// <summary>Приборы Пульсар через SerialTCPClient и собеседника теста с кадрами, построенными здесь.</summary>
+    [Collection("Emulator.Events")]   // Emulator.Events общий: запись и воспроизведение не идут параллельно с PulsarM (InternalTime)
     public class MelteRaTests
     {
         static byte[] Le(uint v) => BitConverter.GetBytes(v);
