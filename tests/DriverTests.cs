@@ -139,6 +139,12 @@ namespace Tests
                 Assert.Equal(new[] { "02 00 00 00", "02 02 10 00", "02 04 00 00", "02 06 00 00" },
                     good.Requests.Select(r => BitConverter.ToString(r, 5, 4).Replace('-', ' ')));
 
+                // Дробная часть пишется в регистр 204h, где бы ни стояла десятичная точка
+                good.Requests.Clear();
+                Assert.Equal(192, meter.NewCurrPar("1", "V1", "", "", "", 2500.75).Qualit);
+                Assert.Equal(new[] { "02 00 00 00", "02 02 25 00", "02 04 75 00", "02 06 00 00" },
+                    good.Requests.Select(r => BitConverter.ToString(r, 5, 4).Replace('-', ' ')));
+
                 Assert.Equal(8, meter.GetCurrPar("1", "X9", "", "", "").Qualit);
             }
         }
@@ -261,11 +267,13 @@ namespace Tests
                 Assert.Equal(new DateTime(2026, 12, 11, 10, 30, 0), meter.GetCurrPar("1", "D", "", "", "").Value);
 
                 peer.Requests.Clear();
-                object arh = meter.GetArhPar("1", "160T1", "2", "", "", new DateTime(2026, 12, 9), new DateTime(2026, 12, 10));
-                Assert.Equal(new[] { 100.5, 101.5 }, Values(arh));
-                Assert.Equal(new[] { new DateTime(2026, 12, 9), new DateTime(2026, 12, 10) }, Times(arh));
+                // За 08.12 прибор записи не дал: день приходит без значения с качеством "нет данных"
+                object arh = meter.GetArhPar("1", "160T1", "2", "", "", new DateTime(2026, 12, 8), new DateTime(2026, 12, 10));
+                Assert.Equal(new[] { 0, 100.5, 101.5 }, Values(arh));
+                Assert.Equal(new[] { 2097152, 192, 192 }, ((IEnumerable)arh).Cast<ParametrValue>().Select(v => v.Qualit));
+                Assert.Equal(new[] { new DateTime(2026, 12, 8), new DateTime(2026, 12, 9), new DateTime(2026, 12, 10) }, Times(arh));
                 string archiveRequest = System.Text.Encoding.ASCII.GetString(peer.Requests.Last());
-                Assert.Contains("\t1\t211\f\t10\t12\t2026\t0\t0\t0\f\t8\t12\t2026\t0\t0\t0\f", archiveRequest);
+                Assert.Contains("\t1\t211\f\t10\t12\t2026\t0\t0\t0\f\t7\t12\t2026\t0\t0\t0\f", archiveRequest);
 
                 ParametrValue w = meter.NewCurrPar("1", "024T0", "", "", "", 9);
                 Assert.Equal(192, w.Qualit);

@@ -385,7 +385,7 @@ namespace LogicaWork
                 while (ptime <= timeMax)
                 {
                     ParametrValue p = new ParametrValue();
-                    p.Qualit = 0x002000000;
+                    p.Qualit = SerialObbelix.Qualities.OPCHDA_NODATA;
                     p.Time = ptime;
                     ht[ptime] = p;
                     switch (archType)

@@ -298,7 +298,7 @@ namespace SE3
 			}
 			else if (Parameter.ToUpper()==PARAM_RO)
 			{
-				char[] sp = new char[]{','};
+				char[] sp = new char[]{',', '.'};
 				string[] zna = NewValue.ToString().Split(sp);
 				while (zna[0].Length < 6) zna[0] = "0" +zna[0];
 				if (zna.Length>1)
@@ -326,7 +326,7 @@ namespace SE3
 			}
 			else if (Parameter.ToUpper()==PARAM_FACTOR_K)
 			{
-				char[] sp = new char[]{','};
+				char[] sp = new char[]{',', '.'};
 				string[] zna = NewValue.ToString().Split(sp);
 				while (zna[0].Length < 6) zna[0] = "0" +zna[0];
 				if (zna.Length>1)
@@ -389,7 +389,7 @@ namespace SE3
 
 		private bool WriteFloat(ushort DevAddr, ushort RAMAddr, float val, bool FullFloatPart)
 		{
-			char[] sp = new char[]{','};
+			char[] sp = new char[]{',', '.'};
 			string[] zna = val.ToString().Split(sp);
 			while (zna[0].Length < 8) zna[0] = "0" +zna[0];
 			if (zna.Length>1)
