@@ -59,13 +59,33 @@ namespace Tests
             Assert.True(mbus.Parsed());
             Assert.Equal(new object[] { "12345678", (byte)5, (byte)0, 1234L, 56L }, Enumerable.Range(0, mbus.Length).Select(i => ((OutputItem)mbus[i]).Value));
 
-            Assert.True(new M_Bus(new byte[] { 0x10, 0x5B, 0x01, 0x5C, 0x16 }).Parsed());
+            byte[] shortFrame = { 0x10, 0x5B, 0x01, 0x5C, 0x16 };
+            Assert.True(new M_Bus(shortFrame).Parsed());
+            // короткий кадр после длинного: сохраняется, данные длинного не остаются
+            var changed = new M_Bus { Message = RspUd };
+            changed.Message = shortFrame;
+            Assert.Equal(shortFrame, changed.Message);
+            Assert.Equal(0, changed.Length);
             Assert.False(new M_Bus(new byte[] { 0x10, 0x5B, 0x01, 0x5D, 0x16 }).Parsed());
             Assert.True(new M_Bus(new byte[] { 0xE5 }).Parsed());
 
             byte[] bad = (byte[])RspUd.Clone();
             bad[bad.Length - 2]++;
             Assert.False(new M_Bus(bad).Parsed());
+
+            // копия структуры разбирает данные в свой вывод, не дописывая их к выводу оригинала
+            var data = new FIELD_DATA();
+            foreach (byte b in fixedFrame.Skip(7)) data.Add(b);
+            data.EnterMessage(fixedFrame);
+            var structure = new FixedStructure { CI = new FIELD_CI { ItemValue = 0x73 }, Data = data };
+            var copy = (FixedStructure)structure.Clone();
+            copy.Data = data;
+            Assert.Equal(new[] { 5, 5 }, new[] { structure.Length, copy.Length });
+
+            var output = new OutputData();
+            output[2] = new OutputItem("Счётчик", 56L);
+            Assert.Equal(3, output.Count);
+            Assert.Equal("Счётчик", output[2].Name);
         }
     }
 }

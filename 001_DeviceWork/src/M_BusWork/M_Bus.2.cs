@@ -24,6 +24,7 @@ namespace M_BusWork
             private Boolean Parse(byte[] data)
         {
             mess = null;
+            fData = null;
             #region Выбор блоков сообщения по первому байту data
             for (int i = 0; i < Const.MESSAGELIST.Length; i++)
             {
@@ -73,7 +74,7 @@ namespace M_BusWork
                         break;
                 }
                 if(fData!=null) return fData.Parsed;
-                else return false;
+                else return CS.TrueValue;
             }
             return false;
         }

@@ -97,7 +97,7 @@ namespace M_BusWork
                 {
                     fData = new ArrayList();
 
-                    for (int i = 0; i < index - 1; i++)
+                    for (int i = 0; i < index; i++)
                         fData.Add(new OutputItem("", null));
                     fData.Add(value);
                 }
@@ -203,6 +203,7 @@ namespace M_BusWork
             else
             {
                 fData = data;
+                fOutputData = new OutputData();
                 return Parse();
             }
             return false;
