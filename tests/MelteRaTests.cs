@@ -44,6 +44,9 @@ namespace Tests
                 Assert.Equal(192, k1.Qualit);
                 Assert.Equal(123456L, k1.Value);
             }
+            // один байт CRC ответа искажён - ответ не принимается
+            using (var damaged = new TcpPeer(req => { byte[] r = PulsarMeter(req); if (r != null) r[r.Length - 1] ^= 0xFF; return r; }))
+                Assert.NotEqual(192, Connected(new Pulsar { Model = 4 }, damaged.Port).GetCurrPar("1", "K1", "", "", "").Qualit);
         }
 
         [Fact]
@@ -135,6 +138,24 @@ namespace Tests
                 model260.GetCurrPars(pvs);
                 Assert.Equal(new object[] { 12.5f, 7.25f }, pvs.Select(p => p.val.Value));
             }
+        }
+
+        [Fact]
+        public void PulsarMParsesPushedArchivePacketSkippingRecordsWithoutValues()
+        {
+            // адрес, тип, версия, начало записей (14), дата; записи: канал, число значений, тип архива, дата, значения
+            var packet = new List<byte> { 0, 0, 0, 1, 252, 1, 14, 0, 26, 12, 11, 10, 30, 0 };
+            byte[] empty = { 1, 0, 2, 26, 12, 9, 0, 0, 0 };
+            packet.AddRange(empty);
+            packet.AddRange(new byte[] { 2, 1, 2, 26, 12, 10, 0, 0, 0 }.Concat(Le(101.5f)));
+            while (packet.Count < 90) packet.AddRange(empty);
+            byte[] bs = Frames.WithCrc(packet.Concat(new byte[10]).ToArray());
+
+            ParametrsValuesRecieved p = null;
+            Assert.True(System.Threading.Tasks.Task.Run(() => p = new PulsarM().ParsePacket(ref bs)).Wait(5000));
+            Assert.False(p.ParsingError);
+            Assert.Equal("K2", p.ArhivList.Single().ParametrRead);
+            Assert.Equal(101.5f, p.ArhivList.Single().Arhivs.Single().Value);
         }
 
         [Fact]

@@ -1800,7 +1800,7 @@ public class Pulsar:DeviceBase
                                 crc=CRC(BufRead);
 
                                 //сравниваем CRC
-                                if(crc[0]==Convert.ToByte(sbOut[sbOut.Length-2]) | crc[1]==Convert.ToByte(sbOut[sbOut.Length-1]))
+                                if(crc[0]==Convert.ToByte(sbOut[sbOut.Length-2]) && crc[1]==Convert.ToByte(sbOut[sbOut.Length-1]))
                                 {
                                     retVal=0;
                                 }
@@ -1848,7 +1848,7 @@ public class Pulsar:DeviceBase
                                     crc=CRC(BufRead);
 
                                     //сравниваем CRC
-                                    if(crc[0]==Convert.ToByte(sbOut[sbOut.Length-2]) | crc[1]==Convert.ToByte(sbOut[sbOut.Length-1]))
+                                    if(crc[0]==Convert.ToByte(sbOut[sbOut.Length-2]) && crc[1]==Convert.ToByte(sbOut[sbOut.Length-1]))
                                     {
                                         retVal=0;
                                     }
@@ -1883,7 +1883,7 @@ public class Pulsar:DeviceBase
                                     crc=CRC(BufRead);
 
                                     //сравниваем CRC
-                                    if(crc[0]==Convert.ToByte(sbOut[sbOut.Length-2]) | crc[1]==Convert.ToByte(sbOut[sbOut.Length-1]))
+                                    if(crc[0]==Convert.ToByte(sbOut[sbOut.Length-2]) && crc[1]==Convert.ToByte(sbOut[sbOut.Length-1]))
                                     {
                                         retVal=0;
                                     }
@@ -1925,7 +1925,7 @@ public class Pulsar:DeviceBase
                                     crc=CRC(BufRead);
 
                                     //сравниваем CRC
-                                    if(crc[0]==Convert.ToByte(sbOut[sbOut.Length-2]) | crc[1]==Convert.ToByte(sbOut[sbOut.Length-1]))
+                                    if(crc[0]==Convert.ToByte(sbOut[sbOut.Length-2]) && crc[1]==Convert.ToByte(sbOut[sbOut.Length-1]))
                                     {
                                         retVal=0;
                                     }
@@ -1961,7 +1961,7 @@ public class Pulsar:DeviceBase
                                     crc=CRC(BufRead);
 
                                     //сравниваем CRC
-                                    if(crc[0]==Convert.ToByte(sbOut[sbOut.Length-2]) | crc[1]==Convert.ToByte(sbOut[sbOut.Length-1]))
+                                    if(crc[0]==Convert.ToByte(sbOut[sbOut.Length-2]) && crc[1]==Convert.ToByte(sbOut[sbOut.Length-1]))
                                     {
                                         retVal=0;
                                     }
@@ -1993,7 +1993,7 @@ public class Pulsar:DeviceBase
                                     crc=CRC(BufRead);
 
                                     //сравниваем CRC
-                                    if(crc[0]==Convert.ToByte(sbOut[sbOut.Length-2]) | crc[1]==Convert.ToByte(sbOut[sbOut.Length-1]))
+                                    if(crc[0]==Convert.ToByte(sbOut[sbOut.Length-2]) && crc[1]==Convert.ToByte(sbOut[sbOut.Length-1]))
                                     {
                                         retVal=0;
                                     }

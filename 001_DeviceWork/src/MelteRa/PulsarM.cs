@@ -193,8 +193,8 @@ namespace MelteRa
                                     }
 
                                     p.ArhivList.Add(val);
-                                    n += recordsize + (itypeval - 1) * reccountbyte;
                                 }
+                                n += recordsize + (itypeval - 1) * reccountbyte;
                             }
 
                             p.ParsingError = false;
