@@ -15,15 +15,16 @@ namespace Tests
         public void DeviceListLoadsChangesSavesAndLoadsAgain()
         {
             string file = Path.GetTempFileName();
-            File.WriteAllText(file, "<R I=\"0\" N=\"Объект\"><D N=\"Счётчик 1\" C=\"подъезд 2\" I=\"1\" S=\"1\"><G N=\"Текущие\" I=\"2\">"
-                + "<P N=\"Напряжение\" I=\"3\" D=\"U1\" S=\"1\" /><P N=\"Ток\" I=\"4\" D=\"I1\" S=\"0\" /></G></D></R>");
+            // объявление XML перед корнем; у параметра "Резерв" нет имени в драйвере
+            File.WriteAllText(file, "<?xml version=\"1.0\" encoding=\"utf-8\"?><R I=\"0\" N=\"Объект\"><D N=\"Счётчик 1\" C=\"подъезд 2\" I=\"1\" S=\"1\"><G N=\"Текущие\" I=\"2\">"
+                + "<P N=\"Напряжение\" I=\"3\" D=\"U1\" S=\"1\" /><P N=\"Ток\" I=\"4\" D=\"I1\" S=\"0\" /><P N=\"Резерв\" I=\"5\" S=\"0\" /></G></D></R>");
             var list = new DeviceList { FileName = file };
             Assert.True(list.Load());
             DeviceList.Device device = list.Devices.Single();
             Assert.Equal(new object[] { "Счётчик 1", "подъезд 2", 1, 1 }, new object[] { device.Name, device.Comment, device.Id, device.SupportMask });
             IList<DeviceList.Parameter> parameters = device.Groups.Single().Parameters;
-            Assert.Equal(new[] { "U1", "I1" }, parameters.Select(p => p.DriverParam));
-            Assert.Equal(new[] { true, false }, parameters.Select(p => p.IsVisible));
+            Assert.Equal(new[] { "U1", "I1", "" }, parameters.Select(p => p.DriverParam));
+            Assert.Equal(new[] { true, false, false }, parameters.Select(p => p.IsVisible));
 
             parameters[1].DriverParam = "I2";
             parameters[1].SupportMask = 1;
@@ -35,6 +36,7 @@ namespace Tests
             Assert.Equal("Ток", found.Name);
             Assert.True(found.IsVisible);
             Assert.Equal("Текущие", ((DeviceList.Group)found.Parent).Name);
+            Assert.Equal("", again.Devices.Single().Groups.Single().Parameters[2].DriverParam);
         }
 
         [Fact]
@@ -98,6 +100,12 @@ namespace Tests
             var pvs = new[] { new ParamVal { NameP1 = "102", NameP2 = "E" }, new ParamVal { NameP1 = "101", NameP2 = "V" } };
             meter.GetCurrPars(pvs);
             Assert.Equal(new[] { "R2/257/V", "R1/258/E" }, pvs.Select(p => p.val.Value));
+
+            // приёмник не переключился на счётчик: его качество, а не значения текущего счётчика
+            pull.SetCurrentAddres = "Нет";
+            ParametrValue failed = meter.GetCurrPar("102", "E", "", "", "");
+            Assert.Equal(4, failed.Qualit);
+            Assert.Null(failed.Value);
         }
 
         [Fact]

@@ -22,7 +22,7 @@ namespace CSEncryptDecrypt
         /// <returns>Key</returns>
         public static string GenerateKey()
         {
-            ASCIIEncoding textConverter = new ASCIIEncoding();
+            Encoding textConverter = Encoding.Latin1;
             DESCryptoServiceProvider desCrypto = (DESCryptoServiceProvider)DESCryptoServiceProvider.Create();
 
             return textConverter.GetString(desCrypto.Key);
@@ -47,10 +47,10 @@ namespace CSEncryptDecrypt
 
             //A 64 bit key and IV is required for this provider.
             //Set secret key For DES algorithm.
-            DES.Key = ASCIIEncoding.ASCII.GetBytes(sKey);
+            DES.Key = Encoding.Latin1.GetBytes(sKey);
 
             //Set initialization vector.
-            DES.IV = ASCIIEncoding.ASCII.GetBytes(sKey);
+            DES.IV = Encoding.Latin1.GetBytes(sKey);
 
             //Create DES encryptor from this instance
             ICryptoTransform desencrypt = DES.CreateEncryptor();
@@ -79,10 +79,10 @@ namespace CSEncryptDecrypt
         {
             DESCryptoServiceProvider DES = new DESCryptoServiceProvider();
             //Set Key
-            DES.Key = ASCIIEncoding.ASCII.GetBytes(sKey);
+            DES.Key = Encoding.Latin1.GetBytes(sKey);
 
             //set initialization vector
-            DES.IV = ASCIIEncoding.ASCII.GetBytes(sKey);
+            DES.IV = Encoding.Latin1.GetBytes(sKey);
 
             MemoryStream memoryOutput = new MemoryStream(800 * 1000);
 
@@ -117,10 +117,10 @@ namespace CSEncryptDecrypt
         {
             DESCryptoServiceProvider DES = new DESCryptoServiceProvider();
             //Set Key
-            DES.Key = ASCIIEncoding.ASCII.GetBytes(sKey);
+            DES.Key = Encoding.Latin1.GetBytes(sKey);
 
             //set initialization vector
-            DES.IV = ASCIIEncoding.ASCII.GetBytes(sKey);
+            DES.IV = Encoding.Latin1.GetBytes(sKey);
 
             //Create File Stream object instance for reading the file
             FileStream fsRead = new FileStream(sInputFilename,

@@ -168,7 +168,7 @@ namespace DeviceWork
 				var doc = new XmlDocument();
 				doc.Load(fileName);
 				// Загрузка корневых элементов
-				root.Load(doc.FirstChild);
+				root.Load(doc.DocumentElement);
 			}
 			catch
 			{
@@ -582,7 +582,7 @@ namespace DeviceWork
 			public override void Load(XmlNode node)
 			{
 				base.Load(node);
-				DriverParam = GetAttribute(node, NAME_ATTRIBUTE_DRIVER);
+				driverParam = GetAttribute(node, NAME_ATTRIBUTE_DRIVER).Trim();
 				SupportMask = int.Parse(GetAttribute(node, NAME_ATTRIBUTE_SUPPORT));
 			}
 			public override void Save(XmlNode node)

@@ -14,7 +14,7 @@ namespace DeviceWork
             string s = value.ToString(defaultFormat ?? "F20");
 
 			// удаляем нули в конце дробной части, оставляя один, если дробная часть равна нулю
-            for (int i = s.Length - 1; i > 0; i--)
+            for (int i = s.Length - 1; i > 0 && s.Contains(System.Globalization.NumberFormatInfo.CurrentInfo.NumberDecimalSeparator); i--)
             {
                 if (s[i] != '0') break;
                 if (s[i-1] >= '0' && s[i-1] <= '9') s = s.Remove(i,1);
@@ -190,8 +190,8 @@ namespace DeviceWork
         public static byte[] ConvertTo<T>(T value)
         {
             object o = value;
-            if (typeof(T) == typeof(byte)) return BitConverter.GetBytes((short)(byte)o);
-            else if (typeof(T) == typeof(sbyte)) return BitConverter.GetBytes((short)(sbyte)o);
+            if (typeof(T) == typeof(byte)) return new byte[] { (byte)o };
+            else if (typeof(T) == typeof(sbyte)) return new byte[] { (byte)(sbyte)o };
             else if (typeof(T) == typeof(bool)) return BitConverter.GetBytes((bool)o);
             else if (typeof(T) == typeof(ushort)) return BitConverter.GetBytes((ushort)o);
             else if (typeof(T) == typeof(short)) return BitConverter.GetBytes((short)o);

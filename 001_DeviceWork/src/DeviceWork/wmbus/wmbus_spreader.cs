@@ -51,8 +51,15 @@ namespace DeviceWork.wmbus
                 string addr = pull.AdrRemout_RemDevice[cur_list[0].NameP1].ParentDeviceAdress;
 
                 // устанавливаем  ретранслятор 
-                pull.wmdevice.NewCurrPar(addr, pull.SetCurrentAddres, string.Empty, string.Empty, string.Empty,
+                ParametrValue selected = pull.wmdevice.NewCurrPar(addr, pull.SetCurrentAddres, string.Empty, string.Empty, string.Empty,
                     Convert.ToInt32(int.Parse(cur_list[0].NameP1).ToString(System.Globalization.CultureInfo.InvariantCulture), 16));
+                // ретранслятор не переключился - счётчику достаётся его качество, а не чужие значения
+                if (selected.Qualit != 192)
+                {
+                    foreach (ParamVal p in cur_list) p.val = new ParametrValue { Qualit = selected.Qualit, Time = DateTime.Now };
+                    cur_list.Clear();
+                    return;
+                }
 
                 ParamVal[] l = new ParamVal[cur_list.Count];
 
