@@ -36,6 +36,37 @@ namespace Tests
             }
         }
 
+        static byte Bcd(int v) => (byte)(v / 10 * 16 + v % 10);
+
+        /// <summary>
+        /// Меркурий 230, повторяющий запрос перед ответом (эхо): последняя получасовая запись (08h 13h) - 11.12.2026 10:00
+        /// по адресу 1000h; запись по адресу (06h) - на 30 минут раньше за каждые 16 байт до него, A+ = 1400h.
+        /// </summary>
+        static byte[] Mercury230Echo(byte[] req)
+        {
+            byte[] reply = Mercury230Meter(req);
+            if (Frames.CrcOk(req) && req[1] == 0x08 && req[2] == 0x13)
+                reply = Frames.WithCrc(req[0], 0x10, 0x00, 0, Bcd(10), Bcd(0), Bcd(11), Bcd(12), Bcd(26), 0);
+            if (Frames.CrcOk(req) && req[1] == 0x06)
+            {
+                DateTime t = new DateTime(2026, 12, 11, 10, 0, 0).AddMinutes(-30 * ((0x1000 - (req[3] << 8 | req[4])) / 16));
+                reply = Frames.WithCrc(new byte[] { req[0], 0, Bcd(t.Hour), Bcd(t.Minute), Bcd(t.Day), Bcd(t.Month), Bcd(t.Year - 2000), 30, 0x14, 0x00 }.Concat(new byte[6]).ToArray());
+            }
+            return reply == null ? null : req.Concat(reply).ToArray();
+        }
+
+        [Fact]
+        public void Mercury230HalfHourArchiveReadsPastTheEcho()
+        {
+            using (var peer = new TcpPeer(Mercury230Echo))
+            {
+                DateTime nine = new DateTime(2026, 12, 11, 9, 0, 0);
+                object arh = Connected(new Mercury230.Mercury230(), peer.Port).GetArhPar("1", "AF1", "4", "", "", nine, nine.AddHours(1));
+                Assert.Equal(new[] { nine, nine.AddMinutes(30), nine.AddHours(1) }, Times(arh));
+                Assert.All(((IEnumerable)arh).Cast<ParametrValue>(), v => Assert.Equal(192, v.Qualit));
+            }
+        }
+
         /// <summary>Меркурий 200: ответ - адрес (4 байта), команда, данные, CRC16.</summary>
         static byte[] MerkuryMeter(byte[] req)
         {
@@ -145,7 +176,19 @@ namespace Tests
                 Assert.Equal(new[] { "02 00 00 00", "02 02 25 00", "02 04 75 00", "02 06 00 00" },
                     good.Requests.Select(r => BitConverter.ToString(r, 5, 4).Replace('-', ' ')));
 
+                // адрес прибора - шестнадцатеричный, как при чтении
+                Assert.Equal(192, meter.NewCurrPar("1A", "V1", "", "", "", 1000).Qualit);
+                Assert.Equal(new byte[] { 0, 0, 0, 0x1A }, good.Requests.Last().Take(4));
+
                 Assert.Equal(8, meter.GetCurrPar("1", "X9", "", "", "").Qualit);
+            }
+            // дробная часть архивной записи (каждое второе чтение архива) 0.0075: первая пара цифр нулевая
+            int archiveReads = 0;
+            using (var fraction = new TcpPeer(req => req.Length == 11 && req[4] == 0x65 && archiveReads++ % 2 == 1
+                ? Frames.WithCrc(req.Take(5).Concat(new byte[] { 4, 0x75, 0x00, 0x00, 0x00 }).ToArray()) : Se3Meter(0)(req)))
+            {
+                object arh = Connected(new SE3.SE3(), fraction.Port).GetArhPar("1", "V1", "2", "", "", new DateTime(2026, 12, 9), new DateTime(2026, 12, 10));
+                Assert.Equal(new[] { 1234.007, 1234.007 }, Values(arh).Select(v => Math.Round(v, 3)));
             }
         }
 
@@ -217,6 +260,17 @@ namespace Tests
                 object arh = meter.GetArhPar("63", "V1", "2", "", "", new DateTime(2026, 12, 9), new DateTime(2026, 12, 11));
                 Assert.Equal(new[] { 1220.56, 1227.56, 1234.56 }, Values(arh).Select(v => Math.Round(v, 6)));
                 Assert.Equal(new DateTime(2026, 12, 9), Times(arh)[0]);
+
+                // счётчик с адресом 5; конец интервала позже последней записи (11.12) - чтение начинается с неё
+                peer.Requests.Clear();
+                arh = meter.GetArhPar("5", "V1", "2", "", "", new DateTime(2026, 12, 9), new DateTime(2026, 12, 12));
+                Assert.Equal(new[] { 1220.56, 1227.56, 1234.56 }, Values(arh).Select(v => Math.Round(v, 6)));
+                Assert.All(peer.Requests, r => Assert.Equal(5, r[1]));
+
+                // регистр, которого нет в таблице, не мешает разобрать остальные
+                var unknown = new[] { "V1", "XX" }.Select(n => new ParamVal { NameP1 = "63", NameP2 = n }).ToArray();
+                meter.GetCurrPars(unknown);
+                Assert.Equal(1234.56, (double)unknown[0].val.Value, 6);
 
                 Assert.Equal(4, ((ParametrValue)meter.GetArhPar("63", "V1", "1", "", "", Oct1, Dec1)).Qualit);
             }
@@ -336,6 +390,18 @@ namespace Tests
                 Assert.Equal(new[] { new DateTime(2026, 12, 9), new DateTime(2026, 12, 10) }, Times(arh));
                 Assert.Equal(new object[] { 12.34f, 12.34f }, ((IEnumerable)arh).Cast<ParametrValue>().Select(v => v.Value));
             }
+            DateTime dec9 = new DateTime(2026, 12, 9), dec10 = new DateTime(2026, 12, 10);
+            // исключение Modbus (5 байт, код 3) на установку даты 08.12 23:00: за 09.12 данных нет
+            using (var noData = new TcpPeer(req => req.Length == 15 && req[5] == 0xFB && req[9] == 8 ? Frames.WithCrc(req[2], 0x90, 3) : Vkt7Meter(req)))
+            {
+                object arh = Connected(new vkt7Work.vkt7(), noData.Port).GetArhPar("1", "t1_1", "2", "", "", dec9, dec10);
+                Assert.Equal(new[] { 4, 192 }, ((IEnumerable)arh).Cast<ParametrValue>().Select(v => v.Qualit));
+            }
+            // прибор замолкает посреди архива группы: отказ прибора, а не часть записей
+            var pva = new ParamValArh { NameP1 = "1", NameP2 = "t1_1", NameP3 = "2", DateStart = dec9, DateEnd = dec10 };
+            using (var silent = new TcpPeer(req => req.Length == 15 && req[5] == 0xFB && req[9] == 9 ? null : Vkt7Meter(req)))
+                Connected(new vkt7Work.vkt7(), silent.Port).GetArhPars(new[] { pva });
+            Assert.Equal(12, ((ParametrValue)pva.vals).Qualit);
         }
 
         /// <summary>
@@ -375,6 +441,8 @@ namespace Tests
                 Assert.Equal(4, modem.NewCurrPar("1", "G44P2", "", "", "", 7).Qualit);
                 Assert.Equal(4, modem.GetCurrPar("1", "X", "", "", "").Qualit);
             }
+            // нет связи: порт ничего не вернул (null)
+            Assert.Equal(12, Connected(new ModemPulsar4K(), TcpPeer.FreePort()).NewCurrPar("1", "G44P2", "", "", "", 5).Qualit);
         }
 
         [Fact]

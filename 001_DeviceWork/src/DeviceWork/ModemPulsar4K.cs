@@ -802,6 +802,7 @@ namespace DeviceWork
             SendDatetime = DateTime.Now;
             ReadArr = ComPort.SendArray(WriteArr);
             pv.Time = DateTime.Now;
+            if (ReadArr == null) { pv.Qualit = 0x0C; return pv; }
             if (ReadArr.Length > 0)
             {
                 //Answe for write SendDataSoft

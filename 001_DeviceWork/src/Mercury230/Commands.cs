@@ -255,21 +255,21 @@ public class Commands
     {
         byte[] request = this.ToArray();
         byte[] response = comPort.SendArray(request);
-
-        //cnt
-        ushort cnt = (ushort)((response[1] << 8) + response[2]);
-        //datetime
-        int year = 2000 + ToDec(response[8]);
-        int month = ToDec(response[7]);
-        int day = ToDec(response[6]);
-        int hour = ToDec(response[4]);
-        int minute = ToDec(response[5]);
-        
-
-        lastRecDate = new DateTime(year, month, day, hour, minute, 00);
         //ehoOff
         byte[] response_out;
         Commands.EhoOff(request, response, out response_out);
+
+        //cnt
+        ushort cnt = (ushort)((response_out[1] << 8) + response_out[2]);
+        //datetime
+        int year = 2000 + ToDec(response_out[8]);
+        int month = ToDec(response_out[7]);
+        int day = ToDec(response_out[6]);
+        int hour = ToDec(response_out[4]);
+        int minute = ToDec(response_out[5]);
+        
+
+        lastRecDate = new DateTime(year, month, day, hour, minute, 00);
 
         return cnt;
     }
@@ -299,6 +299,9 @@ public class Commands
     {
       byte[] request = this.ToArray();
       byte[] response = comPort.SendArray(request);
+      //ehoOff
+      byte[] response_out;
+      Commands.EhoOff(request, response, out response_out);
 
       double[] energies;
       int i = 0;
@@ -308,16 +311,12 @@ public class Commands
 
       recDateTime = DateTime.MinValue;
 
-      if(this.ToDec(response[6]) == 0 && this.ToDec(response[5]) == 0)
+      if(this.ToDec(response_out[6]) == 0 && this.ToDec(response_out[5]) == 0)
           return energies;
 
 
-      recDateTime = new DateTime(2000 + this.ToDec(response[6]), this.ToDec(response[5]), this.ToDec(response[4]),
-          this.ToDec(response[2]), this.ToDec(response[3]), 0); //hh:mm:ss
-
-      //ehoOff
-      byte[] response_out;
-      Commands.EhoOff(request, response, out response_out);
+      recDateTime = new DateTime(2000 + this.ToDec(response_out[6]), this.ToDec(response_out[5]), this.ToDec(response_out[4]),
+          this.ToDec(response_out[2]), this.ToDec(response_out[3]), 0); //hh:mm:ss
 
       for (i = 0; i < 4; i++)
       {

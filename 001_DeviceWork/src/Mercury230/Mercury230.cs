@@ -16,7 +16,7 @@ namespace Mercury230
             {
                 if (sbOut.Length > 1)
                 {
-                    if (sbOut.IndexOf(sbIn) == 0)
+                    if (sbOut.IndexOf(sbIn, StringComparison.Ordinal) == 0)
                     {
                         sbOut = sbOut.Substring(sbIn.Length, sbOut.Length - sbIn.Length);
                     }

@@ -216,9 +216,10 @@ namespace Multical
                             DateTime dateEnd = DateStart > DateEnd ? DateStart.Date : DateEnd.Date;
 
                             MulticalParameters multicalParameters = new MulticalParameters();
+                            byte address = byte.Parse(NameP1);
 
                             // определение количества записей первого регистра
-                            object[] lastDates = GetArchiveRecords(multicalParameters.GetRegisterId(MulticalParameters.DATE), 1, 1);
+                            object[] lastDates = GetArchiveRecords(address, multicalParameters.GetRegisterId(MulticalParameters.DATE), 1, 1);
                             DateTime lastDate = (DateTime)lastDates[0];
 
                             // определение количества считываемых даннных
@@ -228,15 +229,16 @@ namespace Multical
 
                             var hashRecords = new Hashtable();
 
-                            DateTime currDate = dateEnd;
+                            // записей позже последней архивной нет: чтение начинается с неё
+                            DateTime currDate = dateEnd > lastDate ? lastDate : dateEnd;
 
                             while (currDate >= dateStart)
                             {
                                 // расчет позиции начальной записи считываемых данных
                                 startRecord = (ushort)((lastDate - currDate).Days + 1);
 
-                                object[] dates = GetArchiveRecords(multicalParameters.GetRegisterId(MulticalParameters.DATE), startRecord, recordCount);
-                                object[] values = GetArchiveRecords(multicalParameters.GetRegisterId(nameP2), startRecord, recordCount);
+                                object[] dates = GetArchiveRecords(address, multicalParameters.GetRegisterId(MulticalParameters.DATE), startRecord, recordCount);
+                                object[] values = GetArchiveRecords(address, multicalParameters.GetRegisterId(nameP2), startRecord, recordCount);
 
                                 for (int i = 0; i < dates.Length; i++)
                                 {
@@ -278,12 +280,12 @@ namespace Multical
             }
         }
 
-        private object[] GetArchiveRecords(ushort registerId, ushort startRecord, byte recordCount)
+        private object[] GetArchiveRecords(byte address, ushort registerId, ushort startRecord, byte recordCount)
         {
             // формирование запроса в счетчик
             ArrayList fifthLevel = new ArrayList();
 
-            fifthLevel.Add(PhysicalLayer.DestinationAddress); //адрес прибора
+            fifthLevel.Add(address); //адрес прибора
             fifthLevel.Add((byte)102);
             fifthLevel.Add((byte)(registerId >> 8));
             fifthLevel.Add((byte)(registerId & 0xFF));

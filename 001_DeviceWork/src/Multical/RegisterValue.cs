@@ -43,7 +43,7 @@ namespace Multical
                 // добавление параметра в списке разбираемых параметров
                 string registerName = multicalParameters.GetRegisterName(registerId);
 
-                valueRegisters[registerName] = GetValue(value);
+                if (registerName != null) valueRegisters[registerName] = GetValue(value);
             }
 
             return valueRegisters;

@@ -255,7 +255,7 @@ namespace SE3
 																			//относится к числовому формату, то!
 			{
 				float val = Convert.ToSingle(NewValue);
-				if (WriteFloat(Convert.ToUInt16(DevAddress),
+				if (WriteFloat(DevAddress,
 					ParamToRAMAdr(Parameter),val,true))
 				{
 					ReturnValue.Qualit = 192;
@@ -289,7 +289,7 @@ namespace SE3
 				Parameter == PARAM_PTB_1 || Parameter == PARAM_PTB_2)
 			{
 				float val = Convert.ToSingle(NewValue);
-				if (WriteFloat(Convert.ToUInt16(DevAddress),
+				if (WriteFloat(DevAddress,
 					ParamToRAMAdr(Parameter),val,false))
 				{
 					ReturnValue.Value = val;
@@ -387,7 +387,7 @@ namespace SE3
 			return 31;
 		}
 
-		private bool WriteFloat(ushort DevAddr, ushort RAMAddr, float val, bool FullFloatPart)
+		private bool WriteFloat(string DevAddr, ushort RAMAddr, float val, bool FullFloatPart)
 		{
 			char[] sp = new char[]{',', '.'};
 			string[] zna = val.ToString().Split(sp);
@@ -405,7 +405,7 @@ namespace SE3
 				for (int x=0; x < zna[1].Length/2;x++)
 					Val[k++] = Convert.ToByte(zna[1].Substring(x*2,2),16);
 			}
-			string addr = DevAddr.ToString();
+			string addr = DevAddr;
 			ushort RAM_adr = RAMAddr;
 			if (SetReg(ref addr,ref RAM_adr,ref Val[0],ref Val[1] )!=192) return false;
 			RAM_adr+=2;
@@ -981,7 +981,7 @@ namespace SE3
 				for (int i = 0; i < bData1.Length; i++)
 				{
 					Floatt += bData1[i]*mn;
-					if (bData1[i] == 0)
+					if (bData1[i] == 0 && Array.FindIndex(bData1, i, b => b != 0) < 0)
 					{
 						break;
 					}

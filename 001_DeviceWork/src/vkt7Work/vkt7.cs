@@ -573,15 +573,15 @@ namespace vkt7Work
                     return 0;
                 case (char)0x83:
                 case (char)0x90:
-                    if (sbOut.Length < 6)
+                    if (sbOut.Length < 5)
                         return 1;
-                    response = new byte[6];
-                    for (int i = 0; i < 6; i++)
+                    response = new byte[5];
+                    for (int i = 0; i < 5; i++)
                     {
                         response[i] = Convert.ToByte(sbOut[i]);
                     }
                     // проверка crc
-                    ushort crc_exp = crc16(response, 6);
+                    ushort crc_exp = crc16(response, 5);
                     if (crc_exp != 0)
                         return 2;
                     return 0;
@@ -871,6 +871,13 @@ namespace vkt7Work
                     {
                         if (ex.Message == "OPC_QUALITY_DEVICE_FAILURE")
                         {
+                            foreach (ParamValArh pv in PVs1[iy])
+                            {
+                                ParametrValue val = new ParametrValue();
+                                val.Time = DateTime.Now;
+                                val.Qualit = (int)quality_t.OPC_QUALITY_DEVICE_FAILURE;
+                                pv.vals = val;
+                            }
                         }
                         if (ex.Message == "INVALID ARHIV")
                         {
