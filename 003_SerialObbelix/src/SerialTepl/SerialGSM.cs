@@ -74,6 +74,7 @@ namespace SerialTepl
                     }
                     ind = combytAl.IndexOf(BEnd);
                 }
+                if (ind < 0) ind = combyte.Length; // ответ без CR - весь ответ
                 int startind = 0;
                 if (combyte.Length - 2 > ind)
                 {
@@ -99,7 +100,7 @@ namespace SerialTepl
 
             string str = GetStringCommand(resivGSM);
 
-            if ((str.IndexOf(OK, 0) >= 0) || (str.IndexOf("0", 0) >= 0))
+            if ((str.IndexOf(OK, 0) >= 0) || (str == "0"))
             {
                 return true;
             }
@@ -204,7 +205,7 @@ namespace SerialTepl
                                     resivGSM = SendArray(Buff);
                                     if (resivGSM != null)
                                     {
-                                        Buff = Encoding.ASCII.GetBytes(LineOff);
+                                        Buff = GetByteCommand(LineOff);
                                         resivGSM = SendArray(Buff);
                                     }
                                     GSMConnect = false;

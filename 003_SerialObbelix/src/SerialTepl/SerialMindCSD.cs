@@ -100,8 +100,6 @@ namespace SerialTepl
                         FindE = FindEndMindCSD;
 
                         resivGSMMind = base.SendArray(buff);
-
-                        FindE = FindEndDevaice;
                     }
                     catch (System.IO.IOException)
                     {
@@ -109,6 +107,10 @@ namespace SerialTepl
                     catch (Exception ot)
                     {
                         Logging.Logger.AddMessage(ot);
+                    }
+                    finally
+                    {
+                        FindE = FindEndDevaice;
                     }
                 }
 
@@ -137,7 +139,8 @@ namespace SerialTepl
             {
                 try
                 {
-                    byte[] buff = Encoding.ASCII.GetBytes("TRANSIT_OFF\n\n");
+                    string str = _mindCsdInfo.PasswordMind + ",TRANSIT_OFF";
+                    byte[] buff = Encoding.ASCII.GetBytes(str + crc16(Encoding.ASCII.GetBytes(str)).ToString("X") + "\n\n");
                     byte[] resivGSMMind = new byte[0];
                     try
                     {

@@ -66,6 +66,7 @@ namespace SerialTepl
                     }
                     ind = combytAl.IndexOf(BEnd);
                 }
+                if (ind < 0) ind = combyte.Length; // ответ без CR - весь ответ
                 int startind = 0;
                 if (combyte.Length - 2 > ind)
                 {
@@ -89,7 +90,7 @@ namespace SerialTepl
         {
             string str = GetStringCommand(resivModem);
 
-            if ((str.IndexOf(OK, 0, StringComparison.OrdinalIgnoreCase) >= 0) || (str.IndexOf("0", 0, StringComparison.OrdinalIgnoreCase) >= 0))
+            if ((str.IndexOf(OK, 0, StringComparison.OrdinalIgnoreCase) >= 0) || (str == "0"))
             {
                 return true;
             }
