@@ -29,7 +29,7 @@ namespace Tests
             string s = Text(req);
             for (int i = 0; i < pairs.Length; i += 2)
                 if (s == pairs[i]) return Ascii(pairs[i + 1]);
-            if (s.Contains("TRANZIT_ON") || s.StartsWith("TRANSIT_OFF"))
+            if (s.Contains("TRANZIT_ON") || s.Contains("TRANSIT_OFF"))
                 return s.EndsWith("\n\n") ? Ascii("OK\n") : null;
             return EchoMeter(req);
         };
@@ -146,6 +146,14 @@ namespace Tests
                 Assert.True(gsm.GSMConnect);
                 Assert.Equal(new[] { "ATZ\r", "ATV0\r", "ATE0\r", "ATD123\r", "U1\n" }, pty.Requests.Select(Text));
             }
+            // ответ на набор не числовой: модем кладёт трубку командой ATH0 с CR
+            using (var pty = new PtyPair(ModemAndMeter("ATZ\r", "0\r", "ATV0\r", "0\r", "ATE0\r", "0\r", "ATD123\r", "BUSY\r", "+++", "0\r", "ATH0\r", "0\r")))
+            using (var gsm = new SerialGSM { FindE = EndsWithNewLine, History = new EventsHistory(5) })
+            {
+                Assert.True(gsm.Connect(new GSMInfo(pty.PortNumber, 9600, "1", false, "123")));
+                Assert.Null(gsm.SendArray(Ascii("U1\n")));
+                Assert.Contains("ATH0\r", pty.Requests.Select(Text));
+            }
         }
 
         [Fact]
@@ -160,7 +168,8 @@ namespace Tests
 
                 Assert.Equal("re:U1\n", Text(mind.SendArray(Ascii("U1\n"))));
                 mind.Close();
-                Assert.Equal("TRANSIT_OFF\n\n", Text(pty.Requests.Last()));
+                Assert.StartsWith("12345678,TRANSIT_OFF", Text(pty.Requests.Last()));
+                Assert.EndsWith("\n\n", Text(pty.Requests.Last()));
             }
         }
 
@@ -194,6 +203,11 @@ namespace Tests
                 Assert.Equal(new byte[] { 48, 1, 16 }, command.Requests[1]);
                 Assert.Equal(new byte[] { 24, 2, 0, 0 }, command.Requests[2]);
                 moxa.Close();
+
+                // связь потеряна: переподключение с прежними настройками Moxa
+                Assert.Equal("re:U1\n", Text(moxa.SendArray(Ascii("U1\n"))));
+                Assert.Equal(6, command.Requests.Count);
+                moxa.Close();
             }
         }
 
@@ -207,6 +221,12 @@ namespace Tests
                 Assert.StartsWith("00000000,TRANZIT_ON=0;0;6;8;0;0", Text(peer.Requests[0]));
 
                 Assert.Equal("re:U1\n", Text(mind.SendArray(Ascii("U1\n"))));
+                mind.Close();
+                Assert.StartsWith("00000000,TRANSIT_OFF", Text(peer.Requests.Last()));
+
+                // связь потеряна: переподключение с прежними настройками Mind (снова TRANZIT_ON)
+                Assert.Equal("re:U1\n", Text(mind.SendArray(Ascii("U1\n"))));
+                Assert.Equal(2, peer.Requests.Count(r => Text(r).Contains("TRANZIT_ON")));
                 mind.Close();
             }
         }

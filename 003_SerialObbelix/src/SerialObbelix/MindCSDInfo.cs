@@ -120,7 +120,8 @@ namespace SerialObbelix
         /// <param name="g">Экземпляр GSMInfo</param>
         public MindCSDInfo(MindCSDInfo g)
             :
-            this(g.PortName, g.Speed, g.StopBit, g.Parity, g.Tel_Number, g.TimeOutAnswer, g.TimeOutAfter, g.MaxRepeat, g.DataBit)
+            this(g.PortName, g.Speed, g.StopBit, g.Parity, g.Tel_Number, g.TimeOutAnswer, g.TimeOutAfter, g.MaxRepeat, g.DataBit,
+                g.CAN, g.SpeedCAN, g.StopbitCAN, g.ParityCAN, g.DatabitCAN, g.PasswordMind)
         {
         }
 

@@ -241,6 +241,7 @@ namespace SerialObbelix
             dest.PortName = PortName;
             dest.Speed = Speed;
             dest.StopBit = StopBit;
+            dest.OptoMode = OptoMode;
         }
 
 

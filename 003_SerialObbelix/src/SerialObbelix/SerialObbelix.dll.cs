@@ -360,7 +360,7 @@ namespace SerialObbelix {
                     string captionText = caption.ToString().ToLowerInvariant();
                     bool allFound = true;
                     foreach (string match in mathches) {
-                        if (captionText.IndexOf(match, System.StringComparison.InvariantCulture) < 0) {
+                        if (captionText.IndexOf(match.ToLowerInvariant(), System.StringComparison.InvariantCulture) < 0) {
                             allFound = false;
                             break;
                         }

@@ -417,7 +417,7 @@ namespace SerialTepl
 				if (res == null)
 					continue;
 
-				if (res.IndexOf(adr) >= 0)
+				if (res.IndexOf("TTL=", StringComparison.OrdinalIgnoreCase) >= 0) // строка ответа, а не заголовок с адресом
 				{
 					p.WaitForExit();
 					return true;

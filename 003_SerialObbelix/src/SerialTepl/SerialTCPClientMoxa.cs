@@ -54,6 +54,7 @@ namespace SerialTepl
     {
 
         private SerialTCPClient tcpClient;
+        private TCPInfoMoxa moxaInfo;
         
         #region Protocol flags
 
@@ -78,6 +79,9 @@ namespace SerialTepl
 
         public override bool Connect(object ConInf)
         {
+            // переподключение передаёт TCPInfo канала данных - прежние настройки Moxa
+            if (!(ConInf is TCPInfoMoxa)) ConInf = moxaInfo;
+            moxaInfo = (TCPInfoMoxa)ConInf;
             tcpClient = new SerialTCPClient()
             {
                 FindE = this.FindEndMoxa,

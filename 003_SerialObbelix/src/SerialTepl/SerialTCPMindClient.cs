@@ -52,12 +52,12 @@ namespace SerialTepl
             Logger.AddMessage("[SerialTCPMindClient][Connect]++++++++++++++++++++++++++++++++++++++++++++++++++++++++++++++++++");
 
             // Преобразуем конфигурацию соединения
-            mindInfo = (MindInfo)ConInf;
+            mindInfo = ConInf as MindInfo ?? mindInfo; // переподключение передаёт TCPInfo - прежние настройки Mind
 
             #region Проверки
             if (mindInfo == null)
                 return false;
-            MindInfo conf = ConInf as MindInfo;
+            MindInfo conf = mindInfo;
             TCPInfo info_tcp = new TCPInfo(conf.IPEnd, false);
 
             if (!base.Connect(info_tcp))
@@ -136,7 +136,7 @@ namespace SerialTepl
         {
             try
             {
-                string buf = "TRANSIT_OFF\n\n";
+                string buf = string.Format(TRANSIT_OFF, "00000000", crc16(Encoding.ASCII.GetBytes("00000000,TRANSIT_OFF")).ToString("X"));
                 var hookingBuffer = Encoding.ASCII.GetBytes(buf);
                 stream.Write(hookingBuffer, 0, hookingBuffer.Length);
                 Thread.Sleep(3000);

@@ -200,9 +200,8 @@ namespace SerialTepl
 					{
 						if (!Connected)
 							CheckCacheConnection();
-
-						listener.BeginAcceptTcpClient(ClientConnecting, listener);
 					}
+					listener.BeginAcceptTcpClient(ClientConnecting, listener);
 				}
 			}
 		}

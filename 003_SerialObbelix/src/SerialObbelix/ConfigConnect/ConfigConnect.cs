@@ -167,6 +167,7 @@ namespace SerialObbelix.ConfigConnect
         /// </summary>
         public void Connect()
         {
+            IsCancelConnected = false;
             ThreadConnect = new Thread(mConnect);
             ThreadConnect.Start();
         }
@@ -242,7 +243,6 @@ namespace SerialObbelix.ConfigConnect
         {
             try
             {
-                IsCancelConnected = false;
                 switch (TypeConnect)
                 {
                     case EnTypeConnect.GSM:
