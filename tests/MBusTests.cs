@@ -33,6 +33,11 @@ namespace Tests
             Assert.Equal(new byte[] { 0x68, 0x03, 0x03, 0x68, 0x53, 0x01, 0x51, 0xA5, 0x16 }, new ControlFrame(0x53, 0x01, 0x51).GetMessage());
             Assert.Equal(Long(0x53, 0x01, 0x51, 0x01, 0x7A), new LongFrame(0x53, 0x01, 0x51, new byte[] { 0x01, 0x7A }).GetMessage());
             Assert.Null(new ShortFrame(0x01, 0x99).GetMessage());
+
+            // начало длинного кадра отдаёт все четыре байта
+            var begin = new BEGIN(0x68);
+            foreach (byte b in new byte[] { 0x68, 0x03, 0x03, 0x68 }) begin.Add(b);
+            Assert.Equal(new byte[] { 0x68, 0x03, 0x03, 0x68 }, begin.GetData());
         }
 
         [Fact]

@@ -69,7 +69,14 @@ namespace Tests
 
                 Assert.Equal("00000001", meter.GetDeviceAddress());
                 Assert.Equal(4, meter.GetDeviceType("1"));
+
+                // фильтр модели 4 не кодируется: не записывается
+                Assert.Equal(84, meter.NewCurrPar("1", "FD", "", "", "", "5").Qualit);
             }
+            // аналоговые входы без связи: без значения и без исключения
+            var analog = new[] { new ParamVal { NameP1 = "1", NameP2 = "A1" } };
+            Connected(new Pulsar { Model = 4 }, TcpPeer.FreePort()).GetCurrPars(analog);
+            Assert.Null(analog[0].val);
         }
 
         /// <summary>Ответ Пульсар M: адрес и команда запроса, длина кадра, данные, ID запроса, CRC16.</summary>
@@ -81,8 +88,9 @@ namespace Tests
         }
 
         /// <summary>
-        /// Пульсар M: каналы (01h) - K1 = 12.5, K2 = 7.25 (для модели 260 - целые в тысячных), параметр 10h (0Ah) = 3.25,
-        /// дата (04h), суточный архив (06h) - два значения с даты запроса, запись каналов (03h) - маска записанных.
+        /// Пульсар M: каналы (01h, объёмы - 07h) - K1 = 12.5, K2 = 7.25 (для модели 260 - целые в тысячных), параметр 10h (0Ah) = 3.25,
+        /// дата (04h), суточный архив (06h) - два значения с даты запроса, запись каналов (03h) - маска записанных,
+        /// состояния каналов (44h) - сработал только четвёртый.
         /// </summary>
         static Func<byte[], byte[]> PulsarMMeter(bool integers) => req =>
         {
@@ -91,12 +99,14 @@ namespace Tests
             switch (req[4])
             {
                 case 0x01:
+                case 0x07:
                     var values = new[] { 12.5f, 7.25f };
                     return Reply(req, Enumerable.Range(0, 2).Where(i => (mask & (1u << i)) != 0).SelectMany(i => integers ? Le((uint)(values[i] * 1000)) : Le(values[i])));
                 case 0x0A: return Reply(req, Le(3.25f));
                 case 0x04: return Reply(req, new byte[] { 26, 12, 11, 10, 30, 0 });
                 case 0x06: return Reply(req, Le(mask).Concat(req.Skip(12).Take(6)).Concat(Le(100.5f)).Concat(Le(101.5f)));
                 case 0x03: return Reply(req, Le(mask));
+                case 0x44: return Reply(req, Le(8u));
                 default: return null;
             }
         };
@@ -137,6 +147,30 @@ namespace Tests
                 var pvs = new[] { "K1", "K2" }.Select(n => new ParamVal { NameP1 = "1", NameP2 = n }).ToArray();
                 model260.GetCurrPars(pvs);
                 Assert.Equal(new object[] { 12.5f, 7.25f }, pvs.Select(p => p.val.Value));
+            }
+        }
+
+        [Fact]
+        public void PulsarMModelsChannelsStatusesBadDateAndGroupWrite()
+        {
+            using (var peer = new TcpPeer(PulsarMMeter(false)))
+            using (var badDate = new TcpPeer(req => req.Length >= 10 && req[4] == 0x04 ? Reply(req, new byte[] { 26, 13, 40, 10, 30, 0 }) : null))
+            {
+                // модель 103: J - объём канала, как V
+                var link = Connected(new PulsarM { Model = 103 }, peer.Port).ComPort;
+                Assert.Equal(12.5f, new PulsarM { Model = 103, ComPort = link }.GetCurrPar("1", "J1", "", "", "").Value);
+                Assert.Equal(0x07, peer.Requests.Last()[4]);
+                // состояния всех четырёх каналов модели 153, старший тоже
+                Assert.Equal(new byte[] { 0, 0, 0, 1 }, new PulsarM { Model = 153, ComPort = link }.GetCurrPar("1", "SABOT", "", "", "").Value);
+                // модель 112 (256 каналов): чтение объёма группой завершается
+                var v1 = new[] { new ParamVal { NameP1 = "1", NameP2 = "V1" } };
+                Assert.True(System.Threading.Tasks.Task.Run(() => new PulsarM { Model = 112, ComPort = link }.GetCurrPars(v1)).Wait(5000));
+                Assert.Equal(12.5f, v1[0].val.Value);
+                // запись группой возвращает результаты записи
+                var written = new PulsarM { Model = 252, ComPort = link }.NewCurrPars(new[] { new ParamVal { NameP1 = "1", NameP2 = "K1", val = new ParametrValue { Value = 12.5 } } });
+                Assert.Equal(192, written.Single().Qualit);
+                // неверная дата в ответе - качество 4
+                Assert.Equal(4, Connected(new PulsarM { Model = 252 }, badDate.Port).GetCurrPar("1", "D", "", "", "").Qualit);
             }
         }
 

@@ -105,5 +105,10 @@ namespace M_BusWork
                     break;
             }
         }
+
+        protected override byte[] GetFieldData()
+        {
+            return TypeIdentifier == Const.BEGINLONG ? new[] { TypeIdentifier, length, length, TypeIdentifier } : base.GetFieldData();
+        }
     }
 }

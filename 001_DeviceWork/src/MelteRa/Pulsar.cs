@@ -711,6 +711,7 @@ public class Pulsar:DeviceBase
                 {
                 rec=(ushort)RecCount;
                 DeviceError=12;
+                return arhrep;
                 }
             }while(rec<(RecCount));
 
@@ -1013,7 +1014,7 @@ public class Pulsar:DeviceBase
         byte[] retVal=null;
         ushort retV=0;
 
-        retVal=new byte[2];
+        if(Model==1|Model==2|Model==3|Model==5) retVal=new byte[2];
         if(Model==1|Model==2|Model==3)
             {
                 retV=(ushort)(filtr*32.7675);
@@ -1244,11 +1245,11 @@ public class Pulsar:DeviceBase
         else
         {
         DateTime RDT=DateTime.Now;
-            for(int i=0; i<PVs.Length; i++)
+            for(int i=0; i<M.Count; i++)
             {
-                PVs[i].val=new ParametrValue();
-                PVs[i].val.Qualit=12;
-                PVs[i].val.Time=RDT;
+                ((ParamVal)M[i]).val=new ParametrValue();
+                ((ParamVal)M[i]).val.Qualit=12;
+                ((ParamVal)M[i]).val.Time=RDT;
             }
         }
         }
@@ -1317,7 +1318,7 @@ public class Pulsar:DeviceBase
         {
 
             PV2=GetCurrPar(((ParamVal)M[0]).NameP1,"A","","","");
-            if(PV2.Qualit!=12)
+            if(PV2.Qualit==192)
             {
                 ushort[] ACP=(ushort[]) PV2.Value;
                 for(int i=0; i<M.Count; i++)
@@ -2815,7 +2816,7 @@ public class Pulsar:DeviceBase
         double Temp=0;
         for(int i=0; i<3; i++)
         {
-            Temp=BDATA[2*i+1]/4;
+            Temp=BDATA[2*i+1]/4.0;
             if(Temp!=(BDATA[2*i+1]/4)) IsTrue=false;
         }
 

@@ -229,6 +229,7 @@ namespace MelteRa
                 if (str[0].ToString() == "J")
                 {
                     str = "V" + str.Substring(1, str.Length - 1);
+                    NameP2 = str;
                 }
             }
 
@@ -509,14 +510,13 @@ namespace MelteRa
                     catch
                     {
                         obj[1] = 4;
-                        obj = null;
                     }
                     break;
 
                 case 0x44:
                     byte[] stta = new byte[ChannelMax];
                     uint sum = BitConverter.ToUInt32(ArrData, 6);
-                    for (int i1 = 0; i1 < ChannelMax - 1; i1++)
+                    for (int i1 = 0; i1 < ChannelMax; i1++)
                     {
                         stta[i1] = (byte)((((1 << i1) & sum)) >> i1);
                     }
@@ -4030,7 +4030,7 @@ namespace MelteRa
 
                     int i2 = 0;
                     byte j = 0;
-                    for (j = 0; j < MaxChannel; j++)
+                    for (j = 0; j < MaxChannel && j < 32; j++) // маска каналов - 32 бита
                     {
                         if (((1 << j) & channelR) != 0)
                         {
@@ -4113,7 +4113,7 @@ namespace MelteRa
                     int i1;
                     int i2 = 0;
                     byte j;
-                    for (j = 0; j < MaxChannel; j++)
+                    for (j = 0; j < MaxChannel && j < 32; j++) // маска каналов - 32 бита
                     {
                         if (((1 << j) & channelRN) != 0)
                         {
@@ -4996,7 +4996,7 @@ namespace MelteRa
             {
                 return base.NewCurrPars(ModemList.ToArray());
             }
-            return Pvals.ToArray();
+            return Array.ConvertAll(PVs, p => p.val);
         }
         #endregion
     }
