@@ -118,7 +118,7 @@ namespace Tests
             }
         }
 
-        /// <summary>СЭ-3: регистры в BCD; status - регистр состояния датчиков температуры.</summary>
+        /// <summary>СЭ-3: регистры в BCD; status - регистр состояния датчиков температуры; K (264h) = 000001.500000, как его пишет NewCurrPar.</summary>
         static Func<byte[], byte[]> Se3Meter(byte status) => req =>
         {
             if (req.Length != 11 || !Frames.CrcOk(req)) return null;
@@ -133,6 +133,8 @@ namespace Tests
                 case 0x2C0: data = new byte[] { 0x30, 0x00, 0x11, 0x10 }; break;
                 case 0x2C4: data = new byte[] { 0x26, 0x12, 0x00, 0x00 }; break;
                 case 0x2B6: data = new byte[] { 0x00, 0x00 }; break;
+                case 0x264: data = new byte[] { 0x00, 0x00, 0x01, 0x50 }; break;
+                case 0x268: data = new byte[] { 0x00, 0x00 }; break;
                 case -1: data = new byte[] { 0x00, 0x00, 0x34, 0x12 }; break;
                 default: return null;
             }
@@ -181,6 +183,10 @@ namespace Tests
                 Assert.Equal(new byte[] { 0, 0, 0, 0x1A }, good.Requests.Last().Take(4));
 
                 Assert.Equal(8, meter.GetCurrPar("1", "X9", "", "", "").Qualit);
+
+                Assert.Equal(1.5f, meter.GetCurrPar("1", "K", "", "", "").Value);
+                // регистр дня (2C6h) не прочитан: время не записано, без исключения
+                Assert.Equal(8, meter.NewCurrPar("1", "D", "", "", "", new DateTime(2026, 12, 11, 12, 0, 0)).Qualit);
             }
             // дробная часть архивной записи (каждое второе чтение архива) 0.0075: первая пара цифр нулевая
             int archiveReads = 0;
@@ -340,7 +346,7 @@ namespace Tests
         /// <summary>
         /// ВКТ-7: Modbus с префиксом FF FF; запись (10h) - подтверждение, чтение (03h) - по регистру:
         /// 3FFEh - данные сеанса (версия 0, tTypeFractDigNum 2, t1_1 = 1234, t2_1 = 5678 с качеством C0h),
-        /// 3FFCh - активные t1_1 и t2_1, 3FF6h - интервал дат, 3FF9h - сервисная информация.
+        /// 3FFCh - активные t1_1, t2_1 и трёхбайтный dt_1P (12345 с двумя знаками после запятой), 3FF6h - интервал дат, 3FF9h - сервисная информация.
         /// </summary>
         static byte[] Vkt7Meter(byte[] req)
         {
@@ -351,10 +357,10 @@ namespace Tests
             {
                 case 0x3FFE:
                     data = new byte[96];
-                    new byte[] { 0xD2, 0x04, 0xC0, 0x00, 0x2E, 0x16, 0xC0, 0x00 }.CopyTo(data, 0);
+                    new byte[] { 0xD2, 0x04, 0xC0, 0x00, 0x2E, 0x16, 0xC0, 0x00, 0x39, 0x30, 0x00, 0xC0, 0x00 }.CopyTo(data, 0);
                     data[72] = 2;
                     break;
-                case 0x3FFC: data = new byte[] { 0, 0, 0, 0, 2, 0, 1, 0, 0, 0, 2, 0 }; break;
+                case 0x3FFC: data = new byte[] { 0, 0, 0, 0, 2, 0, 1, 0, 0, 0, 2, 0, 14, 0, 0, 0, 3, 0 }; break;
                 case 0x3FF6: data = new byte[] { 9, 12, 26, 0, 11, 12, 26, 10 }; break;
                 default: data = new byte[] { 1, 0, 0, 0, 0 }.Concat(Frames.Ascii("00000001")).Concat(new byte[] { 1, 1, 7 }).ToArray(); break;
             }
@@ -383,6 +389,12 @@ namespace Tests
                 meter.GetCurrPars(pvs);
                 Assert.Equal(new object[] { 12.34f, 56.78f, null }, pvs.Select(p => p.val.Value));
                 Assert.Equal(4, pvs[2].val.Qualit);
+                var withTime = new[] { "t1_1", "t2_1", "dt_1P" }.Select(n => new ParamVal { NameP1 = "1", NameP2 = n }).ToArray();
+                meter.GetCurrPars(withTime);
+                Assert.Equal(123.45f, withTime[2].val.Value);
+                // адрес не число: ошибка конфигурации, а не пустой ответ
+                Assert.Equal(4, meter.GetCurrPar("x", "t1_1", "", "", "").Qualit);
+                Assert.Equal(4, ((ParametrValue)meter.GetArhPar("x", "t1_1", "2", "", "", Oct1, Dec1)).Qualit);
 
                 Assert.Equal(new DateTime(2026, 12, 11, 10, 0, 0), meter.GetCurrPar("1", "D", "", "", "").Value);
 

@@ -280,6 +280,7 @@ namespace SE3
 				if (SetReg(ref DevAddress,ref adr,ref val[5],ref val[4])!=192) return ReturnValue;
 				adr+=2;
 				byte[] Days = GetRegisters(ref DevAddress,Se3Command.ReadRAM,0x2C6,1);
+				if (Days == null) return ReturnValue;
 				byte DaysByte = ToBCD((byte)(DaysInMonth(dt)+1));
 				if (SetReg(ref DevAddress,ref adr,ref Days[1],ref DaysByte)!=192) return ReturnValue;
 				ReturnValue.Qualit = 192;
@@ -617,7 +618,7 @@ namespace SE3
 					mn/=100;
 				}
 
-				ret.Value = mantissa/100000000f + exponent/1e10f;
+				ret.Value = mantissa/100f + exponent/1e10f;
 				ret.Qualit = 192;
 
 			}

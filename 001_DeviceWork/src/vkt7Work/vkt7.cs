@@ -260,7 +260,7 @@ namespace vkt7Work
                             for (int i = 0; i < ref_elements.Length; i++)
                             {
                                 data[i] = new Data();
-                                data[i].description = ref_elements[i];
+                                data[i].description = new Element_struct(ref_elements[i].address, ref_elements[i].size); // копия: размеры ниже не должны менять property_list
                                 data[i].description.address &= ~0x40000000;
                                 if (data[i].description.address >= (int)VKT7_values.tTypeFractDigNum && data[i].description.address < (int)VKT7_values.NSPrintTypeM_1)
                                     data[i].description.size = 1;
@@ -1092,6 +1092,10 @@ namespace vkt7Work
                     Val.Qualit = (int)quality_t.OPC_QUALITY_DEVICE_FAILURE;
                     return Val;
                 }
+                ParametrValue Err = new ParametrValue();
+                Err.Time = DateTime.Now;
+                Err.Qualit = (int)quality_t.OPC_QUALITY_CONFIG_ERROR;
+                return Err;
             }
             return pvs;
         }
@@ -1299,6 +1303,10 @@ namespace vkt7Work
 
                         }
                 }
+                else if (PVs != null)
+                    foreach (ParamVal pv in PVs)
+                        if (pv.val == null)
+                            pv.val = new ParametrValue { Qualit = (int)quality_t.OPC_QUALITY_CONFIG_ERROR, Time = DateTime.Now };
             }
         }
 
@@ -1337,6 +1345,10 @@ namespace vkt7Work
                                     a = BitConverter.ToInt16(requested_active_data.value, 0);                                 
                                     res = Convert.ToString(a);
                                     break;
+                                case 3:
+                                    a = requested_active_data.value[0] | requested_active_data.value[1] << 8 | requested_active_data.value[2] << 16;
+                                    res = Convert.ToString(a);
+                                    break;
                                 case 4:
                                     a = BitConverter.ToInt32(requested_active_data.value, 0);
                                     res = Convert.ToString(a);
@@ -1370,6 +1382,10 @@ namespace vkt7Work
                             {
                                 case 2:
                                     a = BitConverter.ToInt16(requested_active_data.value, 0);
+                                    res = Convert.ToString(a);
+                                    break;
+                                case 3:
+                                    a = requested_active_data.value[0] | requested_active_data.value[1] << 8 | requested_active_data.value[2] << 16;
                                     res = Convert.ToString(a);
                                     break;
                                 case 4:
@@ -1462,6 +1478,10 @@ namespace vkt7Work
                             {
                                 case 2:
                                     a = BitConverter.ToInt16(requested_active_data.value, 0);
+                                    res = Convert.ToString(a);
+                                    break;
+                                case 3:
+                                    a = requested_active_data.value[0] | requested_active_data.value[1] << 8 | requested_active_data.value[2] << 16;
                                     res = Convert.ToString(a);
                                     break;
                                 case 4:
