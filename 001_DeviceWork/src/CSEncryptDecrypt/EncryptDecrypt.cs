@@ -36,11 +36,11 @@ namespace CSEncryptDecrypt
         /// <param name="sKey">Key for encryption</param>
         public static void EncryptFile(string sInputFilename, string sOutputFilename, string sKey)
         {
-            FileStream fsInput = new FileStream(sInputFilename,
+            using FileStream fsInput = new FileStream(sInputFilename,
                                       FileMode.Open,
                                       FileAccess.Read);
 
-            FileStream fsEncrypted = new FileStream(sOutputFilename,
+            using FileStream fsEncrypted = new FileStream(sOutputFilename,
                                               FileMode.Create,
                                               FileAccess.Write);
             DESCryptoServiceProvider DES = new DESCryptoServiceProvider();
@@ -87,14 +87,14 @@ namespace CSEncryptDecrypt
             MemoryStream memoryOutput = new MemoryStream(800 * 1000);
 
             //Create File Stream object instance for reading the file
-            FileStream fsRead = new FileStream(sInputFilename,
+            using FileStream fsRead = new FileStream(sInputFilename,
                                                FileMode.Open,
                                                FileAccess.Read);
             //Create DES Decryptor instant from this instance
             ICryptoTransform desdecrypt = DES.CreateDecryptor();
 
             //set up to stream-read the encrypted file
-            CryptoStream decrystream = new CryptoStream(fsRead,
+            using CryptoStream decrystream = new CryptoStream(fsRead,
                                                         desdecrypt,
                                                         CryptoStreamMode.Read);
 
@@ -123,18 +123,18 @@ namespace CSEncryptDecrypt
             DES.IV = Encoding.Latin1.GetBytes(sKey);
 
             //Create File Stream object instance for reading the file
-            FileStream fsRead = new FileStream(sInputFilename,
+            using FileStream fsRead = new FileStream(sInputFilename,
                                                FileMode.Open,
                                                FileAccess.Read);
             //Create DES Decryptor instant from this instance
             ICryptoTransform desdecrypt = DES.CreateDecryptor();
 
             //set up to stream-read the encrypted file
-            CryptoStream decrystream = new CryptoStream(fsRead,
+            using CryptoStream decrystream = new CryptoStream(fsRead,
                                                         desdecrypt,
                                                         CryptoStreamMode.Read);
             //convert Stream object to StreamReader object
-            StreamWriter fsDecrypted = new StreamWriter(sOutputFilename);
+            using StreamWriter fsDecrypted = new StreamWriter(sOutputFilename);
             fsDecrypted.Write(new StreamReader(decrystream).ReadToEnd());
             fsDecrypted.Flush();
             fsDecrypted.Close();

@@ -569,7 +569,7 @@ namespace DeviceWork
                                     Int32 n = Array.IndexOf<Byte>(readbytes, 0, IndexParametr);
                                     if (n == -1)
                                     {
-                                        n = readbytes.Length;
+                                        n = readbytes.Length - 2; // без хвоста кадра FF F0
                                     }
                                     String strvalue = Encoding.ASCII.GetString(readbytes, IndexParametr, n - IndexParametr);
                                     pv.Value = strvalue;
@@ -586,7 +586,7 @@ namespace DeviceWork
                                     Int32 n = Array.IndexOf<Byte>(readbytes, 0, IndexParametr);
                                     if (n == -1)
                                     {
-                                        n = readbytes.Length;
+                                        n = readbytes.Length - 2; // без хвоста кадра FF F0
                                     }
                                     String valuestr = Encoding.ASCII.GetString(readbytes, IndexParametr, n - IndexParametr);
                                     pv.Value = valuestr;

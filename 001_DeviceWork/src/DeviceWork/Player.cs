@@ -279,7 +279,7 @@ namespace DeviceWork
                 Clear();
                 try
                 {
-                    System.IO.StreamReader f = new System.IO.StreamReader(FileName);
+                    using System.IO.StreamReader f = new System.IO.StreamReader(FileName);
                     int string_val = 0;
                     try
                     {
@@ -490,7 +490,7 @@ namespace DeviceWork
 
                 string s = System.BitConverter.ToString(send).Replace('-', ' ');
                 if (s != b_send) throw new ExecuteException("Desynchronization, buffers not equals.");
-                if (b_recv == "null") return null;
+                if (b_recv == "null") return last_recorder != null ? last_recorder.Protocol(send, null) : null;
                 string[] recv_arr = b_recv.Split(new[] { ' ' }, System.StringSplitOptions.RemoveEmptyEntries);
                 byte[] ret = new byte[recv_arr.Length];
                 for (int i = 0; i < recv_arr.Length; i++) ret[i] = System.Convert.ToByte(recv_arr[i], 16);
@@ -640,7 +640,7 @@ namespace DeviceWork
                             {
                                 try
                                 {
-                                    if (MaxCommands >= 0 && ++executed_commands > MaxCommands) break;
+                                    if (MaxCommands >= 0 && System.Threading.Interlocked.Increment(ref executed_commands) > MaxCommands) break;
                                     ExecuteCurrentCommand();
                                     CurrentThread.lastCommand = GetNextCommand(true, out normal_command);
                                 }
@@ -657,7 +657,7 @@ namespace DeviceWork
                                 catch (System.Exception ex)
                                 {
                                     if (ex is ParseException && IgnoreParseErrors) continue;
-                                    LogFrm("{0} Не обработанное исключение \"{0}\".\r\nСообщение: {1}\r\nСтек:\r\n{2}", ex.GetType().FullName, ex.Message, ex.StackTrace);
+                                    LogFrm("{0} Не обработанное исключение \"{1}\".\r\nСообщение: {2}\r\nСтек:\r\n{3}", commands[CurrentThread.lastCommand], ex.GetType().FullName, ex.Message, ex.StackTrace);
                                     break;
                                 }
                             } while (CurrentThread.lastCommand > 0 && !cn.flag);
@@ -731,7 +731,7 @@ namespace DeviceWork
                     catch (System.Exception ex)
                     {
                         if (ex is ParseException && IgnoreParseErrors) continue;
-                        LogFrm("{0} Не обработанное исключение \"{0}\".\r\nСообщение: {1}\r\nСтек:\r\n{2}", ex.GetType().FullName, ex.Message, ex.StackTrace);
+                        LogFrm("{0} Не обработанное исключение \"{1}\".\r\nСообщение: {2}\r\nСтек:\r\n{3}", commands[c], ex.GetType().FullName, ex.Message, ex.StackTrace);
                         break;
                     }
                 }

@@ -211,7 +211,9 @@ namespace Mercury230
                         d = raeRR.Execute(ComPort);
                         retPV.Value = d[3];
                         break;
-
+                  default:
+                        retPV.Qualit = 4;
+                        return retPV;
                 }
                 retPV.Qualit = 192;
             }
@@ -287,7 +289,7 @@ namespace Mercury230
 
                 if (t == 3) dateStart = new DateTime(dateStart.Year, dateStart.Month, 1);
                 if (t == 4) dateStart = new DateTime(dateStart.Year, dateStart.Month, dateStart.Day,
-                                                          dateStart.Hour, 0, 0);
+                                                          dateStart.Hour, (dateStart.Minute >= 30 ? 30 : 0), 0);
                 if (DateStart > dateStart)
                 {
                     if (t == 3) dateStart = dateStart.AddMonths(1);

@@ -135,6 +135,7 @@ namespace MerkurryWork
         /// <returns>возвращает тип PaarametrValue, где входной параметр является значением, а выходной кодом доступа</returns>
         public override ParametrValue NewCurrPar(string NameP1, string NameP2, string NameP3, string NameP4, string NameP5, object NewValue)
         {
+            NameP1 = switchaddres(NameP1);
             ParametrValue m = new ParametrValue();
             string CMD = NameP2[0].ToString().ToUpper();
             DateTime dt;
