@@ -88,6 +88,7 @@ static class Program
                 break;
             default:
                 Console.Error.WriteLine("unknown command " + command);
+                config.Disconnect();
                 return 2;
         }
         config.Disconnect();
