@@ -4885,7 +4885,6 @@ namespace MelteRa
 
             for (int i = 0; i < PVs.Length; i++)
             {
-                Pvals.Add(PVs[i].val);
                 if ((Model == 311 || Model == 313) && ((PVs[i].NameP2.IndexOf("G44") == 0) || (PVs[i].NameP2.IndexOf("G251") == 0)))
                 {
                     modem_pulsar.InfoGetBytes = this.InfoGetBytes;
@@ -4996,7 +4995,8 @@ namespace MelteRa
             {
                 return base.NewCurrPars(ModemList.ToArray());
             }
-            return Array.ConvertAll(PVs, p => p.val);
+            foreach (DeviceWork.ParamVal PV in PVs) Pvals.Add(PV.val); // результаты записи, а не исходные значения
+            return Pvals.ToArray();
         }
         #endregion
     }
