@@ -99,7 +99,7 @@ namespace SerialTepl
 			if (client == null)
 				return null;
 
-			string removeAddress = null;
+			string remoteAddress = null;
 
 			try
 			{
@@ -107,7 +107,7 @@ namespace SerialTepl
 				{
 					var sock = client.Client.RemoteEndPoint;
 					if (sock != null)
-						removeAddress = sock.ToString();
+						remoteAddress = sock.ToString();
 				}
 				finally
 				{
@@ -117,7 +117,7 @@ namespace SerialTepl
 			catch { }
 
 			client = null;
-			return removeAddress;
+			return remoteAddress;
 		}
 
 		protected void CloseClient()
@@ -262,7 +262,7 @@ namespace SerialTepl
 							// проверяем, есть ли во входном потоке признаки конца ответа
 							switch (FindE(st.ToString(), inBuffer.ToString()))
 							{
-								case 0: // конец найден
+								case ErrorFindEnd.NoError: // конец найден
 									data_received = true;
 									break;
 								case ErrorFindEnd.CrcError: // найден конец кадра, но контрольная сумма не совпадает

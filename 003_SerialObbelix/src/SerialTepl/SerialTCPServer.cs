@@ -117,13 +117,13 @@ namespace SerialTepl
 		///  Обращение к устройству TCP-клиенту
 		/// </summary>
 		/// <param name="OutBytes">B массив отправляемых данных</param>
-		/// <param name="fff">FFF</param>
+		/// <param name="readParam">Конфиг порта для отсроченной транзакции</param>
 		/// <returns>B массив ответа клиента на сообщение.
 		/// Если за таймаут клиент не ответил, данные массив равен null</returns>
-		public override byte[] SendArray(byte[] OutBytes, object fff)
+		public override byte[] SendArray(byte[] OutBytes, object readParam)
 		{
 			CheckCacheConnection();	// попытка присоединить подключенного клиента
-			return base.SendArray(OutBytes, fff);
+			return base.SendArray(OutBytes, readParam);
 		}
 
 		/// <summary>
@@ -177,9 +177,9 @@ namespace SerialTepl
 				if (!lnr.Connected)
 					return;
 
-				var removeAddress = CloseClient(ref cachedClient);
-				if (removeAddress != null)
-					Log("ClientConnecting", String.Format("Close cached client, port: {0}, address: {1}", tcp_info.nPort, removeAddress));
+				var remoteAddress = CloseClient(ref cachedClient);
+				if (remoteAddress != null)
+					Log("ClientConnecting", String.Format("Close cached client, port: {0}, address: {1}", tcp_info.nPort, remoteAddress));
 
 				try
 				{

@@ -185,8 +185,8 @@ namespace SerialObbelix {
         /// <summary>
         /// Отсроченная транзакция, при которой соединение разрывается после посылки запроса и устанавливается непосредственно перед отсылкой ответа
         /// </summary>
-        public virtual byte[] SendArray(byte[] OutBytes, object fff) {
-            if (SetConfig(fff)) {
+        public virtual byte[] SendArray(byte[] OutBytes, object readParam) {
+            if (SetConfig(readParam)) {
                 return SendArray(OutBytes);
             }
             return null;
@@ -334,7 +334,7 @@ namespace SerialObbelix {
         /// <summary>
         /// Ищет номер COM-порта, описание драйвера которого содержит все заданные строки.
         /// </summary>
-        public static int FindPortByDriverName(params string[] mathches) {
+        public static int FindPortByDriverName(params string[] matches) {
             using (System.Management.ManagementObjectSearcher searcher = new System.Management.ManagementObjectSearcher("SELECT * FROM WIN32_SerialPort")) {
                 System.Management.ManagementObjectCollection ports;
                 try {
@@ -359,7 +359,7 @@ namespace SerialObbelix {
                     }
                     string captionText = caption.ToString().ToLowerInvariant();
                     bool allFound = true;
-                    foreach (string match in mathches) {
+                    foreach (string match in matches) {
                         if (captionText.IndexOf(match.ToLowerInvariant(), System.StringComparison.InvariantCulture) < 0) {
                             allFound = false;
                             break;
@@ -539,7 +539,7 @@ namespace SerialObbelix {
                             } else if (read != 0) {
                                 return null;
                             }
-                            if (FindE(sent.ToString(), received.ToString()) == 0) {
+                            if (FindE(sent.ToString(), received.ToString()) == SerialTepl.ErrorFindEnd.NoError) {
                                 found = true;
                             }
                         } while (Connected && !found
