@@ -22,8 +22,7 @@ namespace SerialObbelix
                 if (ba.Browsable)
                     proper.Add(p);
             }
-            PropertyDescriptorCollection cc = new PropertyDescriptorCollection(proper.ToArray());
-            return cc;
+            return new PropertyDescriptorCollection(proper.ToArray());
         }
 
         public override bool GetPropertiesSupported(ITypeDescriptorContext context)

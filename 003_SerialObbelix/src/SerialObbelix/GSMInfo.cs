@@ -50,19 +50,19 @@ namespace SerialObbelix
         /// <summary>
         /// Конструктор, со всеми параметрами, кроме параметров инициализации
         /// </summary>        
-        /// <param name="portnumbe">Номер COM-порта</param>
+        /// <param name="portNumber">Номер COM-порта</param>
         /// <param name="speed">Скорость</param>
         /// <param name="stopbit">Массив стоп-битов</param>
         /// <param name="parity">Четность</param>
         /// <param name="tel_number">Телефонный номер</param>
-        public GSMInfo(int portnumbe, int speed, string stopbit, bool parity,string tel_number):base(portnumbe, speed, stopbit, parity){
+        public GSMInfo(int portNumber, int speed, string stopbit, bool parity,string tel_number):base(portNumber, speed, stopbit, parity){
          _tel=tel_number;
         }
 
         /// <summary>
         /// Конструктор, со всеми параметрами
         /// </summary>        
-        /// <param name="portnumbe">Номер COM-порта</param>
+        /// <param name="portNumber">Номер COM-порта</param>
         /// <param name="speed">Скорость</param>
         /// <param name="stopbit">Массив стоп-битов</param>
         /// <param name="parity">Четность</param>
@@ -70,7 +70,7 @@ namespace SerialObbelix
         /// <param name="timeoutanswer">Параметр инициализации GSM - таймаут ответа на пакет</param>
         /// <param name="timeoutafter">Параметр инициализации GSM - таймаут между посылаемыми пакетами</param>
         /// <param name="maxrepeat">Параметр инициализации GSM - число попыток отправки пакета</param>
-        public GSMInfo(int portnumbe,int speed,string stopbit,bool parity,string tel_number,int timeoutanswer,int timeoutafter,int maxrepeat,int databit):this(portnumbe,speed,stopbit,parity,tel_number)
+        public GSMInfo(int portNumber,int speed,string stopbit,bool parity,string tel_number,int timeoutanswer,int timeoutafter,int maxrepeat,int databit):this(portNumber,speed,stopbit,parity,tel_number)
         {
             _TimeOutAnswer = timeoutanswer;
             _TimeOutAfter = timeoutafter;

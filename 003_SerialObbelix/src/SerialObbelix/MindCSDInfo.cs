@@ -57,13 +57,13 @@ namespace SerialObbelix
         /// <summary>
         /// Конструктор, со всеми параметрами, кроме параметров инициализации
         /// </summary>        
-        /// <param name="portnumbe">Номер COM-порта</param>
+        /// <param name="portNumber">Номер COM-порта</param>
         /// <param name="speed">Скорость</param>
         /// <param name="stopbit">Массив стоп-битов</param>
         /// <param name="parity">Четность</param>
         /// <param name="tel_number">Телефонный номер</param>
-        public MindCSDInfo(int portnumbe, int speed, string stopbit, bool parity, string tel_number)
-            : base(portnumbe, speed, stopbit, parity)
+        public MindCSDInfo(int portNumber, int speed, string stopbit, bool parity, string tel_number)
+            : base(portNumber, speed, stopbit, parity)
         {
             _tel = tel_number;            
         }
@@ -71,7 +71,7 @@ namespace SerialObbelix
         /// <summary>
         /// Конструктор, со всеми параметрами, кроме CAN
         /// </summary>        
-        /// <param name="portnumbe">Номер COM-порта</param>
+        /// <param name="portNumber">Номер COM-порта</param>
         /// <param name="speed">Скорость</param>
         /// <param name="stopbit">Массив стоп-битов</param>
         /// <param name="parity">Четность</param>
@@ -79,9 +79,9 @@ namespace SerialObbelix
         /// <param name="timeoutanswer">Параметр инициализации GSM - таймаут ответа на пакет</param>
         /// <param name="timeoutafter">Параметр инициализации GSM - таймаут между посылаемыми пакетами</param>
         /// <param name="maxrepeat">Параметр инициализации GSM - число попыток отправки пакета</param>
-        public MindCSDInfo(int portnumbe, int speed, string stopbit, bool parity, string tel_number, 
+        public MindCSDInfo(int portNumber, int speed, string stopbit, bool parity, string tel_number, 
             int timeoutanswer, int timeoutafter, int maxrepeat, int databit)
-            : this(portnumbe, speed, stopbit, parity, tel_number)
+            : this(portNumber, speed, stopbit, parity, tel_number)
         {
             _TimeOutAnswer = timeoutanswer;
             _TimeOutAfter = timeoutafter;
@@ -92,7 +92,7 @@ namespace SerialObbelix
         /// <summary>
         /// Конструктор, со всеми параметрами
         /// </summary>        
-        /// <param name="portnumbe">Номер COM-порта</param>
+        /// <param name="portNumber">Номер COM-порта</param>
         /// <param name="speed">Скорость</param>
         /// <param name="stopbit">Массив стоп-битов</param>
         /// <param name="parity">Четность</param>
@@ -100,10 +100,10 @@ namespace SerialObbelix
         /// <param name="timeoutanswer">Параметр инициализации GSM - таймаут ответа на пакет</param>
         /// <param name="timeoutafter">Параметр инициализации GSM - таймаут между посылаемыми пакетами</param>
         /// <param name="maxrepeat">Параметр инициализации GSM - число попыток отправки пакета</param>
-        public MindCSDInfo(int portnumbe, int speed, string stopbit, bool parity, string tel_number,
+        public MindCSDInfo(int portNumber, int speed, string stopbit, bool parity, string tel_number,
             int timeoutanswer, int timeoutafter, int maxrepeat, int databit,
             byte can, int speed_can, byte stopbit_can, EParity parity_can, byte databit_can, string password)
-            : this(portnumbe, speed, stopbit, parity, tel_number, timeoutanswer, timeoutafter, maxrepeat, databit)
+            : this(portNumber, speed, stopbit, parity, tel_number, timeoutanswer, timeoutafter, maxrepeat, databit)
         {
             _can = can;
             _speedCan = speed_can;

@@ -149,12 +149,12 @@ namespace SerialObbelix
         /// <summary>
         /// Конструктор, со всеми параметрами, кроме битов данных в последовательном пакете (по умполчанию 8)
         /// </summary>        
-        /// <param name="portnumbe">Номер COM-порта</param>
+        /// <param name="portNumber">Номер COM-порта</param>
         /// <param name="speed">Скорость</param>
         /// <param name="stopbit">Массив стоп-битов</param>
         /// <param name="parity">Четность</param>
-        public RS232Info(int portnumbe, int speed, string stopbit, bool parity) {
-            _PortName = portnumbe;
+        public RS232Info(int portNumber, int speed, string stopbit, bool parity) {
+            _PortName = portNumber;
             _Speed = speed;
             _StopBit = stopbit;
             Parity = parity;
@@ -164,13 +164,13 @@ namespace SerialObbelix
         /// <summary>
         /// Конструктор, со всеми параметрами
         /// </summary>        
-        /// <param name="portnumbe">Номер COM-порта</param>
+        /// <param name="portNumber">Номер COM-порта</param>
         /// <param name="speed">Скорость</param>
         /// <param name="stopbit">Массив стоп-битов</param>
         /// <param name="parity">Четность</param>
         /// <param name="databits">Биты данных</param>
-        public RS232Info(int portnumbe, int speed, string stopbit, bool parity, int databits)
-            : this(portnumbe, speed, stopbit, parity)
+        public RS232Info(int portNumber, int speed, string stopbit, bool parity, int databits)
+            : this(portNumber, speed, stopbit, parity)
         {
             _DataBits = databits;
         }
@@ -178,14 +178,14 @@ namespace SerialObbelix
         /// <summary>
         /// Конструктор, со всеми параметрами и 5 вариантами четности
         /// </summary>        
-        /// <param name="portnumbe">Номер COM-порта</param>
+        /// <param name="portNumber">Номер COM-порта</param>
         /// <param name="speed">Скорость</param>
         /// <param name="stopbit">Массив стоп-битов</param>
         /// <param name="parity">Четность</param>
         /// <param name="databits">Биты данных</param>
-        public RS232Info(int portnumbe, int speed, string stopbit, EParity parity, int databits)
+        public RS232Info(int portNumber, int speed, string stopbit, EParity parity, int databits)
         {
-            _PortName = portnumbe;
+            _PortName = portNumber;
             _Speed = speed;
             _StopBit = stopbit;
             _Parity2 = parity;
@@ -196,14 +196,14 @@ namespace SerialObbelix
         /// <summary>
         /// Конструктор, со всеми параметрами в string - используется при считывании данных из xml файла
         /// </summary>        
-        /// <param name="portnumbe">Номер COM-порта</param>
+        /// <param name="portNumber">Номер COM-порта</param>
         /// <param name="speed">Скорость</param>
         /// <param name="stopbit">Массив стоп-битов</param>
         /// <param name="parity">Четность</param>
         /// <param name="databits">Биты данных</param>
-        public RS232Info(int portnumbe,int speed,string stopbit,string parity,int databits)
+        public RS232Info(int portNumber,int speed,string stopbit,string parity,int databits)
         {
-            _PortName = portnumbe;
+            _PortName = portNumber;
             _Speed = speed;
             _StopBit =stopbit ;
 
@@ -412,7 +412,7 @@ namespace SerialObbelix
     /// <summary>
     /// Конвертор свойств TCPInfo: скрывает IPAdr в режиме сервера
     /// </summary>
-    class ConvertorTCPnfo : TypeConverter
+    class ConvertorTCPInfo : TypeConverter
     {
         public override bool GetPropertiesSupported(ITypeDescriptorContext context)
         {
@@ -429,7 +429,6 @@ namespace SerialObbelix
         {
             TCPInfo tivalue = value as TCPInfo;
             PropertyDescriptorCollection coll = TypeDescriptor.GetProperties(value, attributes);
-            PropertyDescriptor descr = coll.Find("IPAdr", true);
             List<PropertyDescriptor> list = new List<PropertyDescriptor>();
             foreach (PropertyDescriptor item in coll)
             {

@@ -30,14 +30,14 @@ namespace SerialObbelix
         /// <summary>
         /// Конструктор, со всеми параметрами
         /// </summary>        
-        /// <param name="portnumbe">Номер COM-порта</param>
+        /// <param name="portNumber">Номер COM-порта</param>
         /// <param name="speed">Скорость</param>
         /// <param name="stopbit">Массив стоп-битов</param>
         /// <param name="parity">Четность</param>
         /// <param name="databits">Биты данных</param>
         /// <param name="modemNumber">Номер модема</param>
-        public RadioModemPulsarInfo(int portnumbe, int speed, string stopbit, bool parity,int databits,string modemNumber)
-            : base(portnumbe, speed, stopbit, parity,databits)
+        public RadioModemPulsarInfo(int portNumber, int speed, string stopbit, bool parity,int databits,string modemNumber)
+            : base(portNumber, speed, stopbit, parity,databits)
         {
             _modemNumber = modemNumber;
         }

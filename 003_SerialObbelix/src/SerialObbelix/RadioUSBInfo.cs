@@ -45,12 +45,12 @@ namespace SerialObbelix
         /// <summary>
         /// Конструктор, со всеми параметрами, кроме битов данных в последовательном пакете (по умполчанию 8)
         /// </summary>        
-        /// <param name="portnumbe">Номер COM-порта</param>
+        /// <param name="portNumber">Номер COM-порта</param>
         /// <param name="speed">Скорость</param>
         /// <param name="stopbit">Массив стоп-битов</param>
         /// <param name="parity">Четность</param>
-        public RadioUSBInfo(int portnumbe, int speed, string stopbit, bool parity) {
-            _PortName = portnumbe;
+        public RadioUSBInfo(int portNumber, int speed, string stopbit, bool parity) {
+            _PortName = portNumber;
             _Speed = speed;
             _StopBit = stopbit;
             _Parity = parity;
@@ -60,13 +60,13 @@ namespace SerialObbelix
         /// <summary>
         /// Конструктор, со всеми параметрами
         /// </summary>        
-        /// <param name="portnumbe">Номер COM-порта</param>
+        /// <param name="portNumber">Номер COM-порта</param>
         /// <param name="speed">Скорость</param>
         /// <param name="stopbit">Массив стоп-битов</param>
         /// <param name="parity">Четность</param>
         /// <param name="databits">Биты данных</param>
-        public RadioUSBInfo(int portnumbe, int speed, string stopbit, bool parity, int databits)
-            : this(portnumbe, speed, stopbit, parity)
+        public RadioUSBInfo(int portNumber, int speed, string stopbit, bool parity, int databits)
+            : this(portNumber, speed, stopbit, parity)
         {
             _DataBits = databits;
         }

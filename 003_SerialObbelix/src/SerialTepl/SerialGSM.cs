@@ -11,9 +11,9 @@ namespace SerialTepl
         private const string ResetModem = "ATZ";
         private const string LineOff = "ATH0";
         private const string CommandON = "+++";
-        private const string ConnectNumbe = "ATD";
+        private const string ConnectNumber = "ATD";
         private const string EchoOFF = "ATE0";
-        private const string AnswerNumbeON = "ATV0";
+        private const string AnswerNumberON = "ATV0";
         private const string ResetNet = "AT+CFUN=1,1";
         private const string OffFlowControl = "AT\\Q0";
         private const string GetNet = "AT+CREG?";
@@ -27,7 +27,7 @@ namespace SerialTepl
         public bool GSMConnect;
         private bool fGSMConnecting;
 
-        private FindEnd FindEndDevaice;
+        private FindEnd FindEndDevice;
         private short resultTryConnect;
         private GSMInfo _gsminfo;
         #endregion
@@ -56,11 +56,11 @@ namespace SerialTepl
             {
                 System.Collections.ArrayList combytAl = new System.Collections.ArrayList(combyte);
                 int ind = combytAl.IndexOf(BEnd);
-                int iii;
+                int nextEnd;
                 if (ind == 0)
                 {
-                    iii = combytAl.IndexOf(BEnd, 1);
-                    if (iii > 0)
+                    nextEnd = combytAl.IndexOf(BEnd, 1);
+                    if (nextEnd > 0)
                     {
                         combytAl.RemoveAt(0);
                         if (combytAl.Count > 0)
@@ -78,14 +78,14 @@ namespace SerialTepl
                 int startind = 0;
                 if (combyte.Length - 2 > ind)
                 {
-                    string abc = Encoding.ASCII.GetString(combyte);
-                    if (abc.IndexOf("AT") >= 0)
+                    string answerText = Encoding.ASCII.GetString(combyte);
+                    if (answerText.IndexOf("AT") >= 0)
                     {
-                        iii = combytAl.IndexOf(BEnd, ind + 2);
-                        if (iii > 0)
+                        nextEnd = combytAl.IndexOf(BEnd, ind + 2);
+                        if (nextEnd > 0)
                         {
                             startind = ind + 1;
-                            ind = iii;
+                            ind = nextEnd;
                         }
                     }
                 }
@@ -163,7 +163,7 @@ namespace SerialTepl
 
 
             History.Info("[COM " + _gsminfo.PortName + "] Подготовка модема к набору номера " + _gsminfo.Tel_Number);
-            Buff = GetByteCommand(AnswerNumbeON);
+            Buff = GetByteCommand(AnswerNumberON);
             SendArray(Buff);
             Thread.Sleep(500);
             Buff = GetByteCommand(EchoOFF);
@@ -171,7 +171,7 @@ namespace SerialTepl
 
             if (AnswerIsOk(resivGSM))
             {
-                string stB = ConnectNumbe + _gsminfo.Tel_Number;
+                string stB = ConnectNumber + _gsminfo.Tel_Number;
                 for (int c = 0; c < 2; c++)
                 {
                     Buff = GetByteCommand(stB);
@@ -193,7 +193,7 @@ namespace SerialTepl
                                 }
                                 catch
                                 {
-                                    Buff = GetByteCommand(AnswerNumbeON);
+                                    Buff = GetByteCommand(AnswerNumberON);
                                     SendArray(Buff);
                                     Thread.Sleep(500);
                                     Buff = GetByteCommand(EchoOFF);
@@ -220,12 +220,12 @@ namespace SerialTepl
                                 }
                                 if ((6 == intOut) && (c < 1))
                                 {
-                                    byte[] stOutdd = Encoding.ASCII.GetBytes("pause12000");
+                                    byte[] pauseMessage = Encoding.ASCII.GetBytes("pause12000");
                                     if (_InfoSendBytes != null)
                                     {
                                         try
                                         {
-                                            _InfoSendBytes(stOutdd);
+                                            _InfoSendBytes(pauseMessage);
                                         }
                                         catch
                                         { };
@@ -239,12 +239,12 @@ namespace SerialTepl
                                 }
                                 if (3 == intOut)
                                 {
-                                    byte[] stOutdd = Encoding.ASCII.GetBytes("pause30000");
+                                    byte[] pauseMessage = Encoding.ASCII.GetBytes("pause30000");
                                     if (_InfoSendBytes != null)
                                     {
                                         try
                                         {
-                                            _InfoSendBytes(stOutdd);
+                                            _InfoSendBytes(pauseMessage);
                                         }
                                         catch
                                         { };
@@ -390,14 +390,14 @@ namespace SerialTepl
                         ind = Bff.IndexOf(BEnd, ind + 1);
                         if (ind > 0)
                         {
-                            return 0;
+                            return ErrorFindEnd.NoError;
                         }
-                        return 1;
+                        return ErrorFindEnd.NoEnd;
                     }
-                    return 0;
+                    return ErrorFindEnd.NoError;
                 }
             }
-            return 1;
+            return ErrorFindEnd.NoEnd;
         }
 
         public void ClosePort()
@@ -423,7 +423,7 @@ namespace SerialTepl
             if (!GSMConnect)
             {
                 fGSMConnecting = true;
-                FindEndDevaice = FindE;
+                FindEndDevice = FindE;
                 MaxRepeatCopy = MaxRepeat;
                 MaxRepeat = 1;
                 AfteTimeCopy = AfteTime;
@@ -437,7 +437,7 @@ namespace SerialTepl
                 {
                     GSMConnect = false;
                 }
-                FindE = FindEndDevaice;
+                FindE = FindEndDevice;
                 MaxRepeat = MaxRepeatCopy;
                 AfteTime = AfteTimeCopy;
                 fGSMConnecting = false;
@@ -448,7 +448,7 @@ namespace SerialTepl
                 byte[] resivGSM = base.SendArray(OutBytes);
                 if (resivGSM == null)
                 {
-                    FindEndDevaice = FindE;
+                    FindEndDevice = FindE;
                     MaxRepeatCopy = MaxRepeat;
                     MaxRepeat = 1;
                     FindE = FindEndGSM;
@@ -456,9 +456,9 @@ namespace SerialTepl
                     AfteTime = 1000;
                     try
                     {
-                        byte[] Bufff = GetByteCommand("AT");
-                        byte[] resivGSMll = base.SendArray(Bufff);
-                        if (resivGSMll != null)
+                        byte[] commandBytes = GetByteCommand("AT");
+                        byte[] modemAnswer = base.SendArray(commandBytes);
+                        if (modemAnswer != null)
                         {
                             GSMConnect = false;
                             Logging.Logger.AddMessage("GSM соединение оборвалось");
@@ -469,7 +469,7 @@ namespace SerialTepl
                     }
                     catch
                     { }
-                    FindE = FindEndDevaice;
+                    FindE = FindEndDevice;
                     MaxRepeat = MaxRepeatCopy;
                     AfteTime = AfteTimeCopy;
                 }
@@ -485,41 +485,41 @@ namespace SerialTepl
             {
                 if (GSMConnect)
                 {
-                    FindEndDevaice = FindE;
-                    int mrp = MaxRepeat;
+                    FindEndDevice = FindE;
+                    int MaxRepeatCopy = MaxRepeat;
                     FindE = FindEndGSM;
                     try
                     {
                         History.Info("[COM " + _gsminfo.PortName + "] Разрываем соединение с номером  " + _gsminfo.Tel_Number);
                         Thread.Sleep(1000);
 
-                        byte[] Bufff = Encoding.ASCII.GetBytes(CommandON);
-                        base.SendArray(Bufff);
-                        Bufff = GetByteCommand(LineOff);
-                        byte[] resivGSMll = base.SendArray(Bufff);
-                        if (resivGSMll != null)
+                        byte[] commandBytes = Encoding.ASCII.GetBytes(CommandON);
+                        base.SendArray(commandBytes);
+                        commandBytes = GetByteCommand(LineOff);
+                        byte[] modemAnswer = base.SendArray(commandBytes);
+                        if (modemAnswer != null)
                         {
-                            if (AnswerIsOk(resivGSMll))
+                            if (AnswerIsOk(modemAnswer))
                             {
                                 Thread.Sleep(3000);
                                 History.Info("[COM " + _gsminfo.PortName + "] Соединение с номером  " + _gsminfo.Tel_Number + " разорвано");
                             }
                             else
                             {
-                                base.SendArray(Bufff);
+                                base.SendArray(commandBytes);
                             }
                         }
                         else
                         {
-                            base.SendArray(Bufff);
+                            base.SendArray(commandBytes);
                         }
                     }
                     catch (Exception e)
                     {
                         Logging.Logger.AddMessage(e);
                     }
-                    FindE = FindEndDevaice;
-                    MaxRepeat = mrp;
+                    FindE = FindEndDevice;
+                    MaxRepeat = MaxRepeatCopy;
                     GSMConnect = false;
                 }
             }

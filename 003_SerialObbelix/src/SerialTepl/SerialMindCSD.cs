@@ -7,7 +7,7 @@ namespace SerialTepl
 {
     public class SerialMindCSD : SerialGSM
     {
-        private FindEnd FindEndDevaice;
+        private FindEnd FindEndDevice;
         private GSMInfo _gsminfo;
         private MindCSDInfo _mindCsdInfo;
         private GSMInfo getGsmInfoFromMindCsdInfo(MindCSDInfo info)
@@ -47,7 +47,7 @@ namespace SerialTepl
                 _mindCsdInfo = (MindCSDInfo)ConInf;
             }
             else { return false; }
-            _gsminfo = getGsmInfoFromMindCsdInfo((MindCSDInfo)ConInf);
+            _gsminfo = getGsmInfoFromMindCsdInfo(_mindCsdInfo);
             bool ok = base.Connect(_gsminfo);
             if (!ok) return false;
             try
@@ -96,7 +96,7 @@ namespace SerialTepl
                 {
                     try
                     {
-                        FindEndDevaice = FindE;
+                        FindEndDevice = FindE;
                         FindE = FindEndMindCSD;
 
                         resivGSMMind = base.SendArray(buff);
@@ -110,7 +110,7 @@ namespace SerialTepl
                     }
                     finally
                     {
-                        FindE = FindEndDevaice;
+                        FindE = FindEndDevice;
                     }
                 }
 
@@ -128,9 +128,9 @@ namespace SerialTepl
 
         private int FindEndMindCSD(string sbIn, string sbOut)
         {
-            if (sbOut.Length <= 1) return 1;
+            if (sbOut.Length <= 1) return ErrorFindEnd.NoEnd;
 
-            return sbOut.StartsWith("OK") ? 0 : 1;
+            return sbOut.StartsWith("OK") ? ErrorFindEnd.NoError : ErrorFindEnd.NoEnd;
         }
 
         public override void Close()
@@ -178,7 +178,7 @@ namespace SerialTepl
                 if ((ConfigInfo != null) && (ConfigInfo.GetType() == typeof(MindCSDInfo)))
                 {
                     _mindCsdInfo = (MindCSDInfo)ConfigInfo;
-                    _gsminfo = getGsmInfoFromMindCsdInfo((MindCSDInfo)ConfigInfo);
+                    _gsminfo = getGsmInfoFromMindCsdInfo(_mindCsdInfo);
                     base.rsInfo = _gsminfo;
                     bool ok = base.SetPort(base.rsInfo.Speed, base.rsInfo.Parity, base.rsInfo.StopBit, base.rsInfo.DataBits);
                     return ok;

@@ -9,7 +9,7 @@ namespace SerialTepl
     {
         private const string LineOff = "ATH0";
         private const string CommandON = "+++";
-        private const string ConnectNumbe = "ATD";
+        private const string ConnectNumber = "ATD";
         private const string OK = "OK";
         private const Byte BEnd = 13;
 
@@ -17,7 +17,7 @@ namespace SerialTepl
         public bool RadioModemPulsarConnect;
         private bool fRadioModemPulsarConnecting;
 
-        private FindEnd FindEndDevaice;
+        private FindEnd FindEndDevice;
         private short resultTryConnect;
         private RadioModemPulsarInfo _RadioModemPulsarinfo;
         #endregion
@@ -48,11 +48,11 @@ namespace SerialTepl
             {
                 System.Collections.ArrayList combytAl = new System.Collections.ArrayList(combyte);
                 int ind = combytAl.IndexOf(BEnd);
-                int iii;
+                int nextEnd;
                 if (ind == 0)
                 {
-                    iii = combytAl.IndexOf(BEnd, 1);
-                    if (iii > 0)
+                    nextEnd = combytAl.IndexOf(BEnd, 1);
+                    if (nextEnd > 0)
                     {
                         combytAl.RemoveAt(0);
                         if (combytAl.Count > 0)
@@ -70,14 +70,14 @@ namespace SerialTepl
                 int startind = 0;
                 if (combyte.Length - 2 > ind)
                 {
-                    string abc = Encoding.ASCII.GetString(combyte);
-                    if (abc.IndexOf("AT", StringComparison.OrdinalIgnoreCase) >= 0)
+                    string answerText = Encoding.ASCII.GetString(combyte);
+                    if (answerText.IndexOf("AT", StringComparison.OrdinalIgnoreCase) >= 0)
                     {
-                        iii = combytAl.IndexOf(BEnd, ind + 2);
-                        if (iii > 0)
+                        nextEnd = combytAl.IndexOf(BEnd, ind + 2);
+                        if (nextEnd > 0)
                         {
                             startind = ind + 1;
-                            ind = iii;
+                            ind = nextEnd;
                         }
                     }
                 }
@@ -129,7 +129,7 @@ namespace SerialTepl
                 }
             }
             RadioModemPulsarConnect = false;
-            string stB = ConnectNumbe + _RadioModemPulsarinfo.ModemNumber;
+            string stB = ConnectNumber + _RadioModemPulsarinfo.ModemNumber;
 
             for (int c = 0; c < 2; c++)
             {
@@ -241,14 +241,14 @@ namespace SerialTepl
                         ind = Bff.IndexOf(BEnd, ind + 1);
                         if (ind > 0)
                         {
-                            return 0;
+                            return ErrorFindEnd.NoError;
                         }
-                        return 1;
+                        return ErrorFindEnd.NoEnd;
                     }
-                    return 0;
+                    return ErrorFindEnd.NoError;
                 }
             }
-            return 1;
+            return ErrorFindEnd.NoEnd;
         }
 
         /// <summary>
@@ -268,7 +268,7 @@ namespace SerialTepl
             if (!RadioModemPulsarConnect)
             {
                 fRadioModemPulsarConnecting = true;
-                FindEndDevaice = FindE;
+                FindEndDevice = FindE;
                 MaxRepeatCopy = MaxRepeat;
                 MaxRepeat = 1;
                 AfteTimeCopy = AfteTime;
@@ -282,7 +282,7 @@ namespace SerialTepl
                 {
                     RadioModemPulsarConnect = false;
                 }
-                FindE = FindEndDevaice;
+                FindE = FindEndDevice;
                 MaxRepeat = MaxRepeatCopy;
                 AfteTime = AfteTimeCopy;
                 fRadioModemPulsarConnecting = false;
@@ -293,7 +293,7 @@ namespace SerialTepl
                 byte[] resivModem = base.SendArray(OutBytes);
                 if (resivModem == null)
                 {
-                    FindEndDevaice = FindE;
+                    FindEndDevice = FindE;
                     MaxRepeatCopy = MaxRepeat;
                     MaxRepeat = 1;
                     FindE = FindEndRadioModemPulsar;
@@ -301,9 +301,9 @@ namespace SerialTepl
                     AfteTime = 1000;
                     try
                     {
-                        byte[] Bufff = GetByteCommand("AT");
-                        byte[] resivRadioModemPulsarll = base.SendArray(Bufff);
-                        if (resivRadioModemPulsarll != null)
+                        byte[] commandBytes = GetByteCommand("AT");
+                        byte[] modemAnswer = base.SendArray(commandBytes);
+                        if (modemAnswer != null)
                         {
                             RadioModemPulsarConnect = false;
                             Logging.Logger.AddMessage("RadioModemPulsar соединение оборвалось");
@@ -314,7 +314,7 @@ namespace SerialTepl
                     }
                     catch
                     { }
-                    FindE = FindEndDevaice;
+                    FindE = FindEndDevice;
                     MaxRepeat = MaxRepeatCopy;
                     AfteTime = AfteTimeCopy;
                 }
@@ -330,39 +330,39 @@ namespace SerialTepl
             {
                 if (RadioModemPulsarConnect)
                 {
-                    FindEndDevaice = FindE;
-                    int mrp = MaxRepeat;
+                    FindEndDevice = FindE;
+                    int MaxRepeatCopy = MaxRepeat;
                     FindE = FindEndRadioModemPulsar;
                     try
                     {
                         Thread.Sleep(1000);
 
-                        byte[] Bufff = Encoding.ASCII.GetBytes(CommandON);
-                        base.SendArray(Bufff);
-                        Bufff = GetByteCommand(LineOff);
-                        byte[] resivRadioModemPulsarll = base.SendArray(Bufff);
-                        if (resivRadioModemPulsarll != null)
+                        byte[] commandBytes = Encoding.ASCII.GetBytes(CommandON);
+                        base.SendArray(commandBytes);
+                        commandBytes = GetByteCommand(LineOff);
+                        byte[] modemAnswer = base.SendArray(commandBytes);
+                        if (modemAnswer != null)
                         {
-                            if (AnswerIsOk(resivRadioModemPulsarll))
+                            if (AnswerIsOk(modemAnswer))
                             {
                                 Thread.Sleep(3000);
                             }
                             else
                             {
-                                base.SendArray(Bufff);
+                                base.SendArray(commandBytes);
                             }
                         }
                         else
                         {
-                            base.SendArray(Bufff);
+                            base.SendArray(commandBytes);
                         }
                     }
                     catch (Exception e)
                     {
                         Logging.Logger.AddMessage(e);
                     }
-                    FindE = FindEndDevaice;
-                    MaxRepeat = mrp;
+                    FindE = FindEndDevice;
+                    MaxRepeat = MaxRepeatCopy;
                     RadioModemPulsarConnect = false;
                 }
             }

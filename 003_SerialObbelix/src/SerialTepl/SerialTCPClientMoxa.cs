@@ -88,9 +88,9 @@ namespace SerialTepl
                 History = this.History
             };
 
-            if (tcpClient.Connect(((TCPInfoMoxa)ConInf).GetTCPInfoCommand))
+            if (tcpClient.Connect(moxaInfo.GetTCPInfoCommand))
             {
-                if (!base.Connect(((TCPInfoMoxa)ConInf).GetTCPInfoClient))
+                if (!base.Connect(moxaInfo.GetTCPInfoClient))
                 {
                     tcpClient.Close();
                     return false;
@@ -100,7 +100,7 @@ namespace SerialTepl
                 byte[] sendBuffer = new byte[10 + Environment.MachineName.Length];
                 sendBuffer[0] = 44;
                 sendBuffer[1] = (byte)(sendBuffer.Length - 2);
-                sendBuffer[2] = MoxaBaude.GetBaude(((TCPInfoMoxa)ConInf).Speed);
+                sendBuffer[2] = MoxaBaude.GetBaude(moxaInfo.Speed);
                 sendBuffer[3] = 3;
                 sendBuffer[4] = 0;
                 sendBuffer[5] = 0;
@@ -156,7 +156,7 @@ namespace SerialTepl
                         case 44:
                             if (send.Length == 9)
                             {
-                                return 0;
+                                return ErrorFindEnd.NoError;
                             }
                             break;
                         case 16:
@@ -166,17 +166,17 @@ namespace SerialTepl
                             {
                                 if (send[1] == 'O' && send[2] == 'K')
                                 {
-                                    return 0;
+                                    return ErrorFindEnd.NoError;
                                 }
                             }
                             break;
                     }
                 }
-                return 1;
+                return ErrorFindEnd.NoEnd;
             }
             catch
             {
-                return 1;
+                return ErrorFindEnd.NoEnd;
             }
         }
 

@@ -57,8 +57,7 @@ namespace SerialTepl
             #region Проверки
             if (mindInfo == null)
                 return false;
-            MindInfo conf = mindInfo;
-            TCPInfo info_tcp = new TCPInfo(conf.IPEnd, false);
+            TCPInfo info_tcp = new TCPInfo(mindInfo.IPEnd, false);
 
             if (!base.Connect(info_tcp))
                 return false;
@@ -68,33 +67,33 @@ namespace SerialTepl
             // Открываем соединение с Mind-ом
             try
             {
-                int x = 0;
+                int speedIndex = 0;
 
                 switch (mindInfo.Speed)
                 {
-                    case 300: x = 1;
+                    case 300: speedIndex = 1;
                         break;
-                    case 600: x = 2;
+                    case 600: speedIndex = 2;
                         break;
-                    case 1200: x = 3;
+                    case 1200: speedIndex = 3;
                         break;
-                    case 2400: x = 4;
+                    case 2400: speedIndex = 4;
                         break;
-                    case 4800: x = 5;
+                    case 4800: speedIndex = 5;
                         break;
-                    case 9600: x = 6;
+                    case 9600: speedIndex = 6;
                         break;
-                    case 19200: x = 7;
+                    case 19200: speedIndex = 7;
                         break;
-                    case 38400: x = 8;
+                    case 38400: speedIndex = 8;
                         break;
-                    case 57600: x = 9;
+                    case 57600: speedIndex = 9;
                         break;
-                    case 115200: x = 10;
+                    case 115200: speedIndex = 10;
                         break;
                 }
 
-                string buf = string.Format("{0},TRANZIT_ON={1};{2};{3};{4};{5};{6}", "00000000", 0, mindInfo.CAN, x, mindInfo.Databit, mindInfo.Flowcontrol, mindInfo.Stopbit - 1);
+                string buf = string.Format("{0},TRANZIT_ON={1};{2};{3};{4};{5};{6}", "00000000", 0, mindInfo.CAN, speedIndex, mindInfo.Databit, mindInfo.Flowcontrol, mindInfo.Stopbit - 1);
                 ushort crc = crc16(Encoding.ASCII.GetBytes(buf));
                 buf = string.Format("{0}{1}\n\n", buf, crc.ToString("X"));
                 var hookingBuffer = Encoding.ASCII.GetBytes(buf);

@@ -12,7 +12,7 @@ namespace SerialTepl
             _FindE += new FindEnd(FindEndResponse);
         }
 
-        string PrepeaFileName(byte[] bs)
+        string PrepareFileName(byte[] bs)
         {
             string ret = "=";
             
@@ -27,7 +27,7 @@ namespace SerialTepl
         string sw = "";
         int FindEndResponse(string sbOut, string sbIn)
         {
-            if (sbIn.Length < 5) return 1;
+            if (sbIn.Length < 5) return ErrorFindEnd.NoEnd;
             string send = this.sw;
             string resp = sbIn.Substring(4);
             return FindEndDevice(send, resp);
@@ -49,7 +49,7 @@ namespace SerialTepl
             for(int i = 0; i< OutBytes.Length; i++)
                 sw += Convert.ToChar(OutBytes[i]);
                
-            String t_remoteFile = PrepeaFileName(OutBytes);
+            String t_remoteFile = PrepareFileName(OutBytes);
             Byte[] p_outpacket = TFTPUtils.CreateRequestPacket(Opcodes.Read, t_remoteFile, Modes.Octet);
             byte[] ans = base.SendArray(p_outpacket);            
             if(ans != null)

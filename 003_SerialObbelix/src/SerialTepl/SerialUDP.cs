@@ -92,12 +92,12 @@ namespace SerialTepl
 		/// Посылка запроса к устройству-серверу и прием ответа (синхронный метод!)
 		/// </summary>
 		/// <param name="OutBytes">OutBytes — массив посылаемых устройству данных</param>
-		/// <returns>Arr1 — ответ устройства на команду. При ошибке метод возвращает null</returns>
+		/// <returns>answer — ответ устройства на команду. При ошибке метод возвращает null</returns>
 		public override byte[] SendArray(byte[] OutBytes)
 		{
-			byte[] Arr1 = new byte[0];   // Ответное сообщение        
-			int k = 0;          //количество попыток подключения
-			bool f = false;  //Флаг - есть ответ или нет
+			byte[] answer = new byte[0];   // Ответное сообщение        
+			int attempts = 0;          //количество попыток подключения
+			bool answerFound = false;  //Флаг - есть ответ или нет
 
 			if (fConnect)
 			{
@@ -137,7 +137,7 @@ namespace SerialTepl
 						}
 
 
-						k++;   // Еще не сразу достучались !
+						attempts++;   // Еще не сразу достучались !
 
 
 						if (!condition)
@@ -152,34 +152,31 @@ namespace SerialTepl
 								var bytesList = new System.Collections.Generic.List<byte>();
 								do
 								{
-									Arr1 = udp.Receive(ref ipFrom);
-									bytesList.AddRange(Arr1);
+									answer = udp.Receive(ref ipFrom);
+									bytesList.AddRange(answer);
 
-									StringBuilder sb1_suf = new StringBuilder();
-									byte[] sss4_suf = bytesList.ToArray();
-									foreach (byte b in sss4_suf)
-										sb1_suf.Append(Convert.ToChar(b));
-									if (Arr1 != null && Arr1.Length > 0) ChangePinState(Pin.RXD, SerialTepl.PinState.Blink);
-									f = (0 == _FindE(recBufStr, sb1_suf.ToString()));
-								} while (!f && new TimeSpan(DateTime.Now.Ticks - start.Ticks).TotalMilliseconds < AfteTime);
+									StringBuilder received = new StringBuilder();
+									foreach (byte b in bytesList)
+										received.Append(Convert.ToChar(b));
+									if (answer != null && answer.Length > 0) ChangePinState(Pin.RXD, SerialTepl.PinState.Blink);
+									answerFound = (ErrorFindEnd.NoError == _FindE(recBufStr, received.ToString()));
+								} while (!answerFound && new TimeSpan(DateTime.Now.Ticks - start.Ticks).TotalMilliseconds < AfteTime);
 
-								Arr1 = bytesList.ToArray();
+								answer = bytesList.ToArray();
 							}
 							catch (Exception)
 							{
-								Arr1 = new byte[0];
+								answer = new byte[0];
 							}
 
 
 							string sTail = "";
-							byte[] sCycleBuff = Arr1;
-
-							foreach (byte simol in sCycleBuff)
+							foreach (byte b in answer)
 							{
-								sTail = sTail + Convert.ToChar(simol);
+								sTail = sTail + Convert.ToChar(b);
 							}
 
-							f = (0 == _FindE(recBufStr, sTail));
+							answerFound = (ErrorFindEnd.NoError == _FindE(recBufStr, sTail));
 
 							sFinalBuffOut = sTail;
 
@@ -197,12 +194,12 @@ namespace SerialTepl
 							}
 						}
 					}
-					while (k < MaxRepeat && !f); // Трйим N раз !
+					while (attempts < MaxRepeat && !answerFound); // Трйим N раз !
 
 
-					if (f)
+					if (answerFound)
 					{
-						return Arr1;
+						return answer;
 					}
 					if (condition)
 					{

@@ -5,7 +5,7 @@ using SerialObbelix;
 namespace SerialTepl
 {
     [Serializable]
-    [TypeConverter(typeof(ConvertorTCPnfo))]
+    [TypeConverter(typeof(ConvertorTCPInfo))]
     public class TCPInfo
     {
         public TCPInfo()
@@ -13,19 +13,19 @@ namespace SerialTepl
             _ipend = new System.Net.IPEndPoint(System.Net.IPAddress.Parse("127.0.0.1"), 1100);
             _ServerMode = true;
         }
-        public TCPInfo(System.Net.IPEndPoint ipend, bool servermod)
+        public TCPInfo(System.Net.IPEndPoint ipend, bool serverMode)
         {
             _ipend = ipend;
-            _ServerMode = servermod;
+            _ServerMode = serverMode;
         }
         public TCPInfo(string ipadr, int nport)
             : this(ipadr, nport, false)
         {
         }
-        public TCPInfo(string ipadr, int nport, bool servermod)
+        public TCPInfo(string ipadr, int nport, bool serverMode)
         {
             _ipend = new System.Net.IPEndPoint(System.Net.IPAddress.Parse(ipadr), nport);
-            _ServerMode = servermod;
+            _ServerMode = serverMode;
         }
 
         private System.Net.IPEndPoint _ipend;

@@ -223,7 +223,7 @@ namespace SerialObbelix.ConfigConnect
         /// <returns>Ноль.</returns>
         private int FEndgsm(string sbIn, string sbOut)
         {
-            return 0;
+            return ErrorFindEnd.NoError;
         }
 
         /// <summary>
@@ -280,7 +280,7 @@ namespace SerialObbelix.ConfigConnect
                             List<Thread> active_threads = new List<Thread>();
                             var serial = ConnectSerial as ProxySerialTCP;
                             serial.SetConfig(new TCPInfo());
-                            bool suspendig = false;
+                            bool suspending = false;
                             try
                             {
                                 listen.Start();
@@ -297,7 +297,7 @@ namespace SerialObbelix.ConfigConnect
                                     active_threads.Add(Thread.CurrentThread);
                                 try
                                 {
-                                    while (!suspendig)
+                                    while (!suspending)
                                     {
                                         TcpClient cli = listen.AcceptTcpClient();
                                         NetworkStream cli_stream = cli.GetStream();
@@ -330,7 +330,7 @@ namespace SerialObbelix.ConfigConnect
                                                     return;
                                                 }
                                                 else
-                                                    while (!suspendig)
+                                                    while (!suspending)
                                                     {
                                                         Thread.Sleep(500);
                                                     }
@@ -350,7 +350,7 @@ namespace SerialObbelix.ConfigConnect
                                                 if (cli_stream != null) try { cli_stream.Close(); }
                                                     catch { }
                                                 Log("Завершено соединение с адреса " + rem_addr);
-                                                if (!suspendig)
+                                                if (!suspending)
                                                     lock (active_threads)
                                                         active_threads.Remove(Thread.CurrentThread);
                                             }
@@ -363,13 +363,13 @@ namespace SerialObbelix.ConfigConnect
                                 }
                                 catch (SocketException ese)
                                 {
-                                    if (!suspendig)
+                                    if (!suspending)
                                         Log("Не удалось прослушать новое соединение! " + ese.Message);
                                 }
                                 finally
                                 {
                                     // Закрывается сервер.
-                                    if (!suspendig)
+                                    if (!suspending)
                                         lock (active_threads) active_threads.Remove(Thread.CurrentThread);
                                 }
                             }); // Конец объявлениия прослушивающего потока.
@@ -384,9 +384,9 @@ namespace SerialObbelix.ConfigConnect
                                 {
                                     lock (active_threads)
                                     {
-                                        if (IsCancelConnected || serial.InnerClient != null) suspendig = true;
+                                        if (IsCancelConnected || serial.InnerClient != null) suspending = true;
                                     }
-                                    if (suspendig)
+                                    if (suspending)
                                     {
                                         listen.Stop();
                                         lock (active_threads)
@@ -444,12 +444,12 @@ namespace SerialObbelix.ConfigConnect
         {
             TypeConverter converter = TypeDescriptor.GetConverter(this);
             PropertyDescriptorCollection propert = converter.GetProperties(null, this, null);
-            string redop = "";
+            string text = "";
             foreach (PropertyDescriptor item in propert)
             {
-                redop += item.DisplayName + " = " + item.GetValue(this) + "; ";
+                text += item.DisplayName + " = " + item.GetValue(this) + "; ";
             }
-            return redop;
+            return text;
         }
     }
 }

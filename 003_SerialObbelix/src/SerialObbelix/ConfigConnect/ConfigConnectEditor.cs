@@ -26,10 +26,10 @@ namespace SerialObbelix.ConfigConnect
             public override void SetValue(object component, object value)
             {
                 pd.SetValue(OwnerComponent, value);
-                if (eventhendls != null)
+                if (eventHandlers != null)
                     try
                     {
-                        eventhendls(component, new EventArgs() );
+                        eventHandlers(component, new EventArgs() );
                     }
                     catch { }
             }
@@ -41,8 +41,7 @@ namespace SerialObbelix.ConfigConnect
             /// <returns>Значение свойства компонента подключения.</returns>
             public override object GetValue(object component)
             {
-                var val = pd.GetValue(OwnerComponent);
-                return val;
+                return pd.GetValue(OwnerComponent);
             }
             /// <summary>
             /// Устанавливает конвертор типа для данного свойства <see cref="TypeConverter"/>.
@@ -98,7 +97,7 @@ namespace SerialObbelix.ConfigConnect
             {
                 get
                 {
-                    return discription;
+                    return description;
                 }
             }
 
@@ -107,9 +106,9 @@ namespace SerialObbelix.ConfigConnect
             private TypeConverter typeconvert;
             private string category;
             private string displayname;
-            private string discription;
+            private string description;
             private bool _readonly;
-            private EventHandler eventhendls;
+            private EventHandler eventHandlers;
 
             public PropertyConfig(PropertyDescriptor pd_, object own_component) :
                 this(pd_.ComponentType, pd_.Name, pd_.PropertyType)
@@ -120,7 +119,7 @@ namespace SerialObbelix.ConfigConnect
                 OwnerComponent = own_component;
                 category = pd.Category;
                 displayname = pd.DisplayName;
-                discription = pd.Description;
+                description = pd.Description;
                 _readonly = pd.IsReadOnly;               
             }
 
@@ -136,7 +135,7 @@ namespace SerialObbelix.ConfigConnect
             /// <param name="handler">Обработчик изменения значения.</param>
             public override void AddValueChanged(Object component, EventHandler handler)
             {
-                eventhendls += handler;
+                eventHandlers += handler;
             }
         }
         public delegate void FilterPropertiesHandler(object sender,List<PropertyDescriptor> collection);

@@ -86,7 +86,6 @@ namespace SerialObbelix.ConfigConnect
                     dispName[i] = attr.Description;
                 else
                     dispName[i] = Enum.GetName(enType, values_[i]);
-                values_[i] = values_[i];
             }
             CreateHashTable(dispName, values_.ToArray(typeof(object)) as object[]);
         }
