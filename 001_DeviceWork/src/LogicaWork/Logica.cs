@@ -113,24 +113,24 @@ namespace LogicaWork
                         indexOfData = i + 1;
                     if (sbOut[i - 1] == Symbols.DLE && sbOut[i] == Symbols.ETX && i + 2 < sbOut.Length)
                     {
-                        if (indexOfData < 0) return 0;
+                        if (indexOfData < 0) return SerialTepl.ErrorFindEnd.NoError;
                         byte[] header = new byte[i - indexOfData + 1];
                         for (int j = 0; j < header.Length; j++)
                             header[j] = (byte)sbOut[indexOfData + j];
                         byte[] crc = CRC(header, 0);
                         if (crc[0] == sbOut[i + 1] && crc[1] == sbOut[i + 2])
-                            return 0;
+                            return SerialTepl.ErrorFindEnd.NoError;
                         else
-                            return 2;
+                            return SerialTepl.ErrorFindEnd.CrcError;
 
                     }
                 }
             }
             catch
             {
-                return 2;
+                return SerialTepl.ErrorFindEnd.CrcError;
             }
-            return 1;
+            return SerialTepl.ErrorFindEnd.NoEnd;
         }
         #endregion
         #region ParseParameterValue

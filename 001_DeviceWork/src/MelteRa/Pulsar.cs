@@ -1803,17 +1803,17 @@ public class Pulsar:DeviceBase
                                 //сравниваем CRC
                                 if(crc[0]==Convert.ToByte(sbOut[sbOut.Length-2]) && crc[1]==Convert.ToByte(sbOut[sbOut.Length-1]))
                                 {
-                                    retVal=0;
+                                    retVal=ErrorFindEnd.NoError;
                                 }
                                 else
                                 {
-                                    retVal=2;
+                                    retVal=ErrorFindEnd.CrcError;
                                 }
 
                             }
                             else
                             {
-                                retVal=1;
+                                retVal=ErrorFindEnd.NoEnd;
                             }
                             break;
 
@@ -1823,11 +1823,11 @@ public class Pulsar:DeviceBase
                         {
                                 if (sbIn==sbOut)
                                     {
-                                        retVal=0;
+                                        retVal=ErrorFindEnd.NoError;
                                     }
                                     else
                                     {
-                                        retVal=1;
+                                        retVal=ErrorFindEnd.NoEnd;
                                     }
                             break;
 
@@ -1851,17 +1851,17 @@ public class Pulsar:DeviceBase
                                     //сравниваем CRC
                                     if(crc[0]==Convert.ToByte(sbOut[sbOut.Length-2]) && crc[1]==Convert.ToByte(sbOut[sbOut.Length-1]))
                                     {
-                                        retVal=0;
+                                        retVal=ErrorFindEnd.NoError;
                                     }
                                     else
                                     {
-                                        retVal=2;
+                                        retVal=ErrorFindEnd.CrcError;
                                     }
 
                                 }
                                 else
                                 {
-                                retVal=1;
+                                retVal=ErrorFindEnd.NoEnd;
                                 }
 
                             break;
@@ -1886,17 +1886,17 @@ public class Pulsar:DeviceBase
                                     //сравниваем CRC
                                     if(crc[0]==Convert.ToByte(sbOut[sbOut.Length-2]) && crc[1]==Convert.ToByte(sbOut[sbOut.Length-1]))
                                     {
-                                        retVal=0;
+                                        retVal=ErrorFindEnd.NoError;
                                     }
                                     else
                                     {
-                                        retVal=2;
+                                        retVal=ErrorFindEnd.CrcError;
                                     }
 
                                 }
                                 else
                                 {
-                                retVal=1;
+                                retVal=ErrorFindEnd.NoEnd;
                                 }
 
                             break;
@@ -1928,17 +1928,17 @@ public class Pulsar:DeviceBase
                                     //сравниваем CRC
                                     if(crc[0]==Convert.ToByte(sbOut[sbOut.Length-2]) && crc[1]==Convert.ToByte(sbOut[sbOut.Length-1]))
                                     {
-                                        retVal=0;
+                                        retVal=ErrorFindEnd.NoError;
                                     }
                                     else
                                     {
-                                        retVal=2;
+                                        retVal=ErrorFindEnd.CrcError;
                                     }
 
                                 }
                                 else
                                 {
-                                retVal=1;
+                                retVal=ErrorFindEnd.NoEnd;
                                 }
 
                             break;
@@ -1964,17 +1964,17 @@ public class Pulsar:DeviceBase
                                     //сравниваем CRC
                                     if(crc[0]==Convert.ToByte(sbOut[sbOut.Length-2]) && crc[1]==Convert.ToByte(sbOut[sbOut.Length-1]))
                                     {
-                                        retVal=0;
+                                        retVal=ErrorFindEnd.NoError;
                                     }
                                     else
                                     {
-                                        retVal=2;
+                                        retVal=ErrorFindEnd.CrcError;
                                     }
 
                                 }
                                 else
                                 {
-                                retVal=1;
+                                retVal=ErrorFindEnd.NoEnd;
                                 }
 
                             break;
@@ -1996,17 +1996,17 @@ public class Pulsar:DeviceBase
                                     //сравниваем CRC
                                     if(crc[0]==Convert.ToByte(sbOut[sbOut.Length-2]) && crc[1]==Convert.ToByte(sbOut[sbOut.Length-1]))
                                     {
-                                        retVal=0;
+                                        retVal=ErrorFindEnd.NoError;
                                     }
                                     else
                                     {
-                                        retVal=2;
+                                        retVal=ErrorFindEnd.CrcError;
                                     }
 
                                 }
                                 else
                                 {
-                                retVal=1;
+                                retVal=ErrorFindEnd.NoEnd;
                                 }
                             break;
 
@@ -2017,7 +2017,7 @@ public class Pulsar:DeviceBase
                 }
                     else
                     {
-                        retVal=1;
+                        retVal=ErrorFindEnd.NoEnd;
                     }
 
         return retVal;

@@ -3142,13 +3142,13 @@ namespace MelteRa
         {
             if (sbOut.Length < 10)
             {
-                return 1;
+                return ErrorFindEnd.NoEnd;
             }
 
             byte isu = Convert.ToByte(sbOut[5]);
             if (sbOut.Length < isu)
             {
-                return 1;
+                return ErrorFindEnd.NoEnd;
             }
 
             try
@@ -3172,17 +3172,17 @@ namespace MelteRa
                     && CRCC[1] == (byte)(arr2[1])
                     && sbIn.Substring(sbIn.Length - 4, 2) == sbOut.Substring(isu - 4, 2))
                 {
-                    return 0;
+                    return ErrorFindEnd.NoError;
                 }
                 else
                 {
-                    return 2;
+                    return ErrorFindEnd.CrcError;
                 }
             }
             catch (Exception)
             {
                 Logger.Debug("Прилетел мусор = " + sbOut);
-                return 2;
+                return ErrorFindEnd.CrcError;
             }
         }
 

@@ -30,16 +30,16 @@ namespace Mercury230
                         CrcCalculator cc = new CrcCalculator();
                         ushort crc = cc.CalculateCrc(d, 0, len-2);
                         if (d[len-2] == (crc >> 8) && d[len-1] == (crc & 0xff))
-                            return 0;
-                        else return 2;
+                            return ErrorFindEnd.NoError;
+                        else return ErrorFindEnd.CrcError;
                     }
                 }
             }
             catch
             {
-                return 2;
+                return ErrorFindEnd.CrcError;
             }
-            return 1;
+            return ErrorFindEnd.NoEnd;
         }
 
         public override ParametrValue NewCurrPar(string NameP1, string NameP2, string NameP3, string NameP4,

@@ -920,7 +920,7 @@ namespace MerkurryWork
                 
                 if (sbOut.Length < (WriteArr.Length + cmmerk.LenRead(WriteArr[4])))
                 {
-                    Ret = 1;
+                    Ret = SerialTepl.ErrorFindEnd.NoEnd;
                     return Ret;
                 }
                 else
@@ -955,13 +955,13 @@ namespace MerkurryWork
                         byte b2 = Convert.ToByte(sbOut[sbOut.Length - 1]);
 
                         if (CRC1[0] == b1 && CRC1[1] == b2)
-                            Ret = 0;
+                            Ret = SerialTepl.ErrorFindEnd.NoError;
                         else
-                            Ret = 2;
+                            Ret = SerialTepl.ErrorFindEnd.CrcError;
                 }
                 else
                 {
-                    Ret = 1;
+                    Ret = SerialTepl.ErrorFindEnd.NoEnd;
                 }
 
             return Ret;

@@ -46,21 +46,21 @@ namespace Multical
 
                         // сравнение контрольной суммы
                         if (crc >> 8 == data[data.Length - 2] && (crc & 0xFF) == data[data.Length - 1])
-                            return 0;
+                            return SerialTepl.ErrorFindEnd.NoError;
                         else
-                            return 2;
+                            return SerialTepl.ErrorFindEnd.CrcError;
 
                     }
                     else
-                        return 1;
+                        return SerialTepl.ErrorFindEnd.NoEnd;
                 }
             }
             catch
             {
-                return 2;
+                return SerialTepl.ErrorFindEnd.CrcError;
             }
 
-            return 1;
+            return SerialTepl.ErrorFindEnd.NoEnd;
         }
 
         public override DeviceWork.ParametrValue GetCurrPar(string NameP1, string NameP2, string NameP3, string NameP4, string NameP5)

@@ -385,8 +385,8 @@ namespace Multical66
             {
                 if ((System.DateTime.Now.Ticks - ticks) / TimeSpan.TicksPerMillisecond > 5000)
                 {
-                    if (sbOut.Length < 1) return 2;
-                    if (0x0D == (byte)sbOut[sbOut.Length - 1]) return 0;
+                    if (sbOut.Length < 1) return ErrorFindEnd.CrcError;
+                    if (0x0D == (byte)sbOut[sbOut.Length - 1]) return ErrorFindEnd.NoError;
                 }
             }
             else
@@ -397,7 +397,7 @@ namespace Multical66
                 if (sbOut[lenSbOut] < '0' || sbOut[lenSbOut] > '9') // не является цифрой
                     if (sbOut[lenSbOut] != '.' && sbOut[lenSbOut] != ',' && sbOut[lenSbOut] != (byte)' ') // не является точкой, запятой или пробелом
                         if ((byte)sbOut[lenSbOut] != 0x0D) // не является концом пакета
-                            return 0;
+                            return ErrorFindEnd.NoError;
             }
 
             if (null != cache)
@@ -410,7 +410,7 @@ namespace Multical66
                 } while (res > 0);
 
                 // если необходимости читать далее нет 
-                if (-1 == res) return 2; // то E2 с прочитанным массивом данных
+                if (-1 == res) return ErrorFindEnd.CrcError; // то E2 с прочитанным массивом данных
             }
 
             lenSbOut = sbOut.Length;
@@ -435,7 +435,7 @@ namespace Multical66
                     }
             }
 
-            return 1;
+            return ErrorFindEnd.NoEnd;
         }
         /// <summary>
         /// Получить мнгновенное значение параметра

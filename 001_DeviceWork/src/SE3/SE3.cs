@@ -436,10 +436,10 @@ namespace SE3
 				byte[] crc = CRC(arr);
 				if (crc[0] == Convert.ToByte(sbOut[sbOut.Length-2]) &&
 					crc[1] == Convert.ToByte(sbOut[sbOut.Length-1])
-					) return 0; 
-				else return 1;
+					) return SerialTepl.ErrorFindEnd.NoError; 
+				else return SerialTepl.ErrorFindEnd.NoEnd;
 			}
-			else return 1;
+			else return SerialTepl.ErrorFindEnd.NoEnd;
 		}
 
 		/// <summary>

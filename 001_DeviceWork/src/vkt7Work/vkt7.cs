@@ -552,7 +552,7 @@ namespace vkt7Work
         public override int FindE(string sbIn, string sbOut)
         {
             if (sbOut.Length < 5)
-                return 1;
+                return SerialTepl.ErrorFindEnd.NoEnd;
             int length; // длина ответа
             byte[] response;
             switch (sbOut[1])
@@ -560,7 +560,7 @@ namespace vkt7Work
                 case (char)0x03:
                     length = 5 + Convert.ToInt32(sbOut[2]);
                     if (sbOut.Length < length)
-                        return 1;
+                        return SerialTepl.ErrorFindEnd.NoEnd;
                     response = new byte[length];
                     for (int i = 0; i < length; i++)
                     {
@@ -569,12 +569,12 @@ namespace vkt7Work
                     // проверка crc
                     ushort crc = crc16(response, length);
                     if (crc != 0)
-                        return 2;
-                    return 0;
+                        return SerialTepl.ErrorFindEnd.CrcError;
+                    return SerialTepl.ErrorFindEnd.NoError;
                 case (char)0x83:
                 case (char)0x90:
                     if (sbOut.Length < 5)
-                        return 1;
+                        return SerialTepl.ErrorFindEnd.NoEnd;
                     response = new byte[5];
                     for (int i = 0; i < 5; i++)
                     {
@@ -583,11 +583,11 @@ namespace vkt7Work
                     // проверка crc
                     ushort crc_exp = crc16(response, 5);
                     if (crc_exp != 0)
-                        return 2;
-                    return 0;
+                        return SerialTepl.ErrorFindEnd.CrcError;
+                    return SerialTepl.ErrorFindEnd.NoError;
                 case (char)0x10:
                     if (sbOut.Length < 8)
-                        return 1;
+                        return SerialTepl.ErrorFindEnd.NoEnd;
                     response = new byte[8];
                     for (int i = 0; i < 8; i++)
                     {
@@ -596,10 +596,10 @@ namespace vkt7Work
                     // проверка crc
                     ushort crc_wr = crc16(response, 8);
                     if (crc_wr != 0)
-                        return 2;
-                    return 0;
+                        return SerialTepl.ErrorFindEnd.CrcError;
+                    return SerialTepl.ErrorFindEnd.NoError;
             }
-            return 0;
+            return SerialTepl.ErrorFindEnd.NoError;
         }
 
         public override ParametrValue GetCurrPar(string NameP1, string NameP2, string NameP3, string NameP4, string NameP5)
