@@ -78,7 +78,7 @@ namespace Tests
         static wmbus_Pull_meter Pull(Receiver receiver)
         {
             var pull = new wmbus_Pull_meter { wmdevice = receiver };
-            foreach (string r in receiver.Lists.Keys) pull.pull[new ReceiverDeviceInfo { Address = r }] = new List<RemoutDeviceInfo>();
+            foreach (string r in receiver.Lists.Keys) pull.pull[new ReceiverDeviceInfo { Address = r }] = new List<RemoteDeviceInfo>();
             return pull;
         }
 
@@ -91,9 +91,9 @@ namespace Tests
             var pull = Pull(receiver);
             pull.RefreshPull();
 
-            Assert.Equal("R2", pull.AdrRemout_RemDevice["101"].ParentDeviceAdress);
-            Assert.Equal("R1", pull.AdrRemout_RemDevice["102"].ParentDeviceAdress);
-            Assert.Equal(2, pull.AdrRemout_RemDevice.Count);
+            Assert.Equal("R2", pull.AdrRemote_RemDevice["101"].ParentDeviceAddress);
+            Assert.Equal("R1", pull.AdrRemote_RemDevice["102"].ParentDeviceAddress);
+            Assert.Equal(2, pull.AdrRemote_RemDevice.Count);
 
             var meter = new wmbus_spreader(pull);
             Assert.Equal("R2/257/V", meter.GetCurrPar("101", "V", "", "", "").Value);
@@ -102,7 +102,7 @@ namespace Tests
             Assert.Equal(new[] { "R2/257/V", "R1/258/E" }, pvs.Select(p => p.val.Value));
 
             // приёмник не переключился на счётчик: его качество, а не значения текущего счётчика
-            pull.SetCurrentAddres = "Нет";
+            pull.SetCurrentAddress = "Нет";
             ParametrValue failed = meter.GetCurrPar("102", "E", "", "", "");
             Assert.Equal(4, failed.Qualit);
             Assert.Null(failed.Value);

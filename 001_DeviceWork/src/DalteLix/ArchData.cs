@@ -2,7 +2,7 @@ using System;
 
 namespace DalteLix
 {
-    public class ArchData : Deceoder
+    public class ArchData : Decoder
     {
         public DateTime dateTime;
         private Byte crc;

@@ -2,7 +2,7 @@ using System;
 
 namespace DalteLix
 {
-    public class ArchHeader : Deceoder
+    public class ArchHeader : Decoder
     {
         public Byte modified; // бит сброса СТАТУС=255
         public Byte crc;        // контрольный разряд суммы всех байт

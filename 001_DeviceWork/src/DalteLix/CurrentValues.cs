@@ -3,7 +3,7 @@ using System;
 // структура входных аналоговых значений
 namespace DalteLix
 {
-    public class CurrentValues : Deceoder
+    public class CurrentValues : Decoder
     {
         private byte set; // 0b0xBBBGGG
                           // BBB - набор получаемых величин

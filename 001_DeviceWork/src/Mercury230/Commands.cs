@@ -72,7 +72,7 @@ public class Commands
           if ((byte)request[2] == 0x13)
             return ReadArchiveLastRecord.ResponseLength;
           if(((byte)request[2] == 0x00))
-            return ReadSerialNumbe.ResponseLength;
+            return ReadSerialNumber.ResponseLength;
           return ReadOddParameter.ResponseLength;
 
         case ReadMonthlyArchive.Code: return ReadMonthlyArchive.ResponseLength;
@@ -174,12 +174,12 @@ public class Commands
     }
   }
 
-  public class ReadSerialNumbe : Command
+  public class ReadSerialNumber : Command
   {
     public new const byte Code = 0x08;
     public new const byte ResponseLength = 10;
 
-    public ReadSerialNumbe(byte address)
+    public ReadSerialNumber(byte address)
       : base(address, Code)
     {
       byte[] d = { 0 }; 

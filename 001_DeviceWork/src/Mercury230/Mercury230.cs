@@ -178,7 +178,7 @@ namespace Mercury230
                     retPV.Value = rv.Execute(ComPort);
                     break;
                   case Commands.N:
-                    Commands.ReadSerialNumbe rn = new Commands.ReadSerialNumbe(adr);
+                    Commands.ReadSerialNumber rn = new Commands.ReadSerialNumber(adr);
                         retPV.Value = rn.Execute(ComPort);
                         break;
 

@@ -14,11 +14,11 @@ namespace DeviceWork.wmbus
         protected volatile bool stopping;
         public DeviceBase wmdevice;
 
-        public string SetCurrentAddres = "SetCurr";
+        public string SetCurrentAddress = "SetCurr";
         protected string GetListParametr = "GetList";
 
         //   обратная  реализация
-        public Dictionary<string, RemoutDeviceInfo> AdrRemout_RemDevice = new Dictionary<string, RemoutDeviceInfo>();
+        public Dictionary<string, RemoteDeviceInfo> AdrRemote_RemDevice = new Dictionary<string, RemoteDeviceInfo>();
         public EventHandler ErrorSender = null;
         #endregion
         #region read read
@@ -47,17 +47,17 @@ namespace DeviceWork.wmbus
                     int ii = 0;
                     do
                     {
-                        foreach (string addres in devicelist)
+                        foreach (string address in devicelist)
                         {
                             if (stopping) break;
-                            ReceiverDeviceInfo rq = pull.Keys.First(d => d.Address == addres);
+                            ReceiverDeviceInfo rq = pull.Keys.First(d => d.Address == address);
                             pull[rq].Clear();
-                            ParametrValue parametrValue = wmdevice.GetCurrPar(addres, GetListParametr, "", "", "");
+                            ParametrValue parametrValue = wmdevice.GetCurrPar(address, GetListParametr, "", "", "");
                             rq.Qualit = parametrValue.Qualit;
 
                             if (parametrValue.Qualit == 192)
                             {
-                                List<RemoutDeviceInfo> rdi = ParseList(parametrValue.Value.ToString(), addres);
+                                List<RemoteDeviceInfo> rdi = ParseList(parametrValue.Value.ToString(), address);
                                 if (rdi != null)
                                     pull[rq] = rdi;
                             }
@@ -82,27 +82,27 @@ namespace DeviceWork.wmbus
             
         }
 
-        protected virtual List<RemoutDeviceInfo> ParseList(string listremoutedevice, string addr)
+        protected virtual List<RemoteDeviceInfo> ParseList(string listRemoteDevices, string addr)
         {
             return null;
         }
 
         public void CreateRealitation()
         {
-            AdrRemout_RemDevice.Clear();
+            AdrRemote_RemDevice.Clear();
             foreach (ReceiverDeviceInfo rdev in pull.Keys)
             {
-                List<RemoutDeviceInfo> l = pull[rdev];
-                foreach (RemoutDeviceInfo rem in l)
+                List<RemoteDeviceInfo> l = pull[rdev];
+                foreach (RemoteDeviceInfo rem in l)
                 {
 
-                    if (AdrRemout_RemDevice.ContainsKey(rem.Addres))
+                    if (AdrRemote_RemDevice.ContainsKey(rem.Address))
                     {
-                        if (rem.LevelSignal > AdrRemout_RemDevice[rem.Addres].LevelSignal)
-                            AdrRemout_RemDevice[rem.Addres] = rem;
+                        if (rem.LevelSignal > AdrRemote_RemDevice[rem.Address].LevelSignal)
+                            AdrRemote_RemDevice[rem.Address] = rem;
                     }
                     else
-                        AdrRemout_RemDevice.Add(rem.Addres, rem);
+                        AdrRemote_RemDevice.Add(rem.Address, rem);
                 }
             }
             
@@ -115,7 +115,7 @@ namespace DeviceWork.wmbus
 
         // таблица связей
 
-        public Dictionary<ReceiverDeviceInfo, List<RemoutDeviceInfo>> pull = new Dictionary<ReceiverDeviceInfo, List<RemoutDeviceInfo>>();
+        public Dictionary<ReceiverDeviceInfo, List<RemoteDeviceInfo>> pull = new Dictionary<ReceiverDeviceInfo, List<RemoteDeviceInfo>>();
         public int NN = 0;
 
         #endregion

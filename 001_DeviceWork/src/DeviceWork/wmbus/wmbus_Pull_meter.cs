@@ -7,14 +7,14 @@ namespace DeviceWork.wmbus
     {
        public wmbus_Pull_meter()
        {
-           SetCurrentAddres = "CurrNode";
+           SetCurrentAddress = "CurrNode";
            GetListParametr = "NodesList";
        }
 
-    protected override List<RemoutDeviceInfo> ParseList(string listremoutedevice, string addr)
+    protected override List<RemoteDeviceInfo> ParseList(string listRemoteDevices, string addr)
         {
-            List<RemoutDeviceInfo> pulllist = new List<RemoutDeviceInfo>();
-            string[] lines = listremoutedevice.Split("\r\n".ToCharArray());
+            List<RemoteDeviceInfo> pulllist = new List<RemoteDeviceInfo>();
+            string[] lines = listRemoteDevices.Split("\r\n".ToCharArray());
             foreach (string s in lines)
             {
                 if (s != "")
@@ -22,14 +22,14 @@ namespace DeviceWork.wmbus
                     string[] ss = s.Split(new char[] { ' ' });
                     try
                     {
-                        RemoutDeviceInfo rdi = null;
+                        RemoteDeviceInfo rdi = null;
                         if (ss.Length == 2)
                         {
-                            rdi = new RemoutDeviceInfo { Addres = ss[0], LevelSignal = int.Parse(ss[1]), ParentDeviceAdress = addr};
+                            rdi = new RemoteDeviceInfo { Address = ss[0], LevelSignal = int.Parse(ss[1]), ParentDeviceAddress = addr};
                         }
                         if (ss.Length >= 3)
                         {
-                            rdi = new RemoutDeviceInfo { Addres = ss[0], LevelSignal = int.Parse(ss[1]), ParentDeviceAdress = addr, CountPack = int.Parse(ss[2]) };
+                            rdi = new RemoteDeviceInfo { Address = ss[0], LevelSignal = int.Parse(ss[1]), ParentDeviceAddress = addr, CountPack = int.Parse(ss[2]) };
                         }
                         if (rdi != null)
                             pulllist.Add(rdi);

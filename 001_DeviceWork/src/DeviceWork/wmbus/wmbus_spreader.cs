@@ -48,10 +48,10 @@ namespace DeviceWork.wmbus
             Action runGetCurrPars = () =>
             {
                 if (cur_list.Count <= 0) return;
-                string addr = pull.AdrRemout_RemDevice[cur_list[0].NameP1].ParentDeviceAdress;
+                string addr = pull.AdrRemote_RemDevice[cur_list[0].NameP1].ParentDeviceAddress;
 
                 // устанавливаем  ретранслятор 
-                ParametrValue selected = pull.wmdevice.NewCurrPar(addr, pull.SetCurrentAddres, string.Empty, string.Empty, string.Empty,
+                ParametrValue selected = pull.wmdevice.NewCurrPar(addr, pull.SetCurrentAddress, string.Empty, string.Empty, string.Empty,
                     Convert.ToInt32(int.Parse(cur_list[0].NameP1).ToString(System.Globalization.CultureInfo.InvariantCulture), 16));
                 // ретранслятор не переключился - счётчику достаётся его качество, а не чужие значения
                 if (selected.Qualit != 192)
@@ -95,14 +95,14 @@ namespace DeviceWork.wmbus
                 for (int i = 0; i < PVs.Length; i++)
                 {
                     // узнаём  адрес остойчива 
-                    string addrdevice = pull.AdrRemout_RemDevice[PVs[i].NameP1].ParentDeviceAdress;
+                    string addrdevice = pull.AdrRemote_RemDevice[PVs[i].NameP1].ParentDeviceAddress;
                     int j = int.Parse(PVs[i].NameP1);
                     j = Convert.ToInt32(j.ToString(System.Globalization.CultureInfo.InvariantCulture), 16);
                     
                     // устанавливаем  ретранслятор 
                     // и  обращаемся  к  счётчику 
                     
-                    ParametrValue parametrValue = pull.wmdevice.NewCurrPar(addrdevice, pull.SetCurrentAddres, "", "", "", j);
+                    ParametrValue parametrValue = pull.wmdevice.NewCurrPar(addrdevice, pull.SetCurrentAddress, "", "", "", j);
                     if (parametrValue.Qualit == 192)
                     {
                         ParamValArh a = new ParamValArh

@@ -2,15 +2,15 @@ using System.Collections;
 
 namespace DeviceWork.wmbus
 {
-    public class RemoutDeviceInfo
+    public class RemoteDeviceInfo
     {
 
         // унтекальный номер счётчика
-        public string Addres;
+        public string Address;
         // уровень сигнала
         public int LevelSignal;
         // непосредственный  ретроанслятор 
-        public string ParentDeviceAdress;
+        public string ParentDeviceAddress;
         public int CountPack = -1;
 
         public string Errors = string.Empty;

@@ -5,12 +5,12 @@ namespace DalteLix
     /// <summary>
     /// Разбор записи прибора: поля читаются подряд от заданного индекса, многобайтные - младшим байтом вперёд.
     /// </summary>
-    public abstract class Deceoder
+    public abstract class Decoder
     {
         private readonly byte[] data;
         private int index;
 
-        protected Deceoder(byte[] data, int index)
+        protected Decoder(byte[] data, int index)
         {
             this.data = data;
             this.index = index;
