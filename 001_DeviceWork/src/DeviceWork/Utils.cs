@@ -33,7 +33,7 @@ namespace DeviceWork
 			long frac = 1;
 			for (int i = 0; i < fracDigits; i++) frac *= 10;
 			long int_v = (long)(value * frac);
-			return ((double)(int_v))/((double)frac);
+			return int_v / ((double)frac);
 		}
 
         public static bool Equals(Array v1, int offset1, Array v2, int offset2, int count)

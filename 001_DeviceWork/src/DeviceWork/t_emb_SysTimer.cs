@@ -30,7 +30,7 @@ namespace DeviceWork
         {
             get
             {
-                return (new DateTime((Int32)year, (Int32)month, (Int32)day, (Int32)hour, (Int32)minute, (Int32)second));
+                return (new DateTime(year, month, day, hour, minute, second));
             } 
         }
         public override String ToString()

@@ -26,17 +26,17 @@ namespace M_BusWork
 
         #region Возможные значения для поля С
 
-        public byte NORMALISATION(){return (byte)Const.FIELD_C_.NORMALISATION;}
+        public byte NORMALISATION(){return Const.FIELD_C_.NORMALISATION; }
         public Boolean NORMALISATION(byte b){return (NORMALISATION() == b);}
-        public byte QUERYINFOP(){return (byte)Const.FIELD_C_.QUERYINFOP;}
+        public byte QUERYINFOP(){return Const.FIELD_C_.QUERYINFOP; }
         public Boolean QUERYINFOP(byte b){return (QUERYINFOP() == b);}
-        public byte QUERYINFONOTP(){return (byte)Const.FIELD_C_.QUERYINFONOTP;}
+        public byte QUERYINFONOTP(){return Const.FIELD_C_.QUERYINFONOTP; }
         public Boolean QUERYINFONOTP(byte b){return (QUERYINFONOTP() == b);}
-        public byte USERDATAP(){return (byte)Const.FIELD_C_.USERDATAP;}
+        public byte USERDATAP(){return Const.FIELD_C_.USERDATAP; }
         public Boolean USERDATAP(byte b){return (USERDATAP() == b);}
-        public byte USERDATANOTP(){return (byte)Const.FIELD_C_.USERDATANOTP;}
+        public byte USERDATANOTP(){return Const.FIELD_C_.USERDATANOTP; }
         public Boolean USERDATANOTP(byte b){return (USERDATANOTP() == b);}
-        public byte ANSWER(){return (byte)Const.FIELD_C_.ANSWER;}
+        public byte ANSWER(){return Const.FIELD_C_.ANSWER; }
         public Boolean ANSWER(byte b){return (b == ANSWER());}
         public Boolean IsField_C(byte b){return (NORMALISATION(b) || QUERYINFOP(b) || QUERYINFONOTP(b) || USERDATAP(b) || USERDATANOTP(b) || ANSWER(b));}
         #endregion
@@ -201,12 +201,12 @@ namespace M_BusWork
                 TypeFieldCI t = TypeFieldCI.NULL;
                 switch (b)
                 {
-                    case (byte)Const.FIELD_CI_.TRANSFERM: t = FIELD_CI.TypeFieldCI.TRANSFERM; break;
-                    case (byte)Const.FIELD_CI_.TRANSFERNOTM: t = FIELD_CI.TypeFieldCI.TRANSFERNOTM; break;
-                    case (byte)Const.FIELD_CI_.ANSWERFIXM: t = FIELD_CI.TypeFieldCI.ANSWERFIXM; break;
-                    case (byte)Const.FIELD_CI_.ANSWERFIXNOTM: t = FIELD_CI.TypeFieldCI.ANSWERFIXNOTM; break;
-                    case (byte)Const.FIELD_CI_.ANSWEVARRM: t = FIELD_CI.TypeFieldCI.ANSWEVARRM; break;
-                    case (byte)Const.FIELD_CI_.ANSWERVARNOTM: t = FIELD_CI.TypeFieldCI.ANSWERVARNOTM; break;
+                    case Const.FIELD_CI_.TRANSFERM: t = FIELD_CI.TypeFieldCI.TRANSFERM; break;
+                    case Const.FIELD_CI_.TRANSFERNOTM: t = FIELD_CI.TypeFieldCI.TRANSFERNOTM; break;
+                    case Const.FIELD_CI_.ANSWERFIXM: t = FIELD_CI.TypeFieldCI.ANSWERFIXM; break;
+                    case Const.FIELD_CI_.ANSWERFIXNOTM: t = FIELD_CI.TypeFieldCI.ANSWERFIXNOTM; break;
+                    case Const.FIELD_CI_.ANSWEVARRM: t = FIELD_CI.TypeFieldCI.ANSWEVARRM; break;
+                    case Const.FIELD_CI_.ANSWERVARNOTM: t = FIELD_CI.TypeFieldCI.ANSWERVARNOTM; break;
                     default: return TypeFieldCI.NULL;
                 }
                 fEmpty = false;
@@ -224,12 +224,12 @@ namespace M_BusWork
             byte t;
             switch (tfCI)
             {
-                case TypeFieldCI.TRANSFERM: t = (byte)Const.FIELD_CI_.TRANSFERM; break;
-                case TypeFieldCI.TRANSFERNOTM: t = (byte)Const.FIELD_CI_.TRANSFERNOTM; break;
-                case TypeFieldCI.ANSWERFIXM: t = (byte)Const.FIELD_CI_.ANSWERFIXM; break;
-                case TypeFieldCI.ANSWERFIXNOTM: t = (byte)Const.FIELD_CI_.ANSWERFIXNOTM; break;
-                case TypeFieldCI.ANSWEVARRM: t = (byte)Const.FIELD_CI_.ANSWEVARRM; break;
-                case TypeFieldCI.ANSWERVARNOTM: t = (byte)Const.FIELD_CI_.ANSWERVARNOTM; break;
+                case TypeFieldCI.TRANSFERM: t = Const.FIELD_CI_.TRANSFERM; break;
+                case TypeFieldCI.TRANSFERNOTM: t = Const.FIELD_CI_.TRANSFERNOTM; break;
+                case TypeFieldCI.ANSWERFIXM: t = Const.FIELD_CI_.ANSWERFIXM; break;
+                case TypeFieldCI.ANSWERFIXNOTM: t = Const.FIELD_CI_.ANSWERFIXNOTM; break;
+                case TypeFieldCI.ANSWEVARRM: t = Const.FIELD_CI_.ANSWEVARRM; break;
+                case TypeFieldCI.ANSWERVARNOTM: t = Const.FIELD_CI_.ANSWERVARNOTM; break;
                 default: return 0;
             }
             fEmpty = false;
@@ -241,7 +241,7 @@ namespace M_BusWork
         #endregion
         public Boolean IsField_CI(byte b)
         {
-            return ((b == (byte)Const.FIELD_CI_.ANSWERFIXM) || (b == (byte)Const.FIELD_CI_.ANSWERFIXNOTM) || (b == (byte)Const.FIELD_CI_.ANSWERVARNOTM) || (b == (byte)Const.FIELD_CI_.ANSWEVARRM) || (b == (byte)Const.FIELD_CI_.TRANSFERM) || (b == (byte)Const.FIELD_CI_.TRANSFERNOTM));
+            return ((b == Const.FIELD_CI_.ANSWERFIXM) || (b == Const.FIELD_CI_.ANSWERFIXNOTM) || (b == Const.FIELD_CI_.ANSWERVARNOTM) || (b == Const.FIELD_CI_.ANSWEVARRM) || (b == Const.FIELD_CI_.TRANSFERM) || (b == Const.FIELD_CI_.TRANSFERNOTM));
         }
         public override void Add(byte b)
         {
@@ -267,7 +267,7 @@ namespace M_BusWork
         public override void Add(byte b)
         {
             base.Add(b);
-            if (b <= (byte)0xff)
+            if (b <= 0xff)
             {
                 if (Empty())
                 {
@@ -372,10 +372,10 @@ namespace M_BusWork
             if (data.Length > 0)
             {
                 int i = 0;
-                if (data[i] == (byte)Const.BEGINLONG)
+                if (data[i] == Const.BEGINLONG)
                 {
                     ArrayList aL = new ArrayList(new byte[] { });
-                    while ((data[++i] != (byte)Const.BEGINLONG) && (i < (data.Length - 2)))
+                    while ((data[++i] != Const.BEGINLONG) && (i < (data.Length - 2)))
                     {
                         aL.Add(data[i]);
                     }
@@ -393,7 +393,7 @@ namespace M_BusWork
                                 }
                                 if (csByte == data[++i])
                                 {
-                                    if (data[++i] == (byte)Const.END) return csByte;
+                                    if (data[++i] == Const.END) return csByte;
                                 }
                             }
                             else return 0;
@@ -402,7 +402,7 @@ namespace M_BusWork
                     }
                     else return 0;
                 }
-                else if (data[i] == (byte)Const.BEGINSHORT)
+                else if (data[i] == Const.BEGINSHORT)
                 {
                     csByte = (byte)(data[++i] + data[++i]);
                 }
@@ -421,7 +421,7 @@ namespace M_BusWork
                 Item = CS(fMessage);
                 fTrueValue = (Item == b);
             }
-            if (b == (byte)Const.ONEBEGIN)
+            if (b == Const.ONEBEGIN)
             {
                 fTrueValue = true;
             }
@@ -510,7 +510,7 @@ namespace M_BusWork
         {
             fEmpty = false;
             fNextEnter = false;
-            if (b==(byte)Const.END)
+            if (b== Const.END)
             {
                 fTrueValue = true;
                 Item = b;
@@ -624,11 +624,11 @@ namespace M_BusWork
             byte[] mess = null;
             if (!Empty())
             {
-                mess = new byte[] {(byte)Const.BEGINSHORT,
+                mess = new byte[] {Const.BEGINSHORT,
                     fField_C.ValueC,
                     fField_A.ItemValue,
                     0,
-                    (byte)Const.END};
+                    Const.END};
                 mess[3] = fField_CS.CS(mess);
             }
             return mess;
@@ -675,13 +675,13 @@ namespace M_BusWork
             byte[] mess = null;
             if (!Empty())
             {
-                mess = new byte[] { (byte)Const.BEGINLONG, 3, 3, (byte)Const.BEGINLONG, 0, 0, 0, 0, 0 };
+                mess = new byte[] { Const.BEGINLONG, 3, 3, Const.BEGINLONG, 0, 0, 0, 0, 0 };
                 
                 mess[4] = fField_C.ValueC;
                 mess[5] = fField_A.ItemValue;
                 mess[6] = fField_CI.ItemValue;
                 mess[7] = fField_CS.CS(mess);
-                mess[8] = (byte)Const.END;
+                mess[8] = Const.END;
             }
             return mess;
         }
@@ -723,14 +723,14 @@ namespace M_BusWork
             if (!Empty())
             {
                 mess = new byte[9+fField_DATA.Length];
-                mess[0] = mess[3] = (byte)Const.BEGINLONG;
+                mess[0] = mess[3] = Const.BEGINLONG;
                 mess[1] = mess[2] = (byte)(mess.Length - 6);
                 mess[4] = fField_C.ValueC;
                 mess[5] = fField_A.ItemValue;
                 mess[6] = fField_CI.ItemValue;
                 for (int i = 0; i < fField_DATA.Length; i++) mess[7+i] = fField_DATA[i];
                 mess[mess.Length-2] = fField_CS.CS(mess);
-                mess[mess.Length-1] = (byte)Const.END;
+                mess[mess.Length-1] = Const.END;
             }
             return mess;
         }

@@ -253,7 +253,7 @@ namespace M_BusWork
 
                 for (int i = 0; i < Const.FIXEDBLOCK.Length; i++)
                 {
-                    db = (DataBlock)Const.FIXEDBLOCK[i].GetNewObject();
+                    db = Const.FIXEDBLOCK[i].GetNewObject();
                     while(db.NextEnter && arr.Length > ind) db.Add(arr[ind++]);
 
                     if (db != null)

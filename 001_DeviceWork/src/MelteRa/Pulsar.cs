@@ -576,7 +576,7 @@ public class Pulsar:DeviceBase
         ushort kLen;
         kLen=MaxDataByte;
         int lenpar;
-        lenpar=(int) LenData;
+        lenpar= LenData;
         ArrayList arhrep=new ArrayList();
         dtInArh=dtbeg;
         byte[] arhrep15=new byte[LenData];
@@ -2385,7 +2385,7 @@ public class Pulsar:DeviceBase
             AdrByte[4]=com;
             AdrByte[5]=(byte)(Adr>>8);
             AdrByte[6]=(byte)(Adr);
-            AdrByte[7]=(byte) 0;
+            AdrByte[7]= 0;
             AdrByte[8]=(byte)NReg;
 
             crc=CRC(AdrByte);
@@ -2470,7 +2470,7 @@ public class Pulsar:DeviceBase
             int millis=ErrorTim[0]+256*ErrorTim[1];
             long secs=ErrorTim[2]+256*ErrorTim[3]+65536*ErrorTim[4]+16777216*ErrorTim[5];
 
-            long TimeMillis=(long)(((secs*3600+millis))*10000000);
+            long TimeMillis= ((secs * 3600 + millis)) * 10000000;
             TimeSpan ErrTimeSpan=new TimeSpan(TimeMillis);
             PV.Value=ErrTimeSpan;
             PV.Time=System.DateTime.Now;

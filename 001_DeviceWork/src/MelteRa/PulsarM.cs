@@ -254,7 +254,7 @@ namespace MelteRa
             }
             else if (NameP2 == "S" && Model == 103)
             {
-                DeviceWork.ParamVal[] p = new DeviceWork.ParamVal[(int)MaxChannel];
+                DeviceWork.ParamVal[] p = new DeviceWork.ParamVal[MaxChannel];
 
                 for (int i = 0; i < ChannelMax; i++)
                 {
@@ -440,7 +440,7 @@ namespace MelteRa
                 case 0x12:
                     try
                     {
-                        int n1 = (int)ArrData[6];
+                        int n1 = ArrData[6];
                         string str = System.Text.Encoding.ASCII.GetString(ArrData, 7, n1);
                         obj[0] = str;
                     }
@@ -608,7 +608,7 @@ namespace MelteRa
                 case 0x6:
                     int ichannelarh = int.Parse(NameP2.Substring("K".Length, NameP2.Length - "K".Length));
 
-                    byte nk = (byte)(((int)ArrData[5] - 10 - 2 - 6) / 4);
+                    byte nk = (byte)((ArrData[5] - 10 - 2 - 6) / 4);
                     ArrayList arr = new ArrayList();
                     DateTime dt2 = new DateTime(2000 + ArrData[10], ArrData[11], ArrData[12], ArrData[13], ArrData[14], ArrData[15]);
                     ushort dt1 = BitConverter.ToUInt16(WriteArr, 10);
@@ -680,7 +680,7 @@ namespace MelteRa
                     obj[0] = arr;
                     break;
                 case 0x10:
-                    byte nnk = (byte)(((int)ArrData[5] - 10) / 10);
+                    byte nnk = (byte)((ArrData[5] - 10) / 10);
                     ArrayList arr2 = new ArrayList();
                     for (int i1 = 0; i1 < nnk; i1++)
                     {
@@ -1366,7 +1366,7 @@ namespace MelteRa
                             DateTime dtRec = new DateTime(2000 + ArrData[8 + ichas], ArrData[8 + ichas + 1], ArrData[8 + ichas + 2], ArrData[8 + ichas + 3], ArrData[8 + ichas + 4], ArrData[8 + ichas + 5]);
                             ushort valade = BitConverter.ToUInt16(ArrData, 14 + ichas);
                             string r = "";
-                            string valadrs = "0x" + Convert.ToString((int)valade, 16) + " : " + r;
+                            string valadrs = "0x" + Convert.ToString(valade, 16) + " : " + r;
                             DeviceWork.ParametrValue pv = new DeviceWork.ParametrValue();
                             pv.Time = dtRec;
                             pv.Value = valadrs;
@@ -3168,8 +3168,8 @@ namespace MelteRa
                 }
 
                 byte[] CRCC = CRC(arr1);
-                if (CRCC[0] == (byte)(arr2[0])
-                    && CRCC[1] == (byte)(arr2[1])
+                if (CRCC[0] == arr2[0]
+                    && CRCC[1] == arr2[1]
                     && sbIn.Substring(sbIn.Length - 4, 2) == sbOut.Substring(isu - 4, 2))
                 {
                     return ErrorFindEnd.NoError;
@@ -4807,7 +4807,7 @@ namespace MelteRa
                 byte[] d02 = DateTimeToByte(DateEnd);
                 List<byte> Ret = new List<byte>();
                 Ret.Add(PrefectCommand.GetRArhComm(Name2, Model));
-                Ret.Add((byte)0x16);
+                Ret.Add(0x16);
                 Ret.AddRange(d01);
                 Ret.AddRange(d02);
                 return Ret.ToArray();

@@ -117,7 +117,7 @@ namespace Multical
             for (int i = 0; i < uint1; i++)
             {
                 var val = (int)data[dataIndex + i];
-                base10 += val << ((((int)uint1 - i) - 1) * 8);
+                base10 += val << (((uint1 - i) - 1) * 8);
             }
 
             // целое число со знаком, перед которым следует поставить 

@@ -522,9 +522,9 @@ namespace Multical66
                 this.WriteArr = new byte[3] { 0x2F, 0x23, 0x30 };
                 switch (typeArch)
                 {                        // час   день   месяц
-                    case 1: this.WriteArr[2] += (byte)0x07; break; // E
-                    case 2: this.WriteArr[2] += (byte)0x06; break; // D
-                    case 3: this.WriteArr[2] += (byte)0x08; break; // m
+                    case 1: this.WriteArr[2] += 0x07; break; // E
+                    case 2: this.WriteArr[2] += 0x06; break; // D
+                    case 3: this.WriteArr[2] += 0x08; break; // m
                 }
 
                 SendArray(ref this.WriteArr);

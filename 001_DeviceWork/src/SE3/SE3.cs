@@ -520,7 +520,7 @@ namespace SE3
 					mn/=100;
 				}
 
-				ret.Value = (Single)Integerr + (Single)Floatt/100000000;
+				ret.Value = Integerr + (Single)Floatt/100000000;
 				ret.Qualit = 192;
 			}
 			else if (Param == "D") //Время
@@ -588,7 +588,7 @@ namespace SE3
 					mn/=100;
 				}
 
-				ret.Value = (Single)Integerr + (Single)Floatt/100000000;
+				ret.Value = Integerr + (Single)Floatt/100000000;
 				ret.Qualit = 192;
 			}
 			else if (Param == PARAM_FACTOR_K)
@@ -656,7 +656,7 @@ namespace SE3
 					Floatt += ByteData2[i]*mn;
 					mn/=100;
 				}
-				ret.Value = (Single)Integerr + (Single)Floatt/100000000;
+				ret.Value = Integerr + (Single)Floatt/100000000;
 				ret.Qualit = 192;
 			}
 			return ret;
@@ -674,7 +674,7 @@ namespace SE3
 			ret.Time = DateTime.Now;
 			byte[] Data = GetRegisters(ref address,Se3Command.ReadRAM,ADR_CURTIME,2); 
 			if (Data==null) return ret;
-			byte[] Data2 = GetRegisters(ref address,Se3Command.ReadRAM,(ushort)(ADR_CURTIME+4),2);
+			byte[] Data2 = GetRegisters(ref address,Se3Command.ReadRAM, ADR_CURTIME + 4, 2);
 			if (Data2==null) return ret;
 			Data2[2] = 0;
 			Data2[3] = 0;
