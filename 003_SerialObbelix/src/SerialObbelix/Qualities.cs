@@ -71,7 +71,7 @@ namespace SerialObbelix
         /// the server.  The subscription is active OPC_QUALITY_WAITING_FOR_INITIAL_DATA = 0x20;
         /// </summary>
         public const short OPC_QUALITY_WAITING_FOR_INITIAL_DATA = 0x20;
-        public const short OPC_QUALITY_GOOD = (short)0xC0;
+        public const short OPC_QUALITY_GOOD = 0xC0;
         /// <summary>
         /// Маска качества - биты 6 и 7 (0xC0)
         /// </summary>

@@ -201,7 +201,7 @@ namespace SerialObbelix.ConfigConnect
 
                 ListStringConvertor cv = new ListStringConvertor(typeof(EnTypeConnect));
 
-                var itemconnectinfos = infoconnections[0] as PropertyDescriptor;
+                var itemconnectinfos = infoconnections[0];
                 PropertyConfig psconfig = new PropertyConfig(itemconnectinfos, itemcon);
                 psconfig.SetConvertor(cv);
                 propDescriptors.Add(psconfig);
