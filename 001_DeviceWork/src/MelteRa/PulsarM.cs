@@ -465,10 +465,10 @@ namespace MelteRa
                         if (Model == 100 || intValue)
                         {
                             //целочисленное значение
-                            uint tyu = BitConverter.ToUInt32(d1, 0);
-                            obj[itr] = tyu;
+                            uint rawValue = BitConverter.ToUInt32(d1, 0);
+                            obj[itr] = rawValue;
                             if (intValue)
-                                obj[itr] = tyu / 1000f;
+                                obj[itr] = rawValue / 1000f;
                         }
                         else
                         {
@@ -488,17 +488,17 @@ namespace MelteRa
                             d1[i1] = ArrData[6 + 4 * itr + i1];
                         }
 
-                        uint tyu = 0;
+                        uint rawValue = 0;
                         if (Model == 120)
                         {
-                            tyu = 100 * uint.Parse(d1[1].ToString("X"));
-                            tyu += uint.Parse(d1[0].ToString("X"));
+                            rawValue = 100 * uint.Parse(d1[1].ToString("X"));
+                            rawValue += uint.Parse(d1[0].ToString("X"));
                         }
                         else
                         {
-                            tyu = BitConverter.ToUInt32(d1, 0);
+                            rawValue = BitConverter.ToUInt32(d1, 0);
                         }
-                        obj[itr] = tyu;
+                        obj[itr] = rawValue;
                     }
                     break;
                 case 4:
@@ -3977,7 +3977,7 @@ namespace MelteRa
                                     uint j1 = 0;
                                     for (int i1 = 0; i1 < 8; i1++)
                                     {
-                                        for (int jkl = 0; jkl < 4; jkl++)
+                                        for (int nibbleBit = 0; nibbleBit < 4; nibbleBit++)
                                         {
                                             if ((in3 & (1 << (int)j1)) != 0)
                                             {
@@ -4125,13 +4125,13 @@ namespace MelteRa
                             {
                                 try
                                 {
-                                    string ass = "";
+                                    string bcdDigits = "";
                                     for (i1 = 0; i1 < 4; i1++)
                                     {
-                                        ass = ReadArr[6 + 4 * i2 + i1].ToString("X2") + ass;
+                                        bcdDigits = ReadArr[6 + 4 * i2 + i1].ToString("X2") + bcdDigits;
                                     }
 
-                                    x.val.Value = uint.Parse(ass);
+                                    x.val.Value = uint.Parse(bcdDigits);
                                 }
                                 catch
                                 {

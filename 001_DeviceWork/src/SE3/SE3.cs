@@ -1097,9 +1097,9 @@ namespace SE3
 			if (ReadArr==null)return null;
 			if (ReadArr.Length==0)return null;
 			byte[] Ret = new byte[2*NReg];
-			int ooo = 6;
+			int dataOffset = 6;
 			for (int i= 0;i<Ret.Length;i++)
-				Ret[i]=ReadArr[i+ooo];
+				Ret[i]=ReadArr[i+dataOffset];
 			return Ret;
 		}
 

@@ -770,11 +770,11 @@ namespace vkt7Work
                         start = Start_time;
 
                         // дата в ВКТ
-                        datetime[] ddd;
-                        reqr = Request_read_date_interval(dev_addr, out ddd);
+                        datetime[] interval;
+                        reqr = Request_read_date_interval(dev_addr, out interval);
                         if (reqr != 0)
                             throw new Exception("OPC_QUALITY_DEVICE_FAILURE");
-                        DateTime end_date = new DateTime(ddd[1].year + 2000, ddd[1].month, ddd[1].day, ddd[1].hour, 0, 0);
+                        DateTime end_date = new DateTime(interval[1].year + 2000, interval[1].month, interval[1].day, interval[1].hour, 0, 0);
 
 
                         // преобразование дат для работы 
@@ -992,11 +992,11 @@ namespace vkt7Work
                 start = DateStart;
 
                 // дата в ВКТ
-                datetime[] ddd;
-                reqr = Request_read_date_interval(dev_addr, out ddd);
+                datetime[] interval;
+                reqr = Request_read_date_interval(dev_addr, out interval);
                 if (reqr != 0)
                     throw new Exception("OPC_QUALITY_DEVICE_FAILURE");
-                DateTime end_date = new DateTime(ddd[1].year + 2000, ddd[1].month, ddd[1].day, ddd[1].hour, 0, 0);
+                DateTime end_date = new DateTime(interval[1].year + 2000, interval[1].month, interval[1].day, interval[1].hour, 0, 0);
 
                 // преобразование дат для работы 
                 switch (arhive)
