@@ -507,7 +507,7 @@ namespace SerialObbelix {
                     while (Connected && attempt++ < MaxRepeat) {
                         int count = 0;
                         received.Clear();
-                        if (OutBytes.Length > 0 && !innerPort.DiscartBuffers()) {
+                        if (OutBytes.Length > 0 && !innerPort.DiscardBuffers()) {
                             return null;
                         }
                         LastTimeWrite = System.DateTime.Now;

@@ -98,7 +98,7 @@ namespace SerialObbelix
         }
 
         /// <summary>Очищает буферы приема и передачи.</summary>
-        public bool DiscartBuffers()
+        public bool DiscardBuffers()
         {
             try
             {
@@ -108,7 +108,7 @@ namespace SerialObbelix
             }
             catch (Exception ex)
             {
-                Logging.Logger.Warn(ex, "DiscartBuffers");
+                Logging.Logger.Warn(ex, "DiscardBuffers");
                 return false;
             }
         }
